@@ -58,7 +58,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
                     WebSocketClient = null;
                 }
 
-                WebSocketClient = new WebSocket(HostAddress + "/Service");
+                WebSocketClient = new WebSocket(HostAddress + "/print");
                 this.WebSocketClient.Log.Level = LogLevel.Info;
 
                 WebSocketClient.OnOpen += WebSocketClient_OnOpen;

@@ -1,0 +1,9 @@
+using System;
+
+namespace TELVOVIO.OpenCloudPrint.Interfaces
+{
+    public interface ILogFactory
+    {
+        ILog GetLogger(Type type);
+    }
+}
