@@ -5,7 +5,6 @@ using System.Web.Http.Controllers;
 using System.Web.Http.Filters;
 using Swashbuckle.Application;
 using Autofac;
-using Autofac.Integration.WebApi;
 using System.Web.Http;
 using System.Web.Http.Dispatcher;
 using TELVOVIO.OpenCloudPrint.IOC;

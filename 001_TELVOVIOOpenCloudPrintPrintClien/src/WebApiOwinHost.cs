@@ -10,10 +10,8 @@ using TELVOVIO.OpenCloudPrint.Interfaces;
 using TELVOVIO.OpenCloudPrint.Logging.Log4Net;
 using Microsoft.Owin.Hosting;
 using Owin;
-using Swashbuckle;
 using Autofac;
 using TELVOVIO.OpenCloudPrint.IOC;
-using Autofac.Integration.WebApi;
 
 namespace TELVOVIO.OpenCloudPrint.PrintClient
 {

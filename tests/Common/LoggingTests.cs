@@ -7,13 +7,20 @@ namespace TELVOVIO.OpenCloudPrint.Tests.Common
 {
     public class LoggingTests
     {
-        internal static string ReadLog(string level)
+        /// <summary>
+        /// Today's log of the level (Info or Error), from the character offset on.
+        /// </summary>
+        internal static string ReadLog(string level, int from = 0)
         {
             var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", level, DateTime.Now.ToString("yyyyMMdd"));
+            if (!File.Exists(path))
+            {
+                return string.Empty;
+            }
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = new StreamReader(stream))
             {
-                return reader.ReadToEnd();
+                return reader.ReadToEnd().Substring(from);
             }
         }
 

@@ -37,6 +37,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.WebSocketSharp
             var builder = new ContainerBuilder();
             builder.RegisterInstance(queue).As<IPrintWrapperService>();
             PrintContainer.Container = builder.Build();
+            var logged = LoggingTests.ReadLog("Info").Length;
             var server = new InSecureWebSocketSharpServer("ws://127.0.0.1:19115");
             var client = new InSecureWebSocketSharpClient("ws://127.0.0.1:19115");
             try
@@ -53,8 +54,8 @@ namespace TELVOVIO.OpenCloudPrint.Tests.WebSocketSharp
                 var marker = Guid.NewGuid().ToString("N");
                 server.Send(context.ClientId, "reply " + marker, null).Wait();
                 client.Send("");
-                WaitFor(() => LoggingTests.ReadLog("Info").Contains("Received :reply " + marker));
-                WaitFor(() => LoggingTests.ReadLog("Info").Contains("Received :Telegram Is Null Or Empty"));
+                WaitFor(() => LoggingTests.ReadLog("Info", logged).Contains("Received :reply " + marker));
+                WaitFor(() => LoggingTests.ReadLog("Info", logged).Contains("Received :Telegram Is Null Or Empty"));
                 Assert.True(queue.PrintQueue.IsEmpty);
             }
             finally

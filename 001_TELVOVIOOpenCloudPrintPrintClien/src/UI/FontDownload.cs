@@ -177,7 +177,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.UI {
             // Files already in the folder are skipped, so running again only fetches what is
             // missing.
             if (!File.Exists(localFile)) {
-                string url = "https://font-files.example/fonts/" + ttf;
+                string url = (System.Configuration.ConfigurationManager.AppSettings["FontServerUrl"] ?? "https://font-files.example/fonts/") + ttf;
                 // A "bd." in the file name marks the bold file. fontName is a local copy, so the
                 // suffix does not carry over to the next file of the same font.
                 if (ttf.Contains("bd."))

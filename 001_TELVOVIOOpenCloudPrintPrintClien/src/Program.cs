@@ -1,0 +1,111 @@
+using System;
+using System.Configuration;
+using System.Drawing.Printing;
+using System.Linq;
+using System.Runtime.Caching;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Autofac;
+using MediatR;
+using TELVOVIO.OpenCloudPrint.Common.Utiles;
+using TELVOVIO.OpenCloudPrint.Common.Utilities;
+using TELVOVIO.OpenCloudPrint.Interfaces;
+using TELVOVIO.OpenCloudPrint.Interfaces.WebSocket;
+using TELVOVIO.OpenCloudPrint.IOC;
+using TELVOVIO.OpenCloudPrint.PrintClient.Common;
+using TELVOVIO.OpenCloudPrint.PrintClient.UI;
+using TELVOVIO.OpenCloudPrint.WebSocketSharp;
+
+namespace TELVOVIO.OpenCloudPrint.PrintClient
+{
+    /// <summary>
+    /// The program's start: settings into the caches, the containers, the WebSocket servers, the
+    /// HTTP host, then the main window; closing the window stops the servers.
+    /// </summary>
+    public static class Program
+    {
+        /// <summary>
+        /// Settings the code reads from CachUtile.
+        /// </summary>
+        private static readonly string[] CacheSettings = { "disableWSS", "getPrinterStatus", "queueSize", "picRatio", "picData" };
+
+        /// <summary>
+        /// Printer settings the renderers read from MemoryCacheUtil as "{printer}-{name}".
+        /// </summary>
+        private static readonly string[] PrinterSettingNames = { "DisableAutoPaperSize", "OffsetTop", "OffsetLeft", "LogoTop", "LogoBottom", "LogoGray", "IsScale", "ScalePercent", "WaterOpacity" };
+
+        private static ISecureWebSocketSharpServer secureServer;
+        private static IWebSocketSharpServer webSocketSharpServer;
+        private static IInSecureWebSocketSharpServer inSecureServer;
+        private static IWebApiOwinHost webApiOwinHost;
+
+        [STAThread]
+        public static void Main()
+        {
+            Start();
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
+            Stop();
+        }
+
+        public static void Start()
+        {
+            LoadSettings();
+
+            secureServer = new SecureWebSocketSharpServer();
+            WebSocketSharpSecureServerContainer.Container = Build(b => b.RegisterInstance(secureServer).As<ISecureWebSocketSharpServer>());
+            FleckContainer.Container = Build(b => b.RegisterType<FleckWebSocketService>().As<IFleckWebSocketService>().SingleInstance());
+            MediatorContainer.MediatRContainer.Container = Build(b =>
+            {
+                b.RegisterType<MediatR.Mediator>().As<IMediator>().SingleInstance();
+                b.Register<ServiceFactory>(context =>
+                {
+                    var c = context.Resolve<IComponentContext>();
+                    return t => c.Resolve(t);
+                });
+            });
+            PrintContainer.Container = Build(b => { });
+
+            webSocketSharpServer = new WebSocketSharpServer();
+            inSecureServer = new InSecureWebSocketSharpServer();
+            Task.WaitAll(webSocketSharpServer.StartAsync(), inSecureServer.StartAsync(), secureServer.StartAsync());
+            webApiOwinHost = new WebApiOwinHost();
+            webApiOwinHost.StartOwinHostAsync().Wait();
+        }
+
+        public static void Stop()
+        {
+            webApiOwinHost.StopOwinHostAsync().Wait();
+            secureServer.Stop();
+            Task.WaitAll(webSocketSharpServer.StopAsync(), inSecureServer.StopAsync());
+        }
+
+        /// <summary>
+        /// The installed printers and the settings into the caches, kept without expiry.
+        /// </summary>
+        private static void LoadSettings()
+        {
+            var settings = ConfigurationManager.AppSettings;
+            var printers = PrinterSettings.InstalledPrinters.Cast<string>().ToList();
+            CachUtile.AddDic(CommonFileds.PRINTERS, string.Join(",", printers));
+            foreach (var key in CacheSettings.Where(k => settings[k] != null))
+            {
+                MemoryCache.Default.Set(key, settings[key], ObjectCache.InfiniteAbsoluteExpiration);
+            }
+            foreach (var printer in printers)
+            {
+                foreach (var name in PrinterSettingNames)
+                {
+                    MemoryCacheUtil<int>.Set($"{printer}-{name}", Convert.ToInt32(settings[$"{printer}-{name}"] ?? settings[name] ?? "0"));
+                }
+            }
+        }
+
+        private static IContainer Build(Action<ContainerBuilder> register)
+        {
+            var builder = new ContainerBuilder();
+            register(builder);
+            return builder.Build();
+        }
+    }
+}

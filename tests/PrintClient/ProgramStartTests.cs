@@ -1,0 +1,43 @@
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using TELVOVIO.OpenCloudPrint.Common;
+using TELVOVIO.OpenCloudPrint.PrintClient;
+using TELVOVIO.OpenCloudPrint.Tests.Common;
+using TELVOVIO.OpenCloudPrint.WebSocketSharp;
+using Xunit;
+using static TELVOVIO.OpenCloudPrint.Tests.WebSocketSharp.InSecureServerTests;
+
+namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient
+{
+    public class ProgramStartTests
+    {
+        [Fact]
+        public void ServersStartedByTheProgramAnswer()
+        {
+            Started.Ensure();
+            var logged = LoggingTests.ReadLog("Info").Length;
+            var nullOrEmpty = DataConversion.ByteArrayToHexString(Encoding.UTF8.GetBytes("Telegram Is Null Or Empty "));
+
+            var insecure = new InSecureWebSocketSharpClient("ws://127.0.0.1:9115");
+            var secure = new SecureWebSocketSharpClient("wss://127.0.0.1:9114");
+            var plain = new WebSocketSharpClient("ws://127.0.0.1:9113");
+            insecure.ConnectAsync().Wait();
+            secure.ConnectAsync().Wait();
+            plain.ConnectAsync().Wait();
+            insecure.Send("");
+            secure.Send("");
+            plain.Send("");
+            WaitFor(() => LoggingTests.ReadLog("Info", logged).Contains("Received :Telegram Is Null Or Empty"));
+            WaitFor(() => LoggingTests.ReadLog("Info", logged).Contains("Received RawData:" + nullOrEmpty + " "));
+            WaitFor(() => Regex.IsMatch(LoggingTests.ReadLog("Info", logged), "Received RawData:" + nullOrEmpty + "[0-9A-F]+ "));
+            insecure.CloseAsync().Wait();
+            secure.CloseAsync().Wait();
+            plain.CloseAsync().Wait();
+
+            Assert.Contains("\"" + AppManagementInfo.GetAppVersion + "\"", new HttpClient().GetStringAsync("http://localhost:9112/api/values").Result);
+            new WebApiOwinHost().RunClientPostAsync().Wait();
+            Assert.Contains("Result: Name: Sample Tester Age: 100", LoggingTests.ReadLog("Info", logged));
+        }
+    }
+}
