@@ -12,6 +12,7 @@ using TELVOVIO.OpenCloudPrint.Common.Utilities;
 using TELVOVIO.OpenCloudPrint.Interfaces;
 using TELVOVIO.OpenCloudPrint.Interfaces.WebSocket;
 using TELVOVIO.OpenCloudPrint.IOC;
+using TELVOVIO.OpenCloudPrint.Mediator;
 using TELVOVIO.OpenCloudPrint.PrintClient.Common;
 using TELVOVIO.OpenCloudPrint.PrintClient.UI;
 using TELVOVIO.OpenCloudPrint.WebSocketSharp;
@@ -58,6 +59,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
             MediatorContainer.MediatRContainer.Container = Build(b =>
             {
                 b.RegisterType<MediatR.Mediator>().As<IMediator>().SingleInstance();
+                b.RegisterType<PrintJobNotificationHandler>().As<INotificationHandler<PrintJobNotification>>();
                 b.Register<ServiceFactory>(context =>
                 {
                     var c = context.Resolve<IComponentContext>();
