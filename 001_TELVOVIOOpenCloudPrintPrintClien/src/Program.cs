@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.Drawing.Printing;
 using System.Linq;
 using System.Runtime.Caching;
 using System.Threading.Tasks;
@@ -13,14 +12,15 @@ using TELVOVIO.OpenCloudPrint.Interfaces;
 using TELVOVIO.OpenCloudPrint.Interfaces.WebSocket;
 using TELVOVIO.OpenCloudPrint.IOC;
 using TELVOVIO.OpenCloudPrint.PrintClient.Common;
+using TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements.Bases;
 using TELVOVIO.OpenCloudPrint.PrintClient.UI;
 using TELVOVIO.OpenCloudPrint.WebSocketSharp;
 
 namespace TELVOVIO.OpenCloudPrint.PrintClient
 {
     /// <summary>
-    /// The program's start: settings into the caches, the containers, the WebSocket servers, the
-    /// HTTP host, then the main window; closing the window stops the servers.
+    /// The program's start: settings into the caches, the element renderers, the containers, the
+    /// WebSocket servers, the HTTP host, then the main window; closing the window stops the servers.
     /// </summary>
     public static class Program
     {
@@ -51,6 +51,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
         public static void Start()
         {
             LoadSettings();
+            GraphicsElementLocator.LoadGraphicsElementAsync().Wait();
 
             secureServer = new SecureWebSocketSharpServer();
             WebSocketSharpSecureServerContainer.Container = Build(b => b.RegisterInstance(secureServer).As<ISecureWebSocketSharpServer>());
@@ -86,7 +87,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
         private static void LoadSettings()
         {
             var settings = ConfigurationManager.AppSettings;
-            var printers = PrinterSettings.InstalledPrinters.Cast<string>().ToList();
+            var printers = PrintNames.GetLocalPrinter();
             CachUtile.AddDic(CommonFileds.PRINTERS, string.Join(",", printers));
             foreach (var key in CacheSettings.Where(k => settings[k] != null))
             {

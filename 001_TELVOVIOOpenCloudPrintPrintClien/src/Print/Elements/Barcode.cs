@@ -4,7 +4,6 @@ using System.Drawing;
 using TELVOVIO.OpenCloudPrint.Common.Utiles;
 using TELVOVIO.OpenCloudPrint.PrintClient.Common;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements.Bases;
-using TELVOVIO.OpenCloudPrint.PrintClient.Print.Model;
 using Newtonsoft.Json.Linq;
 
 namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
@@ -47,16 +46,17 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                     string _rotate = ja["rotate"] != null ? ja["rotate"].ToString() : string.Empty;
 
                     #region 内置  barCode utile
+                    // _margin and _fontSize go in as the bar width and the aspect ratio.
                     Bitmap temp = BarCodeUtile.GetBarcodeForLib(
-                        info: _content,
-                        type: RotateFlipType.RotateNoneFlipNone,
-                        width: (int)_width,
-                        height: (int)_height,
-                        format: _format,
-                        margin: _margin,
-                        fontSize: _fontSize,
-                        isText: _isText,
-                        labelLocation: _labelLocation);
+                        _content,
+                        RotateFlipType.RotateNoneFlipNone,
+                        (int)_width,
+                        (int)_height,
+                        _format,
+                        _margin,
+                        _fontSize,
+                        _isText,
+                        _labelLocation);
                     // Only "90deg", "180deg" and "270deg" rotate; any other value leaves the
                     // bitmap as generated.
                     if (BarCodeRotateDict.ContainsKey(_rotate))

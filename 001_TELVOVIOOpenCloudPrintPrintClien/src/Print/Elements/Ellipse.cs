@@ -56,13 +56,30 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                     break;
             }
 
+            DrawShape(g, myPen, backgroundColor, left, top, width, height);
+            myPen.Dispose();
+
+            return null;
+        }
+
+        /// <summary>
+        /// Draws the shape in the box with the pen, filled with the background colour unless it
+        /// is "transparent".
+        /// </summary>
+        protected virtual void DrawShape(Graphics g, Pen myPen, string backgroundColor, float left, float top, float width, float height)
+        {
             // The fill is drawn before the outline so the outline stays visible on top of it.
             if (backgroundColor != "transparent")
                 g.FillEllipse(new SolidBrush(ColorTranslator.FromHtml(backgroundColor)), left, top, width, height);
             g.DrawEllipse(myPen, left, top, width, height);
-            myPen.Dispose();
+        }
 
-            return null;
+        /// <summary>
+        /// Draws the ellipse in the table cell.
+        /// </summary>
+        public override void ExecuteRender(Graphics g, JObject ja, float pX, float pY, float trHeight, float tdWidth)
+        {
+            ExecuteRender(g, AtCell(ja, pX, pY, trHeight, tdWidth));
         }
     }
 }

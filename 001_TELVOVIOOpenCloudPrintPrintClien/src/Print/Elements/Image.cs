@@ -73,5 +73,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             }
             return null;
         }
+
+        /// <summary>
+        /// Draws the image in the table cell.
+        /// </summary>
+        public override void ExecuteRender(Graphics g, JObject ja, float pX, float pY, float trHeight, float tdWidth)
+        {
+            ExecuteRender(g, AtCell(ja, pX, pY, trHeight, tdWidth));
+        }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TELVOVIO.OpenCloudPrint.PrintClient.Common;
-using TELVOVIO.OpenCloudPrint.PrintClient.Common.PrintEntity;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements.Bases;
 
 #endregion
@@ -292,6 +291,19 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Draws a table nested in a cell, in the cell's box; rows that do not fit are left out.
+        /// This renderer is shared, so the outer table's settings are kept around the call.
+        /// </summary>
+        public override void ExecuteRender(Graphics g, JObject ja, float pX, float pY, float trHeight, float tdWidth)
+        {
+            var outerWhiteSpace = whiteSpace;
+            var outerBorder = border;
+            ExecuteRender(g, AtCell(ja, pX, pY, trHeight, tdWidth));
+            whiteSpace = outerWhiteSpace;
+            border = outerBorder;
         }
 
         /// <summary>

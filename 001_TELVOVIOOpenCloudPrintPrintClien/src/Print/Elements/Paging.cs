@@ -82,7 +82,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
         /// Any failure, such as a bad colour string or a non-numeric alpha or rotate, is logged
         /// with the element JSON and the text is skipped.
         /// </summary>
-        private void ExecuteText(Graphics g, JObject ja,string content, float left, float top, float width, float height)
+        protected void ExecuteText(Graphics g, JObject ja,string content, float left, float top, float width, float height)
         {
             try
             {

@@ -35,8 +35,6 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                 // offset in millimetres is added. printName is still the default printer, because
                 // nothing else in this class sets it.
                 _offsetTop = string.IsNullOrEmpty(value) ? 0f : UnitTransform.StrDataTransToInch(value, "");
-                // The cache keys differ in case: "-OffsetTop" here and "-offsetLeft" for the left
-                // offset.
                 _offsetTop += UnitTransform.StrDataTransToInch(MemoryCacheUtil<Int32>.Get(printName + "-OffsetTop").ToString(), "mm");
             }
         }
@@ -49,7 +47,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
             set
             {
                 _offsetLeft = string.IsNullOrEmpty(value) ? 0f : UnitTransform.StrDataTransToInch(value, "");
-                _offsetLeft += UnitTransform.StrDataTransToInch(MemoryCacheUtil<Int32>.Get(printName + "-offsetLeft").ToString(), "mm");
+                _offsetLeft += UnitTransform.StrDataTransToInch(MemoryCacheUtil<Int32>.Get(printName + "-OffsetLeft").ToString(), "mm");
             }
         }
 

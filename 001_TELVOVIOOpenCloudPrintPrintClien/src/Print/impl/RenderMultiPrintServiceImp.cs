@@ -1,8 +1,6 @@
 using TELVOVIO.OpenCloudPrint.PrintClient.Common;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements.Bases;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.exception;
-using TELVOVIO.OpenCloudPrint.PrintClient.Print.parseStructuredPrintData;
-using TELVOVIO.OpenCloudPrint.PrintClient.Print.render;
 using TELVOVIO.OpenCloudPrint.PrintClient.Processd.Entity;
 using Newtonsoft.Json.Linq;
 using System;

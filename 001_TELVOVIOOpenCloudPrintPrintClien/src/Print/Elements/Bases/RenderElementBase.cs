@@ -3,6 +3,7 @@ using TELVOVIO.OpenCloudPrint.Interfaces;
 using TELVOVIO.OpenCloudPrint.Logging.Log4Net;
 using Newtonsoft.Json.Linq;
 using System.Drawing;
+using System.Globalization;
 using System.Reflection;
 
 namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements.Bases
@@ -44,5 +45,19 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements.Bases
         public abstract JObject ExecuteRender(Graphics g, JObject ja);
         public PageEntity PageEntity { get; set; } 
         public abstract void ExecuteRender(Graphics g, JObject ja, float pX, float pY, float trHeight, float tdWidth);
+
+        /// <summary>
+        /// A copy of the element whose box is the table cell; the cell's position already holds
+        /// the page offset, which ExecuteRender adds again, so it is taken off here.
+        /// </summary>
+        protected JObject AtCell(JObject ja, float pX, float pY, float trHeight, float tdWidth)
+        {
+            var cell = (JObject)ja.DeepClone();
+            cell["left"] = (pX - PageEntity.OffsetX).ToString(CultureInfo.InvariantCulture);
+            cell["top"] = (pY - PageEntity.OffsetY).ToString(CultureInfo.InvariantCulture);
+            cell["width"] = tdWidth.ToString(CultureInfo.InvariantCulture);
+            cell["height"] = trHeight.ToString(CultureInfo.InvariantCulture);
+            return cell;
+        }
     }
 }

@@ -1,0 +1,16 @@
+using Newtonsoft.Json.Linq;
+
+namespace TELVOVIO.OpenCloudPrint.PrintClient.Common
+{
+    /// <summary>
+    /// A template's "pageHeader" item: its box and the elements drawn in it on every page.
+    /// </summary>
+    public class PageHeaderEntity
+    {
+        public string top { get; set; }
+
+        public string height { get; set; }
+
+        public JArray children { get; set; } = new JArray();
+    }
+}

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The tests print through the document renderers, which are internal.
+[assembly: InternalsVisibleTo("TELVOVIO.OpenCloudPrint.Tests")]

@@ -1,0 +1,137 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using TELVOVIO.OpenCloudPrint.PrintClient.Print.exception;
+using TELVOVIO.OpenCloudPrint.PrintClient.Print.impl;
+using TELVOVIO.OpenCloudPrint.Tests.Common;
+using Xunit;
+using ZXing;
+using static TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering.Documents;
+
+namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
+{
+    public class DocumentRenderingTests
+    {
+        [Fact]
+        public void PreviewShowsEachElementInItsBox()
+        {
+            var image = Preview(Items("document.json"));
+
+            Assert.Equal(400, image.Width);
+            Assert.Equal(300, image.Height);
+            Assert.Equal("JD0012345678", BarCodeTests.Decode(Crop(image, 200, 35, 190, 45), BarcodeFormat.CODE_128));
+            Assert.Equal("订单 No.42", BarCodeTests.Decode(Crop(image, 10, 85, 70, 70), BarcodeFormat.QR_CODE));
+            Assert.True(Dark(image, 10, 5, 200, 20) > 20, "page header text");
+            Assert.True(Dark(image, 10, 35, 180, 40) > 100, "text");
+            foreach (var row in new[] { 85, 105, 125, 145 })
+            {
+                Assert.True(Dark(image, 93, row + 3, 94, 14) > 10, "table cell, left column, at " + row);
+                Assert.True(Dark(image, 193, row + 3, 94, 14) > 5, "table cell, right column, at " + row);
+            }
+            Assert.Equal(36 * 36, Dark(image, 302, 87, 36, 36));
+            Assert.Equal(0, Dark(image, 10, 165, 70, 100));
+            Assert.Equal(0, Dark(image, 300, 185, 90, 85));
+        }
+
+        [Fact]
+        public void PrintingWritesThePagesToTheQueue()
+        {
+            Started.Ensure();
+            var marker = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var items = Items("document.json");
+            items[0]["children"][0]["content"] = "页头 " + marker;
+            var rows = string.Concat(Enumerable.Range(1, 30).Select(i => $"<tr><td>row {i}</td><td>{i}</td></tr>"));
+            var table = new JArray(new JObject
+            {
+                ["type"] = "stable", ["left"] = "10", ["top"] = "40", ["width"] = "380", ["height"] = "200", ["showHeader"] = "1",
+                ["content"] = "<table><thead><tr><th>Item</th><th>Qty</th></tr></thead><tbody>" + rows + "</tbody></table>"
+            });
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+            var started = DateTime.Now.AddSeconds(-1);
+
+            var printer = new RenderMultiPrintServiceImp { printer = "PDF", requestId = marker, documentWidth = 400, documentHeight = 300, pageFilter = "1" };
+            printer.StartRender(new JArray(Document("d1", items), Document("d2", table)));
+
+            string pdf = null;
+            for (var i = 0; i < 120 && pdf == null; i++, Thread.Sleep(500))
+            {
+                pdf = Directory.GetFiles(folder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= started).FirstOrDefault(f => Run("pdftotext", f + " -").Contains(marker));
+            }
+            Assert.NotNull(pdf);
+            var pages = int.Parse(Run("pdfinfo", pdf).Split('\n').First(l => l.StartsWith("Pages:")).Substring(6).Trim());
+            Assert.True(pages >= 3, pages + " pages");
+            Assert.Contains("收件人：张三", Run("pdftotext", $"-f 1 -l 1 {pdf} -"));
+            Assert.Contains("橙子 orange", Run("pdftotext", $"-f 1 -l 1 {pdf} -"));
+            Assert.Contains("Item\nrow 1\n", Run("pdftotext", $"-f 2 -l 2 {pdf} -"));
+            for (var page = 3; page <= pages; page++)
+            {
+                Assert.Contains("Item\nrow ", Run("pdftotext", $"-f {page} -l {page} {pdf} -"));
+            }
+            File.Delete(pdf);
+        }
+
+        [Fact]
+        public void TableRunningPastThePageGoesOnUnderItsHeaderOnTheNextPage()
+        {
+            var table = (JObject)Items("table.json")[0];
+            var row = table["lists"][0];
+            table["lists"] = new JArray(Enumerable.Range(1, 12).Select(i =>
+            {
+                var copy = row.DeepClone();
+                copy[0]["children"][0]["value"] = "row " + i;
+                return copy;
+            }));
+
+            var image = Preview(new JArray(table), "1");
+
+            Assert.Equal(600, image.Height);
+            Assert.True(Dark(image, 13, 223, 94, 14) > 10, "row 10 at the foot of page 1");
+            Assert.Equal(0, Dark(image, 13, 243, 94, 50));
+            Assert.True(Dark(image, 13, 305 + 23, 94, 14) > 10, "header at the top of page 2");
+            Assert.True(Dark(image, 13, 305 + 63, 94, 14) > 10, "row 12 on page 2");
+            Assert.Equal(0, Dark(image, 13, 305 + 83, 94, 100));
+        }
+
+        [Fact]
+        public void UnknownElementInThePageHeaderFailsTheDocumentWithARenderError()
+        {
+            Started.Ensure();
+            var items = JArray.Parse("[{ 'type': 'pageHeader', 'top': '0', 'height': '30', 'children': [ { 'type': 'hologram', 'content': 'x' } ] }]");
+            var printer = new RenderMultiPrintServiceImp { printer = "PDF", requestId = "unknown-element", documentWidth = 400, documentHeight = 300 };
+
+            var error = Assert.Throws<PrintException>(() => printer.StartRender(new JArray(Document("d1", items))));
+
+            Assert.Equal("JDE2000000", error.Message);
+            Assert.Equal("d1", printer.rdrList.Single().documentId);
+            Assert.Equal("渲染错误", printer.rdrList.Single().message);
+        }
+
+        [Fact]
+        public void MissingImageIsLoggedAndLeftOutOfThePage()
+        {
+            var logged = LoggingTests.ReadLog("Error").Length;
+            var items = JArray.Parse("[{ 'type': 'image', 'content': 'http://localhost:9120/images/missing-logo.png', 'left': '10', 'top': '10', 'width': '50', 'height': '50' }," +
+                                     " { 'type': 'text', 'content': 'after the image', 'left': '10', 'top': '70', 'width': '150', 'height': '20', 'fontSize': '10' }]");
+
+            var image = Preview(items);
+
+            Assert.Equal(0, Dark(image, 10, 10, 50, 50));
+            Assert.True(Dark(image, 10, 70, 150, 20) > 20);
+            Assert.Contains("missing-logo.png", LoggingTests.ReadLog("Error", logged));
+        }
+
+        private static string Run(string program, string arguments)
+        {
+            var start = new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, UseShellExecute = false };
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
+        }
+    }
+}
