@@ -1,3 +1,5 @@
+using System.Drawing;
+using System.Drawing.Printing;
 using System.Globalization;
 
 namespace TELVOVIO.OpenCloudPrint.PrintClient.Common
@@ -50,6 +52,17 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Common
         public static float TransInchToDOCPrintInch(float inches)
         {
             return inches * 100f;
+        }
+    
+        /// <summary>
+        /// Before a page is drawn: its Graphics in print units as points scaled by 72/100, the
+        /// same units as GDI+'s default (Display, a hundredth of an inch), in the form in which
+        /// libgdiplus also places text where it places lines and images.
+        /// </summary>
+        public static void SetPrintUnit(object sender, PrintPageEventArgs e)
+        {
+            e.Graphics.PageUnit = GraphicsUnit.Point;
+            e.Graphics.ScaleTransform(72f / 100f, 72f / 100f);
         }
     }
 }

@@ -65,6 +65,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
             Assert.True(pages >= 3, pages + " pages");
             Assert.Contains("收件人：张三", Run("pdftotext", $"-f 1 -l 1 {pdf} -"));
             Assert.Contains("橙子 orange", Run("pdftotext", $"-f 1 -l 1 {pdf} -"));
+            Assert.Contains("页脚 Footer", Run("pdftotext", $"-f 1 -l 1 {pdf} -"));
             Assert.Contains("Item\nrow 1\n", Run("pdftotext", $"-f 2 -l 2 {pdf} -"));
             for (var page = 3; page <= pages; page++)
             {

@@ -123,6 +123,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                 rdrList = new List<RenderDetailResultEntity>();
             }
             docToPrint.BeginPrint += new PrintEventHandler(printDocument1_beginPrint);
+            docToPrint.PrintPage += UnitTransform.SetPrintUnit;
             docToPrint.PrintPage += new PrintPageEventHandler(docToPrint_PrintPage);
             docToPrint.EndPrint += new PrintEventHandler(printDocument1_endPrint);
         }
