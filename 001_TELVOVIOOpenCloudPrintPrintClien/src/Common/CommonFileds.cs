@@ -23,7 +23,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Common
         public static readonly string COOKIES = "cookies";
         public static readonly string PRINT_NAME = "printName";
         /// <summary>
-        /// Not used in these files.
+        /// Orders a pull-mode request asks for (PrintHandler).
         /// </summary>
         public static readonly int PAGE_STEP = 10;
         public static readonly string PRECACHKEY = "NEXT_";

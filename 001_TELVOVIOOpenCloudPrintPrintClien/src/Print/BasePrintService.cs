@@ -102,6 +102,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
         {
             docToPrint = new PrintDocument();
             docToPrint.BeginPrint += printDocument1_beginPrint;
+            docToPrint.PrintPage += UnitTransform.SetPrintUnit;
             docToPrint.PrintPage += docToPrint_PrintPage;
             docToPrint.EndPrint += printDocument1_endPrint;
         }

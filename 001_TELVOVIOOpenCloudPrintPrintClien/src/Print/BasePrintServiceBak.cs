@@ -64,6 +64,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
         {
             docToPrint = new PrintDocument();
             docToPrint.BeginPrint += printDocument1_beginPrint;//添加开始打印时的处理方法 
+            docToPrint.PrintPage += UnitTransform.SetPrintUnit;
             docToPrint.PrintPage += docToPrint_PrintPage;//添加打印页面时的处理方法 
             docToPrint.EndPrint += printDocument1_endPrint;//添加结束打印时的处理方法 
         }

@@ -392,6 +392,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
         public MultiPrintService()
         {
             docToPrint.BeginPrint += new PrintEventHandler(printDocument1_beginPrint);
+            docToPrint.PrintPage += UnitTransform.SetPrintUnit;
             docToPrint.PrintPage += new PrintPageEventHandler(docToPrint_PrintPage);
             docToPrint.EndPrint += new PrintEventHandler(printDocument1_endPrint);
 

@@ -62,7 +62,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
             float offsetTop = string.IsNullOrEmpty(ob["offsetTop"]?.ToString())?0: UnitTransform.StrDataTransToInch((ob["offsetTop"]?.ToString()),"");
             float offsetLeft = string.IsNullOrEmpty(ob["offsetLeft"]?.ToString())?0:UnitTransform.StrDataTransToInch(ob["offsetLeft"]?.ToString(), "");
             offsetTop = offsetTop + UnitTransform.StrDataTransToInch((TELVOVIO.OpenCloudPrint.Common.Utilities.MemoryCacheUtil<Int32>.Get((printerName + "-OffsetTop")) + ""), "mm");
-            offsetLeft = offsetLeft + UnitTransform.StrDataTransToInch((TELVOVIO.OpenCloudPrint.Common.Utilities.MemoryCacheUtil<Int32>.Get((printerName + "-offsetLeft")) + ""), "mm");
+            offsetLeft = offsetLeft + UnitTransform.StrDataTransToInch((TELVOVIO.OpenCloudPrint.Common.Utilities.MemoryCacheUtil<Int32>.Get((printerName + "-OffsetLeft")) + ""), "mm");
             // Only negative offsets are handed to the print service. A zero or positive total
             // leaves x_offset and y_offset at whatever the service already held.
             if (offsetLeft < 0) {
@@ -232,8 +232,6 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
 
                             var firstItemBelowTable = tablePlusProModule.ItemBelowTable.OrderBy(x => Convert.ToSingle(x["top"])).FirstOrDefault();
                             var tPlusTop = (float)firstItemBelowTable["top"];
-                            // The value worked out here is not passed to pintTableData, which gets
-                            // the full page height.
                             tableHeight = tPlusTop - tablePlusProModule.Top;
                         }
                         else
@@ -246,7 +244,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                                                                       tablePlusProModule.Left,
                                                                       tablePlusProModule.Top,
                                                                       tablePlusProModule.Width,
-                                                                      height,
+                                                                      tableHeight,
                                                                       0f
                                                                       );
 

@@ -124,7 +124,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
             Assert.Contains("missing-logo.png", LoggingTests.ReadLog("Error", logged));
         }
 
-        private static string Run(string program, string arguments)
+        internal static string Run(string program, string arguments)
         {
             var start = new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, UseShellExecute = false };
             using (var process = Process.Start(start))

@@ -1,5 +1,4 @@
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.impl;
-using TELVOVIO.OpenCloudPrint.PrintClient.Print.parseStructuredPrintData;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -7,11 +6,8 @@ using System.Drawing.Imaging;
 using System.Drawing.Printing;
 using System.IO;
 using System.Reflection;
-using SuperSocket.WebSocket;
-using Spire.Pdf;
 using Newtonsoft.Json.Linq;
 using TELVOVIO.OpenCloudPrint.PrintClient.Common;
-using FluentScheduler;
 using TELVOVIO.OpenCloudPrint.PrintClient.Processd.Entity;
 
 namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl

@@ -1,9 +1,4 @@
 using TELVOVIO.OpenCloudPrint.PrintClient.Common;
-using TELVOVIO.OpenCloudPrint.PrintClient.Dao;
-using TELVOVIO.OpenCloudPrint.PrintClient.DataBase;
-using TELVOVIO.OpenCloudPrint.PrintClient.print;
-using TELVOVIO.OpenCloudPrint.PrintClient.Print.parseStructuredPrintData;
-using TELVOVIO.OpenCloudPrint.PrintClient.Tools;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

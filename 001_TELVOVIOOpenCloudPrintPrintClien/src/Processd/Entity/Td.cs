@@ -12,6 +12,17 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd.Entity
 
         public int ColSpan { get; set; } = 1;
 
+        /// <summary>
+        /// The rows the cell spans from its row down, its own row included.
+        /// </summary>
+        public int RowSpan { get; set; } = 1;
+
+        /// <summary>
+        /// True for the place, in a lower row, of a cell spanning down from above: an empty cell
+        /// whose RowSpan counts the rows the span still covers.
+        /// </summary>
+        public bool Covered { get; set; }
+
         public Dictionary<string, string> Style { get; set; } = new Dictionary<string, string>();
     }
 }

@@ -50,14 +50,23 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd.htmlTable
             return tablePlus;
         }
 
+        /// <summary>
+        /// The rows of cells; where a cell spans down (rowspan), the rows below it get a Covered
+        /// cell in its columns.
+        /// </summary>
         private static List<Tr> Rows(IEnumerable<HtmlNode> trs)
         {
             var rows = new List<Tr>();
+            var spans = new Dictionary<int, Td>();
             foreach (var tr in trs)
             {
                 var row = new Tr();
+                var above = spans;
+                spans = new Dictionary<int, Td>();
+                var column = 0;
                 foreach (var cell in tr.SelectNodes("./td|./th") ?? Enumerable.Empty<HtmlNode>())
                 {
+                    column = Cover(row, above, spans, column);
                     foreach (var br in cell.SelectNodes(".//br")?.ToList() ?? new List<HtmlNode>())
                     {
                         br.ParentNode.ReplaceChild(cell.OwnerDocument.CreateTextNode("\u0001"), br);
@@ -71,16 +80,46 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd.htmlTable
                     }
                     AddMissing(style, "width", cell.GetAttributeValue("width", null));
                     AddMissing(style, "text-align", cell.GetAttributeValue("align", null));
-                    row.Cells.Add(new Td
+                    var td = new Td
                     {
                         Text = string.Join("\n", text.Split('\u0001').Select(line => line.Trim())).Trim(),
                         ColSpan = Math.Max(1, cell.GetAttributeValue("colspan", 1)),
+                        RowSpan = Math.Max(1, cell.GetAttributeValue("rowspan", 1)),
                         Style = style
-                    });
+                    };
+                    row.Cells.Add(td);
+                    if (td.RowSpan > 1)
+                    {
+                        spans[column] = td;
+                    }
+                    column += td.ColSpan;
+                }
+                foreach (var start in above.Keys.Where(c => c >= column).OrderBy(c => c).ToList())
+                {
+                    column = Cover(row, above, spans, Math.Max(column, start));
                 }
                 rows.Add(row);
             }
             return rows;
+        }
+
+        /// <summary>
+        /// Adds to the row a Covered cell for each cell of the row above that spans down into
+        /// column and the columns right after it; returns the next free column.
+        /// </summary>
+        private static int Cover(Tr row, Dictionary<int, Td> above, Dictionary<int, Td> spans, int column)
+        {
+            while (above.TryGetValue(column, out var span))
+            {
+                var place = new Td { Text = "", ColSpan = span.ColSpan, RowSpan = span.RowSpan - 1, Covered = true };
+                row.Cells.Add(place);
+                if (place.RowSpan > 1)
+                {
+                    spans[column] = place;
+                }
+                column += span.ColSpan;
+            }
+            return column;
         }
 
         /// <summary>

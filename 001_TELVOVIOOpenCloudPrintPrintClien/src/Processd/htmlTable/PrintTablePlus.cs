@@ -94,7 +94,17 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd.htmlTable
                 column += td.ColSpan;
                 if (table.Border)
                 {
-                    g.DrawRectangle(Pens.Black, cellLeft, top, cellWidth, rowHeight);
+                    // No line between a cell spanning down and its places in the rows below.
+                    g.DrawLine(Pens.Black, cellLeft, top, cellLeft, top + rowHeight);
+                    g.DrawLine(Pens.Black, cellLeft + cellWidth, top, cellLeft + cellWidth, top + rowHeight);
+                    if (!td.Covered)
+                    {
+                        g.DrawLine(Pens.Black, cellLeft, top, cellLeft + cellWidth, top);
+                    }
+                    if (td.RowSpan <= 1)
+                    {
+                        g.DrawLine(Pens.Black, cellLeft, top + rowHeight, cellLeft + cellWidth, top + rowHeight);
+                    }
                 }
                 var box = new RectangleF(cellLeft + Padding, top, cellWidth - 2 * Padding, rowHeight);
                 var font = CellFont(td);
