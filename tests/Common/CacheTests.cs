@@ -30,11 +30,11 @@ namespace TELVOVIO.OpenCloudPrint.Tests.Common
             Assert.Equal("first", CachUtile.GetToken("token-test", "first"));
             Assert.Equal("first", CachUtile.GetToken("token-test", "second"));
 
-            CachUtile.AddDic("printers", "A,B");
-            CachUtile.AddDic("printers", "A,B,C");
-            Assert.Equal("A,B,C", CachUtile.GetDic("printers"));
+            CachUtile.AddDic("dic-test", "A,B");
+            CachUtile.AddDic("dic-test", "A,B,C");
+            Assert.Equal("A,B,C", CachUtile.GetDic("dic-test"));
             Assert.Equal("", CachUtile.GetDic("no-such-key"));
-            Assert.Null(CachUtile.GetValue("printers"));
+            Assert.Null(CachUtile.GetValue("dic-test"));
 
             var calls = 0;
             Assert.Equal(7, MemoryCacheUtil<int>.GetOrCreate("create-test", () => ++calls + 6));
