@@ -91,6 +91,34 @@ namespace TELVOVIO.OpenCloudPrint.Common
 
             return uuid;
         }
+
+        /// <summary>
+        /// The processor's serial number: the ProcessorId of WMI; where there is no WMI (Mono), 16
+        /// hex digits of the SHA-256 of the machine id and the processor's description in
+        /// /proc/cpuinfo.
+        /// </summary>
+        public static string GetCpuSerialNum()
+        {
+            try
+            {
+                using (var searcher = new ManagementObjectSearcher("select ProcessorId from Win32_Processor"))
+                {
+                    return searcher.Get().Cast<ManagementObject>().Select(m => m["ProcessorId"]?.ToString()).FirstOrDefault();
+                }
+            }
+            catch (Exception e)
+            {
+                logger.Info("No WMI, processor id from /proc/cpuinfo: " + e.Message);
+            }
+            var machineId = new[] { "/etc/machine-id", "/var/lib/dbus/machine-id" }.Where(File.Exists).Select(File.ReadAllText).FirstOrDefault() ?? Environment.MachineName;
+            var keys = new[] { "vendor_id", "cpu family", "model", "model name", "stepping", "cpu implementer", "cpu architecture", "cpu variant", "cpu part", "cpu revision", "serial" };
+            var cpu = File.ReadAllLines("/proc/cpuinfo").Where(l => keys.Contains(l.Split(':')[0].Trim().ToLower())).Distinct();
+            using (var sha = SHA256.Create())
+            {
+                var hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(machineId.Trim() + "\n" + string.Join("\n", cpu)));
+                return BitConverter.ToString(hash, 0, 8).Replace("-", "");
+            }
+        }
     
 
         /// <summary>

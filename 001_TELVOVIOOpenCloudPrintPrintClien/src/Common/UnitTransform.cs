@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
 using System.Globalization;
 
@@ -57,12 +58,14 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Common
         /// <summary>
         /// Before a page is drawn: its Graphics in print units as points scaled by 72/100, the
         /// same units as GDI+'s default (Display, a hundredth of an inch), in the form in which
-        /// libgdiplus also places text where it places lines and images.
+        /// libgdiplus also places text where it places lines and images. Mono hands every page
+        /// the same Graphics, transform included, so the scale is set, not added to it.
         /// </summary>
         public static void SetPrintUnit(object sender, PrintPageEventArgs e)
         {
             e.Graphics.PageUnit = GraphicsUnit.Point;
-            e.Graphics.ScaleTransform(72f / 100f, 72f / 100f);
+            var offset = e.Graphics.Transform;
+            e.Graphics.Transform = new Matrix(72f / 100f, 0, 0, 72f / 100f, offset.OffsetX, offset.OffsetY);
         }
     }
 }

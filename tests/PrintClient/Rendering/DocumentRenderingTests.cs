@@ -58,7 +58,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
             string pdf = null;
             for (var i = 0; i < 120 && pdf == null; i++, Thread.Sleep(500))
             {
-                pdf = Directory.GetFiles(folder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= started).FirstOrDefault(f => Run("pdftotext", f + " -").Contains(marker));
+                pdf = Directory.GetFiles(folder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= started).FirstOrDefault(f => Run("pdftotext", f + " -").Replace(" ", "").Contains(marker));
             }
             Assert.NotNull(pdf);
             var pages = int.Parse(Run("pdfinfo", pdf).Split('\n').First(l => l.StartsWith("Pages:")).Substring(6).Trim());

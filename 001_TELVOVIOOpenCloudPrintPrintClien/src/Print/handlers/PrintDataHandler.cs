@@ -151,9 +151,109 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
             }
             return strReturn;
         }
+        /// <summary>
+        /// A field of the print data in a template text: "${path}", with the path and conversions
+        /// that GetValue reads.
+        /// </summary>
+        private static readonly Regex FieldPattern = new Regex(@"\$\{([\w\.\,\-\:\s]+)\}");
+
+        /// <summary>
+        /// Fills the items with the print data: each "${path}" in their texts becomes the value of
+        /// the path (a path not found stays as it is, so "${PageCount}" and "${CurrentPage}" are
+        /// left for the caller); an item's "script" gives its content; a table row whose fields
+        /// name a list of the data ("${goods.name}" with goods a list) is repeated for each entry
+        /// of the list, its fields read from the entry, and then its cells' scripts run.
+        /// </summary>
         private void MergeTemplateAndData(ref Newtonsoft.Json.Linq.JArray arrays, JObject datas)
         {
             Dictionary<string, string> fileds = new Dictionary<string, string> { { "wallBillCode", "" }, { "parentWaybillCode", "" } };
+            foreach (JToken item in arrays)
+            {
+                JArray lists = item["lists"] as JArray;
+                if (lists != null)
+                {
+                    item["lists"] = new JArray();
+                }
+                FillFields(item, datas, null, null);
+                string script = item["script"]?.ToString();
+                if (!string.IsNullOrEmpty(script))
+                {
+                    try
+                    {
+                        item["content"] = GetScriptData(script, datas, item);
+                    }
+                    catch (Exception)
+                    {
+                        item["content"] = "";
+                    }
+                }
+                if (lists != null)
+                {
+                    JArray rows = new JArray();
+                    foreach (JToken row in lists)
+                    {
+                        string listPath = GetListPath(row, datas);
+                        JArray list = listPath == null ? null : GetValue(listPath, datas, out JToken listVal) as JArray;
+                        if (list == null)
+                        {
+                            rows.Add(FillFields(row, datas, null, null));
+                            continue;
+                        }
+                        foreach (JToken entry in list)
+                        {
+                            rows.Add(FillFields(row.DeepClone(), datas, listPath + ".", entry));
+                        }
+                    }
+                    item["lists"] = ProcessJtableScript(rows, datas);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Replaces the fields in the token's texts (scripts left out); a path that starts with
+        /// listPrefix is read from entry without it, any other from datas.
+        /// </summary>
+        private JToken FillFields(JToken token, JObject datas, string listPrefix, JToken entry)
+        {
+            foreach (JToken value in ((JContainer)token).Descendants())
+            {
+                if (value.Type != JTokenType.String || (value.Parent as JProperty)?.Name == "script")
+                {
+                    continue;
+                }
+                string text = value.ToString();
+                foreach (Match match in FieldPattern.Matches(text))
+                {
+                    string path = match.Groups[1].Value;
+                    bool inList = listPrefix != null && path.StartsWith(listPrefix);
+                    GetValue(inList ? path.Substring(listPrefix.Length) : path, inList ? entry : datas, out JToken fieldVal);
+                    if (fieldVal != null)
+                    {
+                        text = text.Replace(match.Value, fieldVal.ToString());
+                    }
+                }
+                ((JValue)value).Value = text;
+            }
+            return token;
+        }
+
+        /// <summary>
+        /// The path of the data list that a table row's fields name, or null when they name none.
+        /// </summary>
+        private string GetListPath(JToken row, JObject datas)
+        {
+            foreach (Match match in FieldPattern.Matches(row.ToString()))
+            {
+                string path = match.Groups[1].Value.Split(',')[0];
+                for (int dot = path.IndexOf('.'); dot > 0; dot = path.IndexOf('.', dot + 1))
+                {
+                    if (GetValue(path.Substring(0, dot), datas, out JToken list) is JArray)
+                    {
+                        return path.Substring(0, dot);
+                    }
+                }
+            }
+            return null;
         }
         /// <summary>
         /// Runs an item script and returns its result text. Scripts without "@{" get the whole data

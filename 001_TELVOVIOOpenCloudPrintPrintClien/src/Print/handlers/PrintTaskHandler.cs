@@ -158,9 +158,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                         else if (outputConfigDTO.outputType == "4")
                         {
                             OutputPreviewDetailEntiy previewAnalysis = new OutputPreviewDetailEntiy();
-                            // A preview renders only the first prepared document, and it replaces
-                            // the summary's document list for any config that follows.
-                            printDocumentSummary.printDocuments = new JArray(printDataDocumentData[0]);
+                            // A preview renders every prepared document, one image under the other.
+                            printDocumentSummary.printDocuments = printDataDocumentData;
                             try
                             {
                                 RenderImageServiceImp renderImageServiceImp = new RenderImageServiceImp(picRatio, "png", printDocumentSummary);
@@ -198,7 +197,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                     if (printType == "pre_view")
                     {
                         OutputPreviewDetailEntiy previewAnalysis = new OutputPreviewDetailEntiy();
-                        printDocumentSummary.printDocuments = new JArray(printDataDocumentData[0]);
+                        printDocumentSummary.printDocuments = printDataDocumentData;
                         try
                         {
                             RenderImageServiceImp renderImageServiceImp = new RenderImageServiceImp(picRatio, "png", printDocumentSummary);
@@ -293,7 +292,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                         printdata = MergeAdditionalData(printdata, additionalData);
                     }
                     //考虑到多数情况为单模板，所以采用非每次都去获取模板方式，只有当模板发生变化时才去获取。
-                    if (itemTempIndex == 0)
+                    if (string.IsNullOrEmpty(templateContent))
                     {
                         tmpTemplateCode = templateCode;
                         tmpTemplateVersion = templateVersion;
@@ -349,8 +348,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                     PrintReturnCode = errorMessageEntity.ReturnErrorCodeV3;
                     this.renderDetailResultList.Add(renderDetailResultEntity);
                 }
-                // Counted after failures too, so a failed first document means the template is
-                // never fetched on index 0 and the page size is never set.
+                // Counted after failures too; the page size comes from the first template fetched.
                 itemTempIndex++;
             }
         }

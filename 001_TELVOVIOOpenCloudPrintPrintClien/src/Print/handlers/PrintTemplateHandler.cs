@@ -1,7 +1,6 @@
 using TELVOVIO.OpenCloudPrint.Common.Utiles;
 using TELVOVIO.OpenCloudPrint.Interfaces;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.exception;
-using TELVOVIO.OpenCloudPrint.PrintClient.Print.Model;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

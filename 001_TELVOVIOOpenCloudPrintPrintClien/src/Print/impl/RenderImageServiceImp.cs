@@ -167,10 +167,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                         // the width of the combined picture.
                         multiImagesWidth = imgNew.Width > multiImagesWidth ? imgNew.Width : multiImagesWidth;
                         // Adds each page's height to the running total for the combined picture,
-                        // in the units that GetRenderImage converts back. The division is integer
-                        // division, so with a ratio of 2 a height of 2300 gives 2300/100/2 = 11,
-                        // plus a 0.05 gap.
-                        multiImagesHeight = multiImagesHeight + (imgNew.Height / 100 / _imageRatio) + 0.05f;
+                        // in the units that GetRenderImage converts back: with a ratio of 2 a
+                        // height of 2300 gives 2300/100/2 = 11.5, plus a 0.05 gap.
+                        multiImagesHeight = multiImagesHeight + (imgNew.Height / 100f / _imageRatio) + 0.05f;
                     }
                 }
             }
