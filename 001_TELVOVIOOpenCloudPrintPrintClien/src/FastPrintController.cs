@@ -23,7 +23,6 @@ using System.Printing;
 using TELVOVIO.OpenCloudPrint.Common.Utiles;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers;
 using TELVOVIO.OpenCloudPrint.PrintClient.Common.Utilities;
-using TELVOVIO.OpenCloudPrint.PrintClient.Common.Print;
 using TELVOVIO.OpenCloudPrint.Interfaces;
 using TELVOVIO.OpenCloudPrint.Interfaces.Print;
 
@@ -33,7 +32,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
     /// 直印服务入口
     /// </summary>
     [ExceptionHandling]
-    internal class FastPrintController : ApiController
+    public class FastPrintController : ApiController
     {
         private static ILogFactory log4NetFactory = new Log4NetFactory("Config\\log4net.config", AppDescriptor.AppName);
         private static ILog logger = log4NetFactory.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);

@@ -8,25 +8,19 @@ using System.Diagnostics;
 using TELVOVIO.OpenCloudPrint.IOC;
 using TELVOVIO.OpenCloudPrint.Logging.Log4Net;
 using TELVOVIO.OpenCloudPrint.PrintClient.Common;
-using TELVOVIO.OpenCloudPrint.PrintClient.Common.ControllerParse;
-using TELVOVIO.OpenCloudPrint.PrintClient.Common.Reponse;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers;
 using Newtonsoft.Json;
 using TELVOVIO.OpenCloudPrint.Common.Utilities;
 using TELVOVIO.OpenCloudPrint.PrintClient.Common.Utilities;
-using TELVOVIO.OpenCloudPrint.PrintClient.Common.Print;
-using TELVOVIO.OpenCloudPrint.PrintClient.Print.jsonresult;
 using TELVOVIO.OpenCloudPrint.DataAccess;
 using Newtonsoft.Json.Linq;
-using TELVOVIO.OpenCloudPrint.PrintClient.Print.Template;
 using MediatR;
 using TELVOVIO.OpenCloudPrint.Mediator;
 using TELVOVIO.OpenCloudPrint.DataAccess.Entities;
 using TELVOVIO.OpenCloudPrint.Model.DataAccess;
 using TELVOVIO.OpenCloudPrint.Common.Utiles;
 using System.ComponentModel;
-using TELVOVIO.OpenCloudPrint.PrintClient.Print.OvProject;
 using Autofac;
 using TELVOVIO.OpenCloudPrint.Interfaces;
 using TELVOVIO.OpenCloudPrint.Interfaces.Print;
@@ -399,7 +393,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
     /// 服务关闭控制器
     /// </summary>
     [ExceptionHandling]
-    internal class ShutDownServerController : ApiController
+    public class ShutDownServerController : ApiController
     {
         public void Get()
         {

@@ -775,7 +775,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
 
             fleckWebSocketService?.SendReponse(clientId, ret);
 
-            if (CachUtile.GetValue("disableWSS") != "1")
+            if (CachUtile.GetValue("disableWSS") == "1")
             {
                 ISecureWebSocketSharpServer wsServer = WebSocketSharpSecureServerContainer.Container.Resolve<ISecureWebSocketSharpServer>();
 

@@ -1115,7 +1115,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
             fleckWebSocketService?.SendReponse(clientId, rspMsg, null);
 
             //WSS ssl socket server
-            if (CachUtile.GetValue("disableWSS") != "1")
+            if (CachUtile.GetValue("disableWSS") == "1")
             {
                 //WSS        
                 var sslServer = WebSocketSharpSecureServerContainer.Container.Resolve<ISecureWebSocketSharpServer>();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Runtime.Caching;
@@ -9,6 +10,7 @@ using MediatR;
 using TELVOVIO.OpenCloudPrint.Common.Utiles;
 using TELVOVIO.OpenCloudPrint.Common.Utilities;
 using TELVOVIO.OpenCloudPrint.Interfaces;
+using TELVOVIO.OpenCloudPrint.Interfaces.Print;
 using TELVOVIO.OpenCloudPrint.Interfaces.WebSocket;
 using TELVOVIO.OpenCloudPrint.IOC;
 using TELVOVIO.OpenCloudPrint.Mediator;
@@ -20,8 +22,9 @@ using TELVOVIO.OpenCloudPrint.WebSocketSharp;
 namespace TELVOVIO.OpenCloudPrint.PrintClient
 {
     /// <summary>
-    /// The program's start: settings into the caches, the element renderers, the containers, the
-    /// WebSocket servers, the HTTP host, then the main window; closing the window stops the servers.
+    /// The program's start: settings into the caches, the element renderers, the containers and print
+    /// queues, the WebSocket servers, the HTTP host, then the main window; closing the window stops
+    /// the servers and the queues.
     /// </summary>
     public static class Program
     {
@@ -39,6 +42,11 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
         private static IWebSocketSharpServer webSocketSharpServer;
         private static IInSecureWebSocketSharpServer inSecureServer;
         private static IWebApiOwinHost webApiOwinHost;
+
+        /// <summary>
+        /// The print queues: one per installed printer, then the unnamed one.
+        /// </summary>
+        private static List<IPrintWrapperService> printQueues;
 
         [STAThread]
         public static void Main()
@@ -67,7 +75,18 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                     return t => c.Resolve(t);
                 });
             });
-            PrintContainer.Container = Build(b => { });
+            var printers = PrintNames.GetLocalPrinter();
+            printQueues = printers.Select(p => (IPrintWrapperService)new PrintWrapperServiceNew(p)).ToList();
+            printQueues.Add(new PrintWrapperServiceNew(PrintNames.DefaultPrinter));
+            PrintContainer.Container = Build(b =>
+            {
+                for (var i = 0; i < printers.Count; i++)
+                {
+                    b.RegisterInstance(printQueues[i]).Named<IPrintWrapperService>(printers[i]);
+                }
+                b.RegisterInstance(printQueues[printers.Count]).As<IPrintWrapperService>();
+            });
+            printQueues.ForEach(q => q.StartAsync());
 
             webSocketSharpServer = new WebSocketSharpServer();
             inSecureServer = new InSecureWebSocketSharpServer();
@@ -81,6 +100,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
             webApiOwinHost.StopOwinHostAsync().Wait();
             secureServer.Stop();
             Task.WaitAll(webSocketSharpServer.StopAsync(), inSecureServer.StopAsync());
+            Task.WaitAll(printQueues.Select(q => q.StopAsync()).ToArray());
         }
 
         /// <summary>
