@@ -18,14 +18,14 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Common
         public const string PreViewMulti = "PRE_View:multi";
 
         /// <summary>
-        /// No orderType: a parameter is missing.
+        /// No orderType (the value the wrapper service's comment gives).
         /// </summary>
-        public const string RETURN_ERROR_NOORDERTYPE = "401";
+        public const string RETURN_ERROR_NOORDERTYPE = "noordertype";
 
         /// <summary>
         /// No telegram.
         /// </summary>
-        public const string RETURN_ERROR_NOREQUESTMESSAGE = "400";
+        public const string RETURN_ERROR_NOREQUESTMESSAGE = "norequestmessage";
 
         private static readonly Dictionary<string, string> Messages = new Dictionary<string, string>
         {
@@ -36,7 +36,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Common
             { "413", "文档数量超过上限" },
             { "500", "内部错误" },
             { "502", "外部服务错误" },
-            { "503", "打印机错误" }
+            { "503", "打印机错误" },
+            { RETURN_ERROR_NOORDERTYPE, "缺少orderType" },
+            { RETURN_ERROR_NOREQUESTMESSAGE, "没有请求报文" }
         };
 
         /// <summary>
