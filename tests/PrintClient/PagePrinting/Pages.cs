@@ -29,14 +29,19 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.PagePrinting
         }
 
         /// <summary>
-        /// The PDF written since the time whose text holds the marker; null when none comes.
+        /// Where the cups-pdf queues write their PDF files.
+        /// </summary>
+        public static readonly string PdfFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+
+        /// <summary>
+        /// The PDF written since the time whose text holds the marker, both with their white space
+        /// left out (pdftotext puts spaces between glyphs set apart); null when none comes.
         /// </summary>
         public static string Pdf(string marker, DateTime since)
         {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
             for (var i = 0; i < 120; i++, Thread.Sleep(500))
             {
-                var pdf = Directory.GetFiles(folder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= since).FirstOrDefault(f => Run("pdftotext", f + " -").Contains(marker));
+                var pdf = Directory.GetFiles(PdfFolder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= since).FirstOrDefault(f => Regex.Replace(Run("pdftotext", $"\"{f}\" -"), @"\s", "").Contains(Regex.Replace(marker, @"\s", "")));
                 if (pdf != null)
                 {
                     return pdf;

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.exception;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.impl;
@@ -49,17 +48,12 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
                 ["type"] = "stable", ["left"] = "10", ["top"] = "40", ["width"] = "380", ["height"] = "200", ["showHeader"] = "1",
                 ["content"] = "<table><thead><tr><th>Item</th><th>Qty</th></tr></thead><tbody>" + rows + "</tbody></table>"
             });
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
             var started = DateTime.Now.AddSeconds(-1);
 
             var printer = new RenderMultiPrintServiceImp { printer = "PDF", requestId = marker, documentWidth = 400, documentHeight = 300, pageFilter = "1" };
             printer.StartRender(new JArray(Document("d1", items), Document("d2", table)));
 
-            string pdf = null;
-            for (var i = 0; i < 120 && pdf == null; i++, Thread.Sleep(500))
-            {
-                pdf = Directory.GetFiles(folder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= started).FirstOrDefault(f => Run("pdftotext", f + " -").Replace(" ", "").Contains(marker));
-            }
+            var pdf = PagePrinting.Pages.Pdf(marker, started);
             Assert.NotNull(pdf);
             var pages = int.Parse(Run("pdfinfo", pdf).Split('\n').First(l => l.StartsWith("Pages:")).Substring(6).Trim());
             Assert.True(pages >= 3, pages + " pages");

@@ -47,7 +47,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
                 Assert.Equal(new[] { "10004", "true", "设置为默认打印机成功！" }, new[] { (string)set["code"], (string)set["success"], (string)set["message"] });
                 Assert.Equal("PDF2", PrintNames.DefaultPrinter);
                 Assert.Equal("PDF2", (string)Http(new { orderType = "GET_Printers" })["detailinfo"]["defaultPrinter"]);
-                Assert.Contains("system default destination: PDF2", V3.Telegrams.Run("lpstat", "-d"));
+                Assert.Contains("system default destination: PDF2", Rendering.DocumentRenderingTests.Run("lpstat", "-d"));
 
                 using (var client = new Transports(Servers[1]))
                 {
@@ -197,7 +197,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
             var pdfs = new List<string>();
             for (var i = 0; i < 120 && pdfs.Count < expected; i++, Thread.Sleep(500))
             {
-                pdfs = Directory.GetFiles(V3.Telegrams.PdfFolder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= since && V3.Telegrams.Run("pdftotext", $"\"{f}\" -").Contains(marker)).ToList();
+                pdfs = Directory.GetFiles(PdfFolder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= since && Rendering.DocumentRenderingTests.Run("pdftotext", $"\"{f}\" -").Contains(marker)).ToList();
             }
             Assert.Equal(expected, pdfs.Count);
             return pdfs;

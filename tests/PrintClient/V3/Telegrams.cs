@@ -1,11 +1,9 @@
 using System;
 using System.Configuration;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TELVOVIO.OpenCloudPrint.Common.Utiles;
@@ -20,8 +18,6 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.V3
     /// </summary>
     internal static class Telegrams
     {
-        public static readonly string PdfFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
-
         public static JObject Run(object telegram)
         {
             Started.Ensure();
@@ -54,15 +50,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.V3
         /// </summary>
         public static string PrintedPdf(string marker)
         {
-            for (var i = 0; i < 120; i++, Thread.Sleep(500))
-            {
-                var pdf = Directory.GetFiles(PdfFolder, "*.pdf").Where(f => File.GetLastWriteTime(f) > DateTime.Now.AddMinutes(-10)).FirstOrDefault(f => Text(Run("pdftotext", $"\"{f}\" -")).Contains(marker));
-                if (pdf != null)
-                {
-                    return pdf;
-                }
-            }
-            throw new TimeoutException("no PDF printed with " + marker);
+            return PagePrinting.Pages.Pdf(marker, DateTime.Now.AddMinutes(-10)) ?? throw new TimeoutException("no PDF printed with " + marker);
         }
 
         /// <summary>
@@ -71,7 +59,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.V3
         /// </summary>
         public static string[] Pages(string pdf, string options = "")
         {
-            var pages = Run("pdftotext", $"{options} \"{pdf}\" -").Split('\f');
+            var pages = Rendering.DocumentRenderingTests.Run("pdftotext", $"{options} \"{pdf}\" -").Split('\f');
             return pages.Take(pages.Length - 1).Select(Text).ToArray();
         }
 
@@ -117,17 +105,6 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.V3
             offsets.ForEach(o => pdf.Append($"{o:D10} 00000 n \n"));
             pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
             return Encoding.ASCII.GetBytes(pdf.ToString());
-        }
-
-        public static string Run(string program, string arguments)
-        {
-            var start = new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, UseShellExecute = false };
-            using (var process = Process.Start(start))
-            {
-                var output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return output;
-            }
         }
     }
 }
