@@ -44,7 +44,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
         private static IWebApiOwinHost webApiOwinHost;
 
         /// <summary>
-        /// The print queues: one per installed printer, then the unnamed one.
+        /// The print queues: the unnamed one and one per installed printer.
         /// </summary>
         private static List<IPrintWrapperService> printQueues;
 
@@ -59,7 +59,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
 
         public static void Start()
         {
-            LoadSettings();
+            var printers = PrintNames.GetLocalPrinter();
+            LoadSettings(printers);
             GraphicsElementLocator.LoadGraphicsElementAsync().Wait();
 
             secureServer = new SecureWebSocketSharpServer();
@@ -75,16 +76,17 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                     return t => c.Resolve(t);
                 });
             });
-            var printers = PrintNames.GetLocalPrinter();
-            printQueues = printers.Select(p => (IPrintWrapperService)new PrintWrapperServiceNew(p)).ToList();
-            printQueues.Add(new PrintWrapperServiceNew(PrintNames.DefaultPrinter));
+            var unnamed = new PrintWrapperServiceNew(PrintNames.DefaultPrinter);
+            printQueues = new List<IPrintWrapperService> { unnamed };
             PrintContainer.Container = Build(b =>
             {
-                for (var i = 0; i < printers.Count; i++)
+                foreach (var printer in printers)
                 {
-                    b.RegisterInstance(printQueues[i]).Named<IPrintWrapperService>(printers[i]);
+                    var queue = new PrintWrapperServiceNew(printer);
+                    printQueues.Add(queue);
+                    b.RegisterInstance(queue).Named<IPrintWrapperService>(printer);
                 }
-                b.RegisterInstance(printQueues[printers.Count]).As<IPrintWrapperService>();
+                b.RegisterInstance(unnamed).As<IPrintWrapperService>();
             });
             printQueues.ForEach(q => q.StartAsync());
 
@@ -106,10 +108,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
         /// <summary>
         /// The installed printers and the settings into the caches, kept without expiry.
         /// </summary>
-        private static void LoadSettings()
+        private static void LoadSettings(List<string> printers)
         {
             var settings = ConfigurationManager.AppSettings;
-            var printers = PrintNames.GetLocalPrinter();
             CachUtile.AddDic(CommonFileds.PRINTERS, string.Join(",", printers));
             foreach (var key in CacheSettings.Where(k => settings[k] != null))
             {
