@@ -41,7 +41,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.PagePrinting
         {
             for (var i = 0; i < 120; i++, Thread.Sleep(500))
             {
-                var pdf = Directory.GetFiles(PdfFolder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= since).FirstOrDefault(f => Regex.Replace(Run("pdftotext", $"\"{f}\" -"), @"\s", "").Contains(Regex.Replace(marker, @"\s", "")));
+                var pdf = Directory.GetFiles(PdfFolder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= since).FirstOrDefault(f => Regex.Replace(PdfText(f), @"\s", "").Contains(Regex.Replace(marker, @"\s", "")));
                 if (pdf != null)
                 {
                     return pdf;
@@ -57,7 +57,16 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.PagePrinting
 
         public static string Text(string pdf, int page)
         {
-            return Run("pdftotext", $"-f {page} -l {page} {pdf} -");
+            return PdfText(pdf, $"-f {page} -l {page}");
+        }
+
+        /// <summary>
+        /// The PDF's text, read by pdftotext with the options; the "ff" ligature that the fonts set
+        /// (e.g. in a marker's hex digits) is read back as the two letters.
+        /// </summary>
+        public static string PdfText(string pdf, string options = "")
+        {
+            return Run("pdftotext", $"{options} \"{pdf}\" -").Replace("\uFB00", "ff");
         }
 
         /// <summary>

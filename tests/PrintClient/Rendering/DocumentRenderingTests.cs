@@ -55,15 +55,15 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
 
             var pdf = PagePrinting.Pages.Pdf(marker, started);
             Assert.NotNull(pdf);
-            var pages = int.Parse(Run("pdfinfo", pdf).Split('\n').First(l => l.StartsWith("Pages:")).Substring(6).Trim());
+            var pages = PagePrinting.Pages.PageCount(pdf);
             Assert.True(pages >= 3, pages + " pages");
-            Assert.Contains("收件人：张三", Run("pdftotext", $"-f 1 -l 1 {pdf} -"));
-            Assert.Contains("橙子 orange", Run("pdftotext", $"-f 1 -l 1 {pdf} -"));
-            Assert.Contains("页脚 Footer", Run("pdftotext", $"-f 1 -l 1 {pdf} -"));
-            Assert.Contains("Item\nrow 1\n", Run("pdftotext", $"-f 2 -l 2 {pdf} -"));
+            Assert.Contains("收件人：张三", PagePrinting.Pages.Text(pdf, 1));
+            Assert.Contains("橙子 orange", PagePrinting.Pages.Text(pdf, 1));
+            Assert.Contains("页脚 Footer", PagePrinting.Pages.Text(pdf, 1));
+            Assert.Contains("Item\nrow 1\n", PagePrinting.Pages.Text(pdf, 2));
             for (var page = 3; page <= pages; page++)
             {
-                Assert.Contains("Item\nrow ", Run("pdftotext", $"-f {page} -l {page} {pdf} -"));
+                Assert.Contains("Item\nrow ", PagePrinting.Pages.Text(pdf, page));
             }
             File.Delete(pdf);
         }

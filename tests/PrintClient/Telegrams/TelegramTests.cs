@@ -197,7 +197,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
             var pdfs = new List<string>();
             for (var i = 0; i < 120 && pdfs.Count < expected; i++, Thread.Sleep(500))
             {
-                pdfs = Directory.GetFiles(PdfFolder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= since && Rendering.DocumentRenderingTests.Run("pdftotext", $"\"{f}\" -").Contains(marker)).ToList();
+                pdfs = Directory.GetFiles(PdfFolder, "*.pdf").Where(f => File.GetLastWriteTime(f) >= since && PdfText(f).Contains(marker)).ToList();
             }
             Assert.Equal(expected, pdfs.Count);
             return pdfs;

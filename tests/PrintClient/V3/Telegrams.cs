@@ -59,7 +59,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.V3
         /// </summary>
         public static string[] Pages(string pdf, string options = "")
         {
-            var pages = Rendering.DocumentRenderingTests.Run("pdftotext", $"{options} \"{pdf}\" -").Split('\f');
+            var pages = PagePrinting.Pages.PdfText(pdf, options).Split('\f');
             return pages.Take(pages.Length - 1).Select(Text).ToArray();
         }
 
