@@ -98,7 +98,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.PagePrinting
         public void UnknownOrMissingPrintTypeDoesNothing()
         {
             Started.Ensure();
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var marker = Marker();
             var logged = LoggingTests.ReadLog("Info").Length;
             var message = new JObject { ["key"] = marker, ["printData"] = new JArray(Page(marker)) };
 

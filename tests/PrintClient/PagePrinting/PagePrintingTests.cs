@@ -19,7 +19,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.PagePrinting
         public void BatchPushPrintsEachPageOfTheJobOnItsQueue()
         {
             Started.Ensure();
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var marker = Marker();
             var since = DateTime.Now.AddSeconds(-1);
             var message = new JObject { ["printType"] = "2", ["printName"] = "PDF2", ["key"] = marker, ["printData"] = new JArray(Page("第一页 " + marker, "PDF2"), Page("第二页 " + marker, "PDF2")) };
 
@@ -62,7 +62,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.PagePrinting
         public void PullWithMergeFillsTheTemplateWithEachOrderPrintsAndReportsTheJob()
         {
             Started.Ensure();
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var marker = Marker();
             var since = DateTime.Now.AddSeconds(-1);
             var template = Page("收件人：${receiver} " + marker);
             template["width"] = "10.16cm";

@@ -61,12 +61,20 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.PagePrinting
         }
 
         /// <summary>
-        /// The PDF's text, read by pdftotext with the options; the "ff" ligature that the fonts set
-        /// (e.g. in a marker's hex digits) is read back as the two letters.
+        /// The PDF's text, read by pdftotext with the options.
         /// </summary>
         public static string PdfText(string pdf, string options = "")
         {
-            return Run("pdftotext", $"{options} \"{pdf}\" -").Replace("\uFB00", "ff");
+            return Run("pdftotext", $"{options} \"{pdf}\" -");
+        }
+
+        /// <summary>
+        /// A marker to find a printed PDF by: hex digits without "ff", which the fonts set as a
+        /// ligature that pdftotext does not read back as two letters.
+        /// </summary>
+        public static string Marker(int length = 12)
+        {
+            return Guid.NewGuid().ToString("N").Substring(0, length).Replace('f', '9');
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
         public void PrintingWritesThePagesToTheQueue()
         {
             Started.Ensure();
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var marker = PagePrinting.Pages.Marker();
             var items = Items("document.json");
             items[0]["children"][0]["content"] = "页头 " + marker;
             var rows = string.Concat(Enumerable.Range(1, 30).Select(i => $"<tr><td>row {i}</td><td>{i}</td></tr>"));

@@ -26,7 +26,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
         public void PrintTaskDistributeHandsOnByWhatTheTelegramCarries()
         {
             Started.Ensure();
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var marker = Marker();
             var since = DateTime.Now.AddSeconds(-1);
             var log = new PrintLog();
             var telegram = new JObject { ["orderType"] = "Print", ["printType"] = "4", ["printName"] = "PDF2", ["key"] = marker, ["printData"] = new JArray(Page("单张 " + marker, "PDF2")) };
@@ -71,7 +71,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
             var set = Http(new { orderType = "SET_DefaultPrinter", parameters = new { printName = "NO_SUCH_PRINTER" } });
             Assert.Equal(new[] { "true", "PDF" }, new[] { (string)set["success"], (string)set["content"] });
 
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var marker = Marker();
             var since = DateTime.Now.AddSeconds(-1);
             var log = new PrintLog();
             new BasePrintServiceController().PrintTaskDistribute(marker, "test", new JObject { ["orderType"] = "Print", ["printData"] = new JArray(Page("默认 " + marker, "NO_SUCH_PRINTER")) }, ref log);

@@ -86,7 +86,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
         [Fact]
         public void PrintPrintsThePagesOnTheNamedQueueAndRecordsTheJob()
         {
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var marker = Marker();
             var since = DateTime.Now.AddSeconds(-1);
             var page = Page("HTTP " + marker);
             page.Remove("printerName");
@@ -138,7 +138,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
         [Fact]
         public void TaskFormPrintsEveryPrinterOutputAndNamesMissingFields()
         {
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 10);
+            var marker = Marker(10);
             var since = DateTime.Now.AddSeconds(-1);
             var printData = JObject.Parse(V3.Telegrams.Data("任务 " + marker, "苹果 apple"));
             var outputConfig = new object[] { new { outputType = "0", printerName = "PDF" }, new { outputType = "1" }, new { outputType = "0", printerName = "PDF2" } };
@@ -177,7 +177,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
         [Fact]
         public void FastPrintPrintsOnTheNamedPrintersQueue()
         {
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 12);
+            var marker = Marker();
             var since = DateTime.Now.AddSeconds(-1);
 
             var reply = Http(new { orderType = "Print", key = "fast-" + marker, parameters = new { printName = "PDF2" }, printData = new[] { Page("FAST " + marker, "PDF2") } }, "fastprint");

@@ -63,7 +63,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.V3
         [Fact]
         public void PrintMergesTheDataAndPrintsEveryDocumentOnTheNamedQueue()
         {
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 10);
+            var marker = PagePrinting.Pages.Marker(10);
             var requestId = "print-" + marker;
             var task = new
             {
@@ -97,7 +97,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.V3
         [Fact]
         public void PrintWithOneBadDocumentPrintsTheOthersAndCountsTheFailure()
         {
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 10);
+            var marker = PagePrinting.Pages.Marker(10);
             var task = new
             {
                 callSystem = "wms", operater = "tester",
@@ -124,7 +124,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.V3
         [Fact]
         public void FilePrintPrintsPdfsGivenAsBase64AndByUrl()
         {
-            var marker = Guid.NewGuid().ToString("N").Substring(0, 10);
+            var marker = PagePrinting.Pages.Marker(10);
             Started.Ensure();
             Directory.CreateDirectory(Path.Combine(Started.Www, "files"));
             File.WriteAllBytes(Path.Combine(Started.Www, "files", marker + ".pdf"), Pdf("by url " + marker));
