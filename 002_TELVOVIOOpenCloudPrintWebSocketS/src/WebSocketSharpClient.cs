@@ -28,7 +28,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
         public WebSocketSharpClient()
         {
 
-            HostAddress = ConfigurationManager.AppSettings["WebsockSharpInSecureWebsocketServerHostAddress"] == null ? "ws://127.0.0.1:9115" : ConfigurationManager.AppSettings["WebsockSharpInSecureWebsocketServerHostAddress"];
+            HostAddress = ConfigurationManager.AppSettings["WebsockSharpInSecureWebsocketServerAddress"] == null ? "ws://127.0.0.1:9115" : ConfigurationManager.AppSettings["WebsockSharpInSecureWebsocketServerAddress"];
 
             InitializeAsync().GetAwaiter().GetResult();
         }

@@ -21,6 +21,7 @@ namespace TELVOVIO.OpenCloudPrint.Tests.Common
         {
             Assert.Equal("JD0012345678", Decode(BarCodeUtile.GetBarcodeForLib("JD0012345678", RotateFlipType.RotateNoneFlipNone, 400, 120), BarcodeFormat.CODE_128));
             Assert.Equal("订单 No.42", Decode(BarCodeUtile.Create_ImgCode("订单 No.42", 4), BarcodeFormat.QR_CODE));
+            Assert.Equal("Hello QR 你好", Decode(BarCodeUtile.GetQRCodeByZXingNet("Hello QR 你好", 200, 200), BarcodeFormat.QR_CODE));
         }
 
         [Fact]

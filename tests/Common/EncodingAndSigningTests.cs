@@ -25,7 +25,8 @@ namespace TELVOVIO.OpenCloudPrint.Tests.Common
         {
             Assert.Equal("5Lit5paH", Base64Utile.base64enorde("中文", true));
             Assert.Equal("中文", Base64Utile.base64enorde("5Lit5paH", false));
-            Assert.Equal("4142", AsciiChangerUtile.StrToAscii("AB"));
+            Assert.Equal("6109620A63", AsciiChangerUtile.StrToAscii("a\tb\nc"));
+            Assert.Equal("a\tb\nc", AsciiChangerUtile.AsciiToStr("6109620A63"));
             Assert.Equal("41422300", AsciiChangerUtile.StrToAsciiByLength("AB", 4));
             Assert.Equal("414243", AsciiChangerUtile.StrToAsciiByLength("ABCD", 3));
             Assert.Equal("AB", AsciiChangerUtile.AsciiToStr("4142"));

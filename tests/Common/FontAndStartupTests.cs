@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -27,6 +28,9 @@ namespace TELVOVIO.OpenCloudPrint.Tests.Common
             var fallback = FontUtility.CreateFont("黑体", 12);
             Assert.NotEqual("DejaVu Serif", fallback.FontFamily.Name);
             Assert.Equal(12, fallback.Size);
+            var bold = FontUtility.CreateFont("DejaVu Serif", 11, FontStyle.Bold);
+            Assert.Equal(new object[] { "DejaVu Serif", 11f, FontStyle.Bold }, new object[] { bold.FontFamily.Name, bold.Size, bold.Style });
+            Assert.Equal(FontStyle.Italic, FontUtility.CreateFont("DejaVu Sans", 12, FontStyle.Italic).Style);
         }
 
         [Fact]

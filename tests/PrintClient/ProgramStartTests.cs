@@ -22,18 +22,23 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient
             var insecure = new InSecureWebSocketSharpClient("ws://127.0.0.1:9115");
             var secure = new SecureWebSocketSharpClient("wss://127.0.0.1:9114");
             var plain = new WebSocketSharpClient("ws://127.0.0.1:9113");
+            var fromSettings = new WebSocketSharpClient();
             insecure.ConnectAsync().Wait();
             secure.ConnectAsync().Wait();
             plain.ConnectAsync().Wait();
+            fromSettings.ConnectAsync().Wait();
             insecure.Send("");
             secure.Send("");
             plain.Send("");
+            fromSettings.Send("{\"orderType\":\"GET_Printers\"}");
+            WaitFor(() => LoggingTests.ReadLog("Info", logged).Contains(DataConversion.ByteArrayToHexString(Encoding.UTF8.GetBytes("获取打印机成功"))));
             WaitFor(() => LoggingTests.ReadLog("Info", logged).Contains("Received :Telegram Is Null Or Empty"));
             WaitFor(() => LoggingTests.ReadLog("Info", logged).Contains("Received RawData:" + nullOrEmpty + " "));
             WaitFor(() => Regex.IsMatch(LoggingTests.ReadLog("Info", logged), "Received RawData:" + nullOrEmpty + "[0-9A-F]+ "));
             insecure.CloseAsync().Wait();
             secure.CloseAsync().Wait();
             plain.CloseAsync().Wait();
+            fromSettings.CloseAsync().Wait();
 
             Assert.Contains("\"" + AppManagementInfo.GetAppVersion + "\"", new HttpClient().GetStringAsync("http://localhost:9112/api/values").Result);
             new WebApiOwinHost().RunClientPostAsync().Wait();

@@ -43,7 +43,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles {
             byte[] ascII = System.Text.Encoding.ASCII.GetBytes(str);
             String result = null;
             for (int i = 0; i < ascII.Length; i++) {
-                result += ascII[i].ToString("X");
+                result += ascII[i].ToString("X2");
             }
 
             return result;

@@ -211,7 +211,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles {
 
                 writer.Options.Height = height;
                 writer.Options.Width = width;
-                writer.Options.Margin = -5;
+                writer.Options.Margin = 0;
 
                 BitMatrix matrix = writer.Encode(strMessage);
 

@@ -154,10 +154,9 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles
                 }
                 else
                 {
-                    // The fallback uses the original display name and drops fontStyle, so a bold
-                    // request yields a regular system font. GDI+ substitutes a default family when
-                    // the name is not installed.
-                    font = new Font(fontName, emSize);
+                    // The fallback uses the original display name with the requested style. GDI+
+                    // substitutes a default family when the name is not installed.
+                    font = new Font(fontName, emSize, fontStyle);
                 }
             }
             catch (Exception ex)
