@@ -105,9 +105,25 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
         /// with a printType in PrintDispatcher; pages in printData previewed by PrintPreView
         /// (PRE_View the first page, PRE_View:multi every page, code 8 and 9, the images in content
         /// and detailinfo.imgdata) or printed by MultiPrintServiceNew on the pages' printerName or
-        /// the telegram's parameters.printName (the default printer when not installed).
+        /// the telegram's parameters.printName (the default printer when not installed). A failure
+        /// leaves its status and text (ErrorMessageProcess) in response_status and errorinfo.
         /// </summary>
         public string PrintTaskDistribute(string key, string clientId, JObject telegram, ref PrintLog log)
+        {
+            try
+            {
+                return DistributeTask(key, clientId, telegram, ref log);
+            }
+            catch (Exception ex)
+            {
+                var error = ErrorMessageProcess.ErrorForPrintStatus(ex.Message);
+                response_status = error.ReturnErrorCode;
+                errorinfo = error.RspToUserMsg;
+                throw;
+            }
+        }
+
+        private string DistributeTask(string key, string clientId, JObject telegram, ref PrintLog log)
         {
             int version;
             int.TryParse(telegram["version"]?.ToString(), out version);

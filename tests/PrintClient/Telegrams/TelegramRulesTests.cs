@@ -52,6 +52,10 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
         public void FailedCommandsAnswerWithTheCodeOfTheirOrderType()
         {
             Assert.Equal(new[] { "8", "9", "2" }, new[] { "PRE_View", "PRE_View:multi", "Print" }.Select(o => (string)Http(new { orderType = o })["code"]));
+            var key = "e-" + Marker();
+            var failed = Http(new { orderType = "Print", key, printData = new object[0] });
+            Assert.Equal(new[] { "400", "JDE0001000打印数据为空" }, new[] { (string)failed["status"], (string)failed["content"] });
+            Assert.Equal("请求报文错误", new PrintJobManager().GetList().Single(j => j.job_id == key).note);
 
             using (var client = new Transports(Servers[1]))
             {
