@@ -31,7 +31,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
 
         public InSecureWebSocketSharpServer()
         {
-            WebSocketSessionDict = new ConcurrentDictionary<string, IWebSocketSession>();
+            WebSocketSessionDict = WebSocketSessionDict ?? new ConcurrentDictionary<string, IWebSocketSession>();
 
             HostAddress = ConfigurationManager.AppSettings["WebsockSharpInSecureWebsocketServerHostAddress"] == null ? "ws://0.0.0.0:9115" : ConfigurationManager.AppSettings["WebsockSharpInSecureWebsocketServerHostAddress"];
 
@@ -40,7 +40,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
 
         public InSecureWebSocketSharpServer(string hostAddress)
         {
-            WebSocketSessionDict = new ConcurrentDictionary<string, IWebSocketSession>();
+            WebSocketSessionDict = WebSocketSessionDict ?? new ConcurrentDictionary<string, IWebSocketSession>();
 
             HostAddress = string.IsNullOrEmpty(hostAddress) ? "ws://0.0.0.0:9115" : hostAddress;
 
@@ -75,7 +75,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
             {
                 this.WebSocketServer?.Start();
 
-                logger.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name} Listening: {this.HostAddress} {DateTime.Now} {this.WebSocketServer.IsListening}");
+                logger.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name} Listening: {this.HostAddress} {DateTime.Now} {this.WebSocketServer?.IsListening}");
             });
         }
         public Task StopAsync()
@@ -117,9 +117,9 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
         {
             await Task.Factory.StartNew(() =>
             {
-                if (WebSocketSessionDict.Keys.Contains(sessionId))
+                if (WebSocketSessionDict.TryGetValue(sessionId, out var session))
                 {
-                    WebSocketSessionDict[sessionId].Context.WebSocket.Send(reponse);
+                    session.Context.WebSocket.Send(reponse);
                     logger.Info($"Send Reponse to {sessionId} : {reponse}");
                 }
 

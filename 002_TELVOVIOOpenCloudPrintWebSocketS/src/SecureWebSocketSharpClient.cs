@@ -72,7 +72,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
 
                 this.WebSocketClient.SslConfiguration.ServerCertificateValidationCallback =
                  (sender, certificate, chain, sslPolicyErrors) => {
-                     return true;
+                     return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                  };
 
 

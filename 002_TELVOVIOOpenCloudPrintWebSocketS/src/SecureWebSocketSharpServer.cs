@@ -33,7 +33,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
 
         public SecureWebSocketSharpServer()
         {
-            WebSocketSessionDict = new ConcurrentDictionary<string, IWebSocketSession>();
+            WebSocketSessionDict = WebSocketSessionDict ?? new ConcurrentDictionary<string, IWebSocketSession>();
 
             HostAddress = ConfigurationManager.AppSettings["WebsockSharpSecureWebsocketServerHostAddress"] == null ? "wss://0.0.0.0:9114" : ConfigurationManager.AppSettings["WebsockSharpSecureWebsocketServerHostAddress"];
 
@@ -42,7 +42,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
 
         public SecureWebSocketSharpServer(string hostAddress)
         {
-            WebSocketSessionDict = new ConcurrentDictionary<string, IWebSocketSession>();
+            WebSocketSessionDict = WebSocketSessionDict ?? new ConcurrentDictionary<string, IWebSocketSession>();
 
             HostAddress = string.IsNullOrEmpty(hostAddress) ? "wss://0.0.0.0:9114" : hostAddress;
 
@@ -74,7 +74,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
                 //If you would like to use the secure WebSocket connection,
                 //please specify the valid file (.pfx) path and password associated with the file.
 
-                this.WebSocketServer.SslConfiguration.ServerCertificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config\\localhost.pfx"),"password");
+                this.WebSocketServer.SslConfiguration.ServerCertificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config\\localhost.pfx"), ConfigurationManager.AppSettings["WebsockSharpSecureWebsocketServerCertificatePassword"]);
 
             });
         }
@@ -87,7 +87,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
                 {
                     this.WebSocketServer?.Start();
 
-                    logger.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name} Listening: {this.HostAddress} {this.WebSocketServer.IsListening}");
+                    logger.Warn($"{MethodBase.GetCurrentMethod().DeclaringType.Name} Listening: {this.HostAddress} {this.WebSocketServer?.IsListening}");
                 }
                 catch (Exception e)
                 {
@@ -134,9 +134,9 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
         {
             await Task.Factory.StartNew(() =>
             {
-                if (WebSocketSessionDict.Keys.Contains(sessionId))
+                if (WebSocketSessionDict.TryGetValue(sessionId, out var session))
                 {
-                    WebSocketSessionDict[sessionId].Context.WebSocket.Send(reponse);
+                    session.Context.WebSocket.Send(reponse);
                     logger.Info($"Send Reponse to {sessionId} : {reponse}");
                 }
 

@@ -58,7 +58,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
         /// </summary>
         public WebSocketSharpServer()
         {
-            WebSocketSessionDict = new ConcurrentDictionary<string, IWebSocketSession>();
+            WebSocketSessionDict = WebSocketSessionDict ?? new ConcurrentDictionary<string, IWebSocketSession>();
 
             HostAddress = ConfigurationManager.AppSettings["InSecureWebsockSharpWebsocketServerHostAddress"] == null ? "ws://0.0.0.0:9113" : ConfigurationManager.AppSettings["InSecureWebsockSharpWebsocketServerHostAddress"];
 
@@ -70,7 +70,7 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
         /// </summary>
         public WebSocketSharpServer(string hostAddress)
         {
-            WebSocketSessionDict = new ConcurrentDictionary<string, IWebSocketSession>();
+            WebSocketSessionDict = WebSocketSessionDict ?? new ConcurrentDictionary<string, IWebSocketSession>();
 
             HostAddress = string.IsNullOrEmpty(hostAddress) ? "ws://0.0.0.0:9113" : hostAddress;
 

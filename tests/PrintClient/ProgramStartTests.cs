@@ -1,9 +1,14 @@
+using System;
+using System.Configuration;
+using System.IO;
 using System.Net.Http;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using TELVOVIO.OpenCloudPrint.Common;
 using TELVOVIO.OpenCloudPrint.PrintClient;
 using TELVOVIO.OpenCloudPrint.Tests.Common;
+using TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering;
 using TELVOVIO.OpenCloudPrint.WebSocketSharp;
 using Xunit;
 using static TELVOVIO.OpenCloudPrint.Tests.WebSocketSharp.InSecureServerTests;
@@ -20,7 +25,16 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient
             var nullOrEmpty = DataConversion.ByteArrayToHexString(Encoding.UTF8.GetBytes("Telegram Is Null Or Empty "));
 
             var insecure = new InSecureWebSocketSharpClient("ws://127.0.0.1:9115");
-            var secure = new SecureWebSocketSharpClient("wss://127.0.0.1:9114");
+            // The secure client takes the program's certificate once this machine trusts it, and only
+            // for the host it names.
+            var certificate = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config", "localhost.pfx"), ConfigurationManager.AppSettings["WebsockSharpSecureWebsocketServerCertificatePassword"]);
+            var pem = Path.GetTempFileName();
+            File.WriteAllText(pem, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.RawData) + "\n-----END CERTIFICATE-----\n");
+            DocumentRenderingTests.Run("cert-sync", "--quiet --user " + pem);
+            var misnamed = new SecureWebSocketSharpClient("wss://127.0.0.1:9114");
+            misnamed.ConnectAsync().Wait();
+            Assert.False(misnamed.IsAlive);
+            var secure = new SecureWebSocketSharpClient("wss://localhost:9114");
             var plain = new WebSocketSharpClient("ws://127.0.0.1:9113");
             var fromSettings = new WebSocketSharpClient();
             insecure.ConnectAsync().Wait();
