@@ -175,9 +175,7 @@ namespace TELVOVIO.OpenCloudPrint.Common
                     }
                     var fileInfo = FileHelper.GetFileInfo(AppManagementInfo.GetResourceAppkeyPinRelationFilePath);
                     double liveTime = (DateTime.Now - fileInfo.LastWriteTime).TotalSeconds;
-                    // This is a substring test on the raw JSON, so a key contained inside a longer
-                    // stored key counts as present.
-                    if (!appKeyAndPinArrStr.Contains(pinAppkey))
+                    if (!appKeyArr.Any(k => k.ToString() == pinAppkey))
                     {
                         if(liveTime < 300)
                         {

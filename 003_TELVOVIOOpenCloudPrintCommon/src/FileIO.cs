@@ -69,6 +69,7 @@ namespace TELVOVIO.OpenCloudPrint.Common {
                 }
             } catch (Exception e) {
                 logger.Error("Copy file error:" + e.Message);
+                throw;
             }
         }
         /// <summary>  

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json;
@@ -6,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using TELVOVIO.OpenCloudPrint.Common.Utilities;
 using TELVOVIO.OpenCloudPrint.JsEngine;
 using TELVOVIO.OpenCloudPrint.Model;
+using TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering;
 using Xunit;
 
 namespace TELVOVIO.OpenCloudPrint.Tests.Common
@@ -45,6 +47,11 @@ namespace TELVOVIO.OpenCloudPrint.Tests.Common
         {
             var now = DateTime.Now;
             Assert.Equal(DateTimeUtil.ConvertDateTimeToLong(now), now.ConvertDateTimeToLong());
+
+            // Unix milliseconds, in summer time too: noon in Berlin on 1 July 2024 is 10:00 UTC.
+            var summer = DocumentRenderingTests.Run("env", "TZ=Europe/Berlin csharp -r:" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TELVOVIO.OpenCloudPrint.Common.dll") +
+                " -e \"print(TELVOVIO.OpenCloudPrint.Common.Utilities.DateTimeUtil.ConvertDateTimeToLong(new DateTime(2024, 7, 1, 12, 0, 0))); print(TELVOVIO.OpenCloudPrint.Common.Utilities.DateTimeUtil.ConvertLongToDateTime(1719828000000L).Hour);\"");
+            Assert.Equal(new[] { "1719828000000", "12" }, summer.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
         }
     }
 }

@@ -44,7 +44,11 @@ namespace TELVOVIO.OpenCloudPrint.Tests.Common
             var headers = GatewayUtils.GenerateHeader("print.example", bizTime, "user", "secret", "{\"a\":1}");
             Assert.Equal("Wed, 01 May 2024 08:30:00 GMT", headers["X-Date"]);
             Assert.Equal(GatewayUtils.MD5("{\"a\":1}"), headers["content-md5"]);
-            Assert.StartsWith("hmac username=\"user\", algorithm=\"hmac-sha1\", headers=\"X-Date content-md5\",signature=\"", headers["Authorization"]);
+            Func<string, string> signature = md5 => Convert.ToBase64String(GatewayUtils.SignBytes(Encoding.UTF8.GetBytes("secret"), Encoding.UTF8.GetBytes("X-Date: Wed, 01 May 2024 08:30:00 GMT\ncontent-md5: " + md5)));
+            Assert.Equal("hmac username=\"user\", algorithm=\"hmac-sha1\", headers=\"X-Date content-md5\",signature=\"" + signature(GatewayUtils.MD5("{\"a\":1}")) + "\"", headers["Authorization"]);
+            var withoutContent = GatewayUtils.GenerateHeader("print.example", bizTime, "user", "secret");
+            Assert.False(withoutContent.ContainsKey("content-md5"));
+            Assert.EndsWith(",signature=\"" + signature(GatewayUtils.MD5("")) + "\"", withoutContent["Authorization"]);
         }
 
         [Fact]

@@ -31,6 +31,8 @@ namespace TELVOVIO.OpenCloudPrint.Tests.Common
             var bold = FontUtility.CreateFont("DejaVu Serif", 11, FontStyle.Bold);
             Assert.Equal(new object[] { "DejaVu Serif", 11f, FontStyle.Bold }, new object[] { bold.FontFamily.Name, bold.Size, bold.Style });
             Assert.Equal(FontStyle.Italic, FontUtility.CreateFont("DejaVu Sans", 12, FontStyle.Italic).Style);
+            Assert.True(FontUtility.IsFontSupportsChinese("WenQuanYi Zen Hei"));
+            Assert.False(FontUtility.IsFontSupportsChinese("NoSuchFont"));
         }
 
         [Fact]

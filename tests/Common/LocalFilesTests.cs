@@ -62,6 +62,13 @@ namespace TELVOVIO.OpenCloudPrint.Tests.Common
             Assert.False(Directory.Exists(target));
             FileIO.CopyDirectory(source, target);
             Assert.False(Directory.Exists(target));
+
+            Directory.CreateDirectory(source);
+            Directory.CreateDirectory(target);
+            File.WriteAllText(Path.Combine(source, "a.txt"), "new");
+            File.WriteAllText(Path.Combine(target, "a.txt"), "old");
+            Assert.Throws<IOException>(() => FileIO.MoveDirectoryAndDelete(source, target));
+            Assert.Equal("new", File.ReadAllText(Path.Combine(source, "a.txt")));
         }
     }
 }

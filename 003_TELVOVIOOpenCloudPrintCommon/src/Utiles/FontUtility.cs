@@ -185,7 +185,8 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles
                 {
                     string testString = "中文内容测试字体";
                     SizeF size = g.MeasureString(testString, font);
-                    return size.Width > 0 && size.Height > 0;
+                    // GDI+ substitutes another family for a name that is not installed.
+                    return font.Name.Equals(fontName, StringComparison.OrdinalIgnoreCase) && size.Width > 0 && size.Height > 0;
                 }
             }
             catch

@@ -50,15 +50,14 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles
                 // Parsing makes malformed JSON throw before any request is sent. The parsed object
                 // itself is not used.
                 JObject json = (JObject)JsonConvert.DeserializeObject(content);
-                // The X-Date header and the date inside the signature each call the clock
-                // separately. They match only if both land in the same second, since the "R"
-                // format truncates to whole seconds.
+                // The X-Date header and the date inside the signature are one clock reading.
+                DateTime date = DateTime.UtcNow;
                 HttpWebRequest httpWebRequest = GetWebRequest(baseUrl, new Dictionary<string, string>()
                 {
                     {"LOP-DN", serviceDomain},
-                    {"X-Date", GetServerTime()},
+                    {"X-Date", GetServerTime(date)},
                     {"content-md5", MD5(content)},
-                    {"Authorization", GenHmacAuthorization("YOUR_APP_USER", "YOUR_APP_SECRET", content,Algorithm.hmac_sha1)}
+                    {"Authorization", GenHmacAuthorization("YOUR_APP_USER", "YOUR_APP_SECRET", content,Algorithm.hmac_sha1, date)}
                 }, 10000, 180000);
                 using (Stream requestStream = httpWebRequest.GetRequestStream())
                 {
@@ -88,12 +87,13 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles
                     {
                         return "{\"error_response\":\"one or more ArguementNull:baseUrl,serviceDomain,content\"}";
                     }
+                    DateTime date = DateTime.UtcNow;
                     HttpWebRequest httpWebRequest = GetWebRequest(baseUrl, new Dictionary<string, string>()
                 {
                     {"LOP-DN", serviceDomain},
-                    {"X-Date", GetServerTime()},
+                    {"X-Date", GetServerTime(date)},
                     {"content-md5", MD5(content)},
-                    {"Authorization", GenHmacAuthorization("YOUR_APP_USER", "YOUR_APP_SECRET", content,Algorithm.hmac_sha1)}
+                    {"Authorization", GenHmacAuthorization("YOUR_APP_USER", "YOUR_APP_SECRET", content,Algorithm.hmac_sha1, date)}
                 }, 10000, 180000);
                     using (Stream requestStream = httpWebRequest.GetRequestStream())
                     {
@@ -137,12 +137,13 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles
                     {
                         return "{\"error_response\":\"one or more ArguementNull:baseUrl,serviceDomain,content\"}";
                     }
+                    DateTime date = DateTime.UtcNow;
                     HttpWebRequest httpWebRequest = GetWebRequest(baseUrl, new Dictionary<string, string>()
                 {
                     {"LOP-DN", serviceDomain},
-                    {"X-Date", GetServerTime()},
+                    {"X-Date", GetServerTime(date)},
                     {"content-md5", MD5(content)},
-                    {"Authorization", GenHmacAuthorization("YOUR_APP_USER", "YOUR_APP_SECRET", content,Algorithm.hmac_sha1)}
+                    {"Authorization", GenHmacAuthorization("YOUR_APP_USER", "YOUR_APP_SECRET", content,Algorithm.hmac_sha1, date)}
                 }, 10000, 180000);
                     using (Stream requestStream = httpWebRequest.GetRequestStream())
                     {
@@ -176,12 +177,13 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles
                 // The body is empty, so the content MD5 is the hash of zero bytes. The signature
                 // still covers that hash and the date.
                 string content = string.Empty;
+                DateTime date = DateTime.UtcNow;
                 HttpWebRequest httpWebRequest = GetWebRequest(baseUrl, new Dictionary<string, string>()
                 {
                     {"LOP-DN", serviceDomain},
-                    {"X-Date", GetServerTime()},
+                    {"X-Date", GetServerTime(date)},
                     {"content-md5", MD5(content)},
-                    {"Authorization", GenHmacAuthorization("YOUR_APP_USER", "YOUR_APP_SECRET", content,Algorithm.hmac_sha1)}
+                    {"Authorization", GenHmacAuthorization("YOUR_APP_USER", "YOUR_APP_SECRET", content,Algorithm.hmac_sha1, date)}
                 }, 10000, 10000);
                 using (Stream requestStream = httpWebRequest.GetRequestStream())
                 {
@@ -301,10 +303,10 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles
             {
                 {"LOP-DN", lopDn},
                 {"X-Date", GetServerTime(bizTime)},
-                {"Authorization", GenHmacAuthorization(user, pass,content)}
+                {"Authorization", GenHmacAuthorization(user, pass, content ?? string.Empty, Algorithm.hmac_sha1, bizTime)}
             };
             // Without content, no content-md5 header is sent, though the signature still covers
-            // the MD5 of that content.
+            // the MD5 of the empty content.
             if (!string.IsNullOrEmpty(content))
             {
                 headers.Add("content-md5", MD5(content));

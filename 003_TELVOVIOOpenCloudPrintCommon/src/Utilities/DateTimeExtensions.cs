@@ -8,7 +8,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utilities
     public static class DateTimeExtensions
     {
         /// <summary>
-        /// Milliseconds since 1970-01-01 local time, as DateTimeUtil.ConvertDateTimeToLong.
+        /// Milliseconds since 1970-01-01 UTC, as DateTimeUtil.ConvertDateTimeToLong.
         /// </summary>
         public static long ConvertDateTimeToLong(this DateTime dt)
         {

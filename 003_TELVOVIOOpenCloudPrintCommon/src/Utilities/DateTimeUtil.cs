@@ -8,8 +8,8 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utilities {
         /// <param name="dt">DateTime类型的时间</param>
         /// <returns>long类型的毫秒级时间戳</returns>
         public static long ConvertDateTimeToLong(DateTime dt) {
-            DateTime dateStart = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1)); //获得本地时区
-            TimeSpan toNow = dt.Subtract(dateStart);
+            DateTime dateStart = new System.DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            TimeSpan toNow = dt.ToUniversalTime().Subtract(dateStart);
             long timeStamp = toNow.Ticks;
             timeStamp = long.Parse(timeStamp.ToString().Substring(0, timeStamp.ToString().Length - 4));
             return timeStamp;
@@ -20,10 +20,10 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utilities {
         /// <param name="d">long类型时间戳</param>
         /// <returns>对应的本地时间</returns>
         public static DateTime ConvertLongToDateTime(long d) {
-            System.DateTime time = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
+            System.DateTime time = new System.DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             long lTime = long.Parse(d + "0000");
             System.TimeSpan toNow = new TimeSpan(lTime);
-            return time.Add(toNow);
+            return time.Add(toNow).ToLocalTime();
         }
     }
 }
