@@ -66,6 +66,18 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                     };
                     printService.PrintQueue.Enqueue(context);
                 }
+                else
+                {
+                    return new PrintResponse()
+                    {
+                        Code = "2",
+                        Key = telegramEntity.Key,
+                        Success = "false",
+                        Message = "Print queue full",
+                        Status = "Failed",
+                        Content = string.Empty
+                    };
+                }
             }
             return new PrintResponse()
             {

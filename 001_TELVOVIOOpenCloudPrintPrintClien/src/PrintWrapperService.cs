@@ -105,7 +105,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
 
                             // The one consumer loop checks Count first, so TryDequeue normally
                             // succeeds. On failure the exception reaches the outer catch and the
-                            // item is dropped without a reply.
+                            // item is logged and dropped without a reply.
                             if (!PrintQueue.TryDequeue(out tgCtx) || tgCtx == null)
                             {
                                 logger.Error($"Print queue dequeue error:{tgCtx}");
@@ -140,8 +140,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                             }
 
                             // A telegram that is not valid JSON, or whose top level is an array or
-                            // a scalar, throws here. The outer catch ends the iteration with no
-                            // reply.
+                            // a scalar, throws here. The outer catch logs it and ends the iteration
+                            // with no reply.
                             JObject jo = (JObject)JsonConvert.DeserializeObject(tg);
 
                             string apiversion = jo["version"]?.ToString();
@@ -513,8 +513,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                             }
                             
                         }
-                        catch (System.Exception)
+                        catch (System.Exception ex)
                         {
+                            logger.Error($"打印出错:{ex.Message}", ex);
                         }
                     }
                     else

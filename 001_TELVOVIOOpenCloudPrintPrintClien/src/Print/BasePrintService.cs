@@ -434,11 +434,10 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                 g.ScaleTransform(scaleVal, scaleVal);
             }
             g.Clear(Color.White);
-            // A page with no items ends the whole job by setting il to pageSize.
+            // A page with no items is left blank; the job goes on with the next page.
             if (items == null || !(((JContainer)items).Count > 0))
             {
                 logger.Info($"Key [{key}] no print item.");
-                il = pageSize;
             }
             else
             {
@@ -575,9 +574,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                         string type = item["type"].ToString();
                         try
                         {
-                            // Child tops become absolute by adding the header's top. If a value is
-                            // not numeric, the original top is kept.
-                            item["top"] = Convert.ToSingle(item["top"]?.ToString()) + Convert.ToSingle(PageHeader.top);
+                            // Child tops become absolute by adding the header's top, once, on the
+                            // page that brings the header. If a value is not numeric, the original
+                            // top is kept.
+                            if (curPageHeaderItem != null)
+                            {
+                                item["top"] = Convert.ToSingle(item["top"]?.ToString()) + Convert.ToSingle(PageHeader.top);
+                            }
                         }
                         catch (Exception)
                         {
@@ -612,7 +615,10 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                         string type = item["type"].ToString();
                         try
                         {
-                            item["top"] = Convert.ToSingle(item["top"]?.ToString()) + Convert.ToSingle(PageFooter.top);
+                            if (curPageFooterItem != null)
+                            {
+                                item["top"] = Convert.ToSingle(item["top"]?.ToString()) + Convert.ToSingle(PageFooter.top);
+                            }
                         }
                         catch (Exception)
                         {

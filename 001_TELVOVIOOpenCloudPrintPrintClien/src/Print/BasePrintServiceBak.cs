@@ -314,13 +314,14 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
         private void AutoSmallForMulti(ref Font f, string content, float rectWidth, float rectHeight, Graphics g, FontStyle style, StringFormat fmtText)
         {
             float fontSize = f.Size;
+            string familyName = f.FontFamily.Name;
 
             float layHeight = g.MeasureString(content, f, (int)rectWidth, fmtText).Height;
-            while (layHeight > rectHeight)
+            while (layHeight > rectHeight && fontSize > .25f)
             {
                 f.Dispose();
                 fontSize -= .25f; //每次缩小0.25
-                f = new Font(f.FontFamily, fontSize, style);
+                f = new Font(familyName, fontSize, style);
                 layHeight = g.MeasureString(content, f, (int)rectWidth, fmtText).Height;
             }
         }
@@ -481,10 +482,10 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                             break;
                         case "line":
                             var lineStyle = item["lineStyle"]?.ToString();
-                            var lineWidth = item["lineWidth"]?.ToString();
+                            var lineWidth = item["lineWidth"]?.ToString() ?? "1";
                             var length = item["length"]?.ToString();
                             var orient = item["orient"]?.ToString();
-                            var solidPen = new Pen(Color.Black, float.Parse(lineWidth));
+                            var solidPen = new Pen(Color.Black, float.Parse(lineWidth.Replace("px", "").Trim()));
                             #region 画线条
                             switch (lineStyle?.ToLower())
                             {
@@ -643,7 +644,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                                 continue;
                             }
                             font_family = item["fontName"] != null ? item["fontName"].ToString() : "黑体";
-                            font_size = item["fontSize"] == null ? 0 : (float)(float)item["fontSize"];
+                            font_size = item["fontSize"] == null ? 18 : (float)(float)item["fontSize"];
                             var color = item["color"] != null ? item["color"].ToString() : "#000000";
                             if (!string.IsNullOrEmpty(item["foreColor"]?.ToString().Trim()))
                             {
@@ -935,15 +936,14 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                     imgBytes = HttpClient.HttpDownloadFile(value);
                     CachUtile.Add("img_" + ifile, Convert.ToBase64String(imgBytes));
                     
-                    using (System.IO.Stream stream = new System.IO.MemoryStream(imgBytes))
+                    // GDI+ reads the image from its stream while it is in use, so the stream stays open.
+                    System.IO.Stream stream = new System.IO.MemoryStream(imgBytes);
+                    img = System.Drawing.Image.FromStream(stream);
+                    if (!Directory.Exists(localPath))
                     {
-                        img = System.Drawing.Image.FromStream(stream);
-                        if (!Directory.Exists(localPath))
-                        {
-                            Directory.CreateDirectory(localPath);
-                        }
-                        img.Save(localPath + ifile);
+                        Directory.CreateDirectory(localPath);
                     }
+                    img.Save(localPath + ifile);
                 }
                 else
                 {
@@ -958,10 +958,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                     imgBytes = Convert.FromBase64String (value);
 
                     //http接口返回base64版本的打印
-                    using (System.IO.Stream stream = new System.IO.MemoryStream(imgBytes))
-                    {
-                        img = System.Drawing.Image.FromStream(stream);
-                    }
+                    img = System.Drawing.Image.FromStream(new System.IO.MemoryStream(imgBytes));
 
 
                 }

@@ -173,11 +173,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                                         try
                                         {
                                             string json_type = elemOut["type"].ToString();
-                                            // Lookup here uses the type as given, while the draw
-                                            // call lowercases it, so a type with capitals is
-                                            // skipped even if its lowercase form is registered.
-                                            if (string.IsNullOrEmpty(json_type) || !ElementDrawerDict.ContainsKey(json_type))
+                                            if (string.IsNullOrEmpty(json_type) || !ElementDrawerDict.ContainsKey(json_type.ToLower()))
                                             {
+                                                tablePlusPro.ItemBelowTable.Remove(elemOut);
                                                 continue;
                                             }
                                             SettingUtil.DebugLogRecord("【" + key + "】render table-related item type=\"" + json_type + "\" ");
@@ -210,6 +208,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                             catch (Exception ex)
                             {
                                 logger.Error(string.Format("Document page[{0}] table print error:{1} {2} {3}{4}", printTaskCurrentPage, ex.GetType(), ex.Message, Environment.NewLine, listTablePlus[k].Table.Html));
+                                // A table that fails to draw is given up, so the pages end.
+                                listTablePlus[k].Table.IsNext = false;
+                                listTablePlus[k].ItemBelowTable.Clear();
                             }
                         }
                         // A table leaves the list only once it has no rows left and every item
@@ -475,9 +476,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
             #region 插入打印任务
             ThreadStart run = new ThreadStart(SaveDB);
             Thread workThread = new Thread(run);
-            // The insert runs on a separate thread, so it may race with the status 1 update on the
-            // first page; the update then finds no row.
+            // The insert is waited for, so the status updates of the pages find the row.
             workThread.Start();
+            workThread.Join();
             #endregion
         }
 

@@ -23,8 +23,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
 
         private BasePrintService basePrintService = new BasePrintService();
         /// <summary>
-        /// Bitmaps built here are never disposed, and the stacked image holds every page at once,
-        /// so memory grows with page count.
+        /// The stacked image holds every page at once, so memory grows with page count.
         /// </summary>
         public string getPreViewImage(string key, JObject ob, float width, float height)
         {
@@ -274,10 +273,11 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                             foreach (JObject tItem in itemBelowLists)
                             {
                                 var type = (tItem["type"]).ToString();
-                                // This lookup uses the type as given, but drawing uses the
-                                // lowercased type. A type with capital letters is skipped here.
-                                if (string.IsNullOrEmpty(type) || !PrintItemDictMap.ElementDrawerDict.ContainsKey(type))
+                                // An item without a drawer is dropped, so the table can leave
+                                // the list.
+                                if (string.IsNullOrEmpty(type) || !PrintItemDictMap.ElementDrawerDict.ContainsKey(type.ToLower()))
                                 {
+                                    tablePlusProModule.ItemBelowTable.Remove(tItem);
                                     continue;
                                 }
                                 GraphicsElementLocator.ExecuteRenderGraphicsElement(PrintItemDictMap.ElementDrawerDict[type.ToLower()], dlGraclient, tItem,
@@ -403,8 +403,12 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                     m += (dlImg.Height +5);
                 }
                 dlGraphics.Dispose();
+                linePen.Dispose();
                 s = ImageChangeUtile.ImgToBase64String(dlBitmap, System.Drawing.Imaging.ImageFormat.Jpeg);
+                dlBitmap.Dispose();
             }
+            bitmap.Dispose();
+            dlImgList.ForEach(dlImg => dlImg.Dispose());
             return s;
 
         }

@@ -6,6 +6,7 @@ using TELVOVIO.OpenCloudPrint.PrintClient.Print.impl;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
@@ -44,9 +45,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
             if (!string.IsNullOrEmpty(print_name))
             {
                 String printers = CachUtile.GetDic(TELVOVIO.OpenCloudPrint.PrintClient.Common.CommonFileds.PRINTERS);
-                // This is a substring check against the cached printer list, so a name contained
-                // in a longer printer name passes.
-                if (printers.IndexOf(print_name) == -1)
+                if (!printers.Split(',').Contains(print_name))
                 {
                     // On an unknown printer, the user sees a message box and the job is dropped
                     // without logging.
@@ -119,9 +118,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
         //拉取数据模式 不合并
         public void BatchPullNoMerge(JObject oj)
         {
-            // Cookies and the cache flag must be present. A missing key throws
-            // NullReferenceException here, not the logged message.
-            if (string.IsNullOrEmpty(oj[CommonFileds.COOKIES].ToString()))
+            // Missing cookies are logged; the cache flag must be present.
+            if (string.IsNullOrEmpty(oj[CommonFileds.COOKIES]?.ToString()))
             {
                 logger.Info("拉取数据模式，cookies不能为空");
             }
@@ -143,7 +141,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
         //拉取数据模式 合并
         public void BatchPullMerge(JObject oj)
         {
-            if (string.IsNullOrEmpty(oj[CommonFileds.COOKIES].ToString()))
+            if (string.IsNullOrEmpty(oj[CommonFileds.COOKIES]?.ToString()))
             {
                 logger.Info("拉取数据模式，cookies不能为空");
             }

@@ -48,7 +48,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
             float tableHeight = 0f;
             if (Table != null)
             {
-                JArray lists = (JArray)Table["lists"];
+                JArray lists = (JArray)Table["lists"] ?? new JArray();
                 JArray headers = new JArray();
                 if (!string.IsNullOrEmpty(Table["headers"]?.ToString()))
                 {
@@ -73,9 +73,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                 bool headerAlwaysRender = Table["headerAlwaysRender"]?.ToString().ToLower() == "true";
                 bool footerAlwaysRender = Table["footerAlwaysRender"]?.ToString().ToLower() == "true";
                 whiteSpace = Table["whiteSpace"]?.ToString();
-                // The first page's space starts from the raw "height" value, while later pages use
-                // PageHeight.
-                tableHeight = Convert.ToSingle(Table["height"]?.ToString());
+                // The first page's space starts from the table's own "height", while later pages
+                // use PageHeight.
+                tableHeight = UnitTransform.StrDataTransToPrintUnit(Table["height"]?.ToString());
                 float HeaderHeight = 0;
                 float FooterHeight = 0;
                 float SummaryHeight = 0;
@@ -88,7 +88,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                         JArray jheader = (JArray)header;
                         // The row's starting height comes from the cell that sorts highest by its
                         // "height" token; AutoCalcTrHeight can only raise it.
-                        float trHeaderHeight = UnitTransform.StrDataTransToPrintUnit(jheader.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                        float trHeaderHeight = UnitTransform.StrDataTransToPrintUnit(jheader.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                         trHeaderHeight = AutoCalcTrHeight(g, trHeaderHeight, jheader, true);
                         HeaderHeight += trHeaderHeight;
                     }
@@ -99,7 +99,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                     foreach (JToken footer in footers)
                     {
                         JArray jfooter = (JArray)footer;
-                        float trFooterHeight = UnitTransform.StrDataTransToPrintUnit(jfooter.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                        float trFooterHeight = UnitTransform.StrDataTransToPrintUnit(jfooter.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                         trFooterHeight = AutoCalcTrHeight(g, trFooterHeight, jfooter);
                         FooterHeight += trFooterHeight;
                     }
@@ -110,7 +110,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                     foreach (JToken summary in summaryRow)
                     {
                         JArray jsummary = (JArray)summary;
-                        float trSummaryHeight = UnitTransform.StrDataTransToPrintUnit(jsummary.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                        float trSummaryHeight = UnitTransform.StrDataTransToPrintUnit(jsummary.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                         trSummaryHeight = AutoCalcTrHeight(g, trSummaryHeight, jsummary);
                         SummaryHeight += trSummaryHeight;
                     }
@@ -128,7 +128,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                 {
                     ItemsIndex++;
                     JArray items = (JArray)lt;
-                    float trheight = UnitTransform.StrDataTransToPrintUnit(items.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                    float trheight = UnitTransform.StrDataTransToPrintUnit(items.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                     trheight = AutoCalcTrHeight(g, trheight, items);
                     HeaderlineHeight += trheight;
                     // A row that fits only exactly counts as not fitting and opens a new page.
@@ -215,9 +215,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                         float textHeight = UnitTransform.StrDataTransToPrintUnit(child["height"]?.ToString());
                         if (!string.IsNullOrEmpty(type) && (type == "text" || type == "jtext"))
                         {
-                            // In header rows an empty text value is filled from "alias" in place,
-                            // so the JSON is changed before it is measured.
-                            if (isTableHeader && string.IsNullOrEmpty(child["value"]?.ToString()))
+                            // In header rows the text value is filled from "alias" in place, as
+                            // the header is drawn, so the JSON is changed before it is measured.
+                            if (isTableHeader)
                             {
                                 child["value"] = child["alias"];
                             }

@@ -26,7 +26,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                     string[] arrKV = arrStyle[i].Trim().Split(':');
                     if (arrKV.Length == 2)
                     {
-                        styles.Add(arrKV[0], arrKV[1]);
+                        styles[arrKV[0]] = arrKV[1];
                     }
                 }
             }
@@ -34,9 +34,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
         }
 
         /// <summary>
-        /// Only elements with a style attribute add a map to the list, so indexes can fall out of
-        /// step with the elements; colspan and rowspan on an unstyled element go into a map that is
-        /// never added.
+        /// One map for each element, its style with its colspan and rowspan, so the indexes keep
+        /// step with the elements.
         /// </summary>
         private List<Dictionary<string, string>> GetStyleList(HtmlAgilityPack.HtmlNodeCollection items)
         {
@@ -50,17 +49,17 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                     if (tha != null)
                     {
                         styles = GetStyles(tha.Value);
-                        ths.Add(styles);
                     }
+                    ths.Add(styles);
                     HtmlAgilityPack.HtmlAttribute th_colspan = t.Attributes["colspan"];
                     if (th_colspan != null)
                     {
-                        styles.Add("colspan", th_colspan.Value);
+                        styles["colspan"] = th_colspan.Value;
                     }
                     HtmlAgilityPack.HtmlAttribute th_rowspan = t.Attributes["rowspan"];
                     if (th_rowspan != null)
                     {
-                        styles.Add("rowspan", th_rowspan.Value);
+                        styles["rowspan"] = th_rowspan.Value;
                     }
 
                 }
@@ -72,8 +71,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
 
 
         /// <summary>
-        /// Every descendant of a row gives one value, nested tags included, so a cell with inner
-        /// markup adds more than one entry.
+        /// Each cell of a row gives one value, the text of any inner markup included.
         /// </summary>
         private List<List<string>> getColumVs(HtmlAgilityPack.HtmlNodeCollection trs)
         {
@@ -83,7 +81,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                 foreach (var t in trs)
                 {
                     List<string> columVs = new List<string>();
-                    HtmlAgilityPack.HtmlNodeCollection tds = t.SelectNodes(".//*");
+                    HtmlAgilityPack.HtmlNodeCollection tds = t.SelectNodes("./td|./th");
                     if (tds != null)
                     {
                         foreach (var td in tds)

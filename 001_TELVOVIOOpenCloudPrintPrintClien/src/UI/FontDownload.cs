@@ -61,6 +61,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.UI {
             label1.Visible = true;
             Application.DoEvents();
             float percent = 0;
+            Stream st = null;
+            Stream so = null;
             try {
                 HttpWebRequest Myrq = (HttpWebRequest)HttpWebRequest.Create(url);
                 HttpWebResponse myrp = (HttpWebResponse)Myrq.GetResponse();
@@ -68,8 +70,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.UI {
                 if (downloadProgress != null) {
                     downloadProgress.Maximum = (int)totalBytes;
                 }
-                Stream st = myrp.GetResponseStream();
-                Stream so = new FileStream(filename, FileMode.Create);
+                st = myrp.GetResponseStream();
+                so = new FileStream(filename, FileMode.Create);
                 long totalDownloadedByte = 0;
                 byte[] by = new byte[1024];
                 int osize = st.Read(by, 0, (int)by.Length);
@@ -86,11 +88,20 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.UI {
                     label1.Text = string.Format("{0}下载{1}%", fontName, (int)percent);
                     Application.DoEvents(); //必须加注这句代码，否则label1将因为循环执行太快而来不及显示信息
                 }
+                // A download that stops short of its length is a failure.
+                if (totalBytes > 0 && totalDownloadedByte < totalBytes) {
+                    throw new IOException("下载中断");
+                }
                 label1.Text = "下载完成";
                 Application.DoEvents();
                 so.Close();
                 st.Close();
             } catch (Exception ex) {
+                // The streams are closed and the partial file removed, so a later run downloads
+                // the font again.
+                so?.Close();
+                st?.Close();
+                File.Delete(filename);
                 MessageBox.Show("下载异常：" + ex.Message);
             } finally {
                 // Runs after "下载完成" has had one DoEvents pass, so that text shows only briefly.

@@ -3,6 +3,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using TELVOVIO.OpenCloudPrint.Common.Utilities;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print;
+using TELVOVIO.OpenCloudPrint.PrintClient.Processd;
 using TELVOVIO.OpenCloudPrint.PrintClient.Processd.htmlTable;
 using TELVOVIO.OpenCloudPrint.Tests.Common;
 using Xunit;
@@ -25,6 +26,15 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.PagePrinting
             Assert.Equal(new[] { "Fruit:2", "Qty:1" }, table.Thead.Rows.Single().Cells.Select(td => td.Text + ":" + td.ColSpan));
             var body = table.Tbody.Rows.Select(tr => string.Join("|", tr.Cells.Select(td => (td.Covered ? "^" : td.Text) + ":" + td.ColSpan + "x" + td.RowSpan))).ToList();
             Assert.Equal(new[] { "apple:1x2|red:1x1|3:1x1", "^:1x1|green:1x1|4:1x1", "total:2x1|7:1x1" }, body);
+        }
+
+        [Fact]
+        public void HtmlAnalysisGivesEachCellOneValueAndEachCellAStyleMap()
+        {
+            var table = new AnalysisHtml().procssHtmlTable("<table><tbody><tr><td colspan='2'><b>apple</b> red</td><td style='color:red;color:blue'>3</td></tr></tbody></table>");
+
+            Assert.Equal(new[] { "apple red", "3" }, table.TbodyRows.Single());
+            Assert.Equal(new[] { "colspan=2", "color=blue" }, table.TbodyStyles.Select(s => string.Join(",", s.Select(kv => kv.Key + "=" + kv.Value))));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using TELVOVIO.OpenCloudPrint.DataAccess;
@@ -32,6 +33,30 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.PagePrinting
             Assert.Contains("第一页 " + marker, Text(pdf, 1));
             Assert.Contains("第二页 " + marker, Text(pdf, 2));
             Assert.Contains("pear", Text(pdf, 2));
+            File.Delete(pdf);
+        }
+
+        [Fact]
+        public void PageHeaderAndFooterKeepTheirPlaceOnLaterPagesWithoutTheirOwn()
+        {
+            Started.Ensure();
+            var marker = Marker();
+            var since = DateTime.Now.AddSeconds(-1);
+            var first = Page("第一页 " + marker, "PDF2");
+            foreach (var part in new[] { "pageHeader:100:HEAD", "pageFooter:200:FOOT" }.Select(p => p.Split(':')))
+            {
+                ((JArray)first["items"]).Add(JObject.Parse("{ 'type': '" + part[0] + "', 'top': '" + part[1] + "', 'height': '30', 'children': [ { 'type': 'text', 'content': '" + part[2] + marker +
+                    "', 'left': '220', 'top': '5', 'width': '170', 'height': '20', 'fontSize': '10' } ] }"));
+            }
+            var message = new JObject { ["printType"] = "2", ["printName"] = "PDF2", ["key"] = marker, ["printData"] = new JArray(first, Page("第二页 " + marker, "PDF2")) };
+
+            new PrintDispatcher().Dispatch2(message.ToString());
+
+            var pdf = Pdf(marker, since);
+            Func<int, string, string> top = (page, word) => Regex.Match(Rendering.DocumentRenderingTests.Run("pdftotext", $"-bbox -f {page} -l {page} \"{pdf}\" -"), "yMin=\"([0-9.]+)\"[^>]*>" + word + marker).Groups[1].Value;
+            Assert.NotEqual("", top(1, "HEAD"));
+            Assert.Equal(top(1, "HEAD"), top(2, "HEAD"));
+            Assert.Equal(top(1, "FOOT"), top(2, "FOOT"));
             File.Delete(pdf);
         }
 

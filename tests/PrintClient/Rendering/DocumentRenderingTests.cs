@@ -118,6 +118,75 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
             Assert.Contains("missing-logo.png", LoggingTests.ReadLog("Error", logged));
         }
 
+        [Fact]
+        public void PageHeaderAndFooterChildrenAreDrawnOnceBelowTheirTops()
+        {
+            var items = JArray.Parse("[{ 'type': 'pageHeader', 'top': '40', 'height': '30', 'children': [ { 'type': 'text', 'content': 'Header', 'left': '10', 'top': '5', 'width': '200', 'height': '20', 'fontSize': '10' } ] }," +
+                                     " { 'type': 'pageFooter', 'top': '100', 'height': '30', 'children': [ { 'type': 'text', 'content': 'Footer', 'left': '10', 'top': '5', 'width': '200', 'height': '20', 'fontSize': '10' } ] }]");
+
+            var image = Preview(items);
+
+            Assert.True(Dark(image, 10, 45, 200, 20) > 20, "header at 45");
+            Assert.True(Dark(image, 10, 105, 200, 20) > 20, "footer at 105");
+            Assert.Equal(0, Dark(image, 0, 0, 400, 40));
+            Assert.Equal(0, Dark(image, 0, 130, 400, 170));
+        }
+
+        [Fact]
+        public void TableWithOnlyASummaryRowDrawsIt()
+        {
+            var table = (JObject)Items("table.json")[0];
+            table.Remove("lists");
+            table["hideSummary"] = "false";
+            table["summaryRow"] = JArray.Parse("[[{ 'show': 'true', 'width': '200', 'height': '20', 'children': [ { 'type': 'jtext', 'value': 'total 42', 'height': '20', 'fontSize': '10' } ] }]]");
+
+            var image = Preview(new JArray(table));
+
+            Assert.True(Dark(image, 13, 43, 194, 14) > 10, "summary row under the header");
+        }
+
+        [Fact]
+        public void TextThatCannotFitItsBoxShrinksNoFurtherThanTheSmallestSize()
+        {
+            var marker = PagePrinting.Pages.Marker();
+            var logged = LoggingTests.ReadLog("Error").Length;
+            var items = new JArray(new[] { "water", "paging" }.SelectMany(type => new[] { "lr", "tb" }.Select(mode =>
+                new JObject { ["type"] = type, ["content"] = marker + " " + type + " " + mode, ["left"] = "10", ["top"] = "10", ["width"] = "100", ["height"] = "0", ["fontSize"] = "12", ["writingMode"] = mode })));
+
+            Preview(items);
+
+            Assert.DoesNotContain(marker, LoggingTests.ReadLog("Error", logged));
+        }
+
+        [Fact]
+        public void RotatedTextThatFailsToDrawLeavesLaterElementsUnrotated()
+        {
+            var items = JArray.Parse("[{ 'type': 'text', 'content': 'turned', 'left': '10', 'top': '10', 'width': '100', 'height': '20', 'rotate': '90', 'backgroundColor': 'no colour', 'zIndex': 1 }," +
+                                     " { 'type': 'text', 'content': 'straight text', 'left': '200', 'top': '200', 'width': '150', 'height': '20', 'fontSize': '10', 'zIndex': 2 }]");
+
+            var image = Preview(items);
+
+            Assert.True(Dark(image, 200, 200, 150, 20) > 20, "the later text in its box");
+        }
+
+        [Fact]
+        public void EmptyDocumentLeavesItsPageBlankAndTheNextDocumentsPrint()
+        {
+            Started.Ensure();
+            var marker = PagePrinting.Pages.Marker();
+            var started = DateTime.Now.AddSeconds(-1);
+            Func<string, JArray> text = content => new JArray(new JObject { ["type"] = "text", ["content"] = content, ["left"] = "10", ["top"] = "10", ["width"] = "380", ["height"] = "24", ["fontSize"] = "11" });
+
+            var printer = new RenderMultiPrintServiceImp { printer = "PDF", requestId = marker, documentWidth = 400, documentHeight = 300 };
+            printer.StartRender(new JArray(Document("d1", text("first " + marker)), Document("d2", new JArray()), Document("d3", text("third " + marker))));
+
+            var pdf = PagePrinting.Pages.Pdf("third " + marker, started);
+            Assert.NotNull(pdf);
+            Assert.Equal(3, PagePrinting.Pages.PageCount(pdf));
+            Assert.Contains("first " + marker, PagePrinting.Pages.Text(pdf, 1));
+            File.Delete(pdf);
+        }
+
         internal static string Run(string program, string arguments)
         {
             var start = new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, UseShellExecute = false };

@@ -1,5 +1,9 @@
+using System.Drawing;
+using System.Linq;
+using Newtonsoft.Json.Linq;
 using TELVOVIO.OpenCloudPrint.PrintClient.Common;
 using TELVOVIO.OpenCloudPrint.PrintClient.Print.exception;
+using TELVOVIO.OpenCloudPrint.PrintClient.Processd;
 using Xunit;
 
 namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
@@ -15,6 +19,24 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Rendering
             Assert.Equal(0.5f, UnitTransform.StrDataTransToInch("50", ""));
             Assert.Equal(1f, UnitTransform.StrDataTransToInch("25.4", "mm"), 5);
             Assert.Equal(150f, UnitTransform.TransInchToDOCPrintInch(1.5f));
+        }
+
+        [Fact]
+        public void JtablePagesCountRowsByTheirTallestCellInPrintUnits()
+        {
+            var table = (JObject)Documents.Items("table.json")[0];
+            var row = table["lists"][0];
+            row[1]["height"] = "9";
+            row[0]["children"][0]["height"] = "5";
+            row[1]["children"][0]["height"] = "5";
+            table["lists"] = new JArray(Enumerable.Range(0, 10).Select(i => row.DeepClone()));
+            table["hideHeader"] = "true";
+            table["height"] = "100px";
+
+            using (var g = Graphics.FromImage(new Bitmap(1, 1)))
+            {
+                Assert.Equal(4, new JtableProcess(table, g, 0, 0, 0).CalTablePageSize());
+            }
         }
 
         [Fact]

@@ -95,13 +95,13 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.Telegrams
             try
             {
                 CachUtile.Add("queueSize", "1");
-                for (var i = 0; i < 3; i++)
+                foreach (var queued in new[] { "true", "true", "false" })
                 {
-                    Assert.Equal("true", (string)Http(new { orderType = "GET_Version", parameters = new { printName = "PDF2" } }, "fastprint")["Success"]);
+                    Assert.Equal(queued, (string)Http(new { orderType = "GET_Version", parameters = new { printName = "PDF2" } }, "fastprint")["Success"]);
                 }
                 Assert.Equal(2, queue.PrintQueue.Count);
                 CachUtile.Add("queueSize", "0");
-                Http(new { orderType = "GET_Version", parameters = new { printName = "PDF2" } }, "fastprint");
+                Assert.Equal("Failed", (string)Http(new { orderType = "GET_Version", parameters = new { printName = "PDF2" } }, "fastprint")["Status"]);
                 Assert.Equal(2, queue.PrintQueue.Count);
             }
             finally

@@ -135,9 +135,12 @@ namespace TELVOVIO.OpenCloudPrint.Tests.PrintClient.V3
             };
             var outputConfig = new[] { new { outputType = "0", printerName = "PDF" } };
 
+            var since = DateTime.Now.AddSeconds(-1);
+
             var reply = Run(new { version = "3", cmd = "fileprint", requestId = "file-" + marker, task = new { callSystem = "wms", operater = "tester", documents, outputConfig } });
 
             Assert.Equal("1000", (string)reply["code"]);
+            Assert.DoesNotContain(Directory.GetFiles(AppManagementInfo.GetResourceTempFileFolder, "*.pdf.pdf"), file => File.GetLastWriteTime(file) >= since);
             Assert.Equal("asbase64" + marker, PrintedPages("asbase64" + marker).Single());
             Assert.Equal("byurl" + marker, PrintedPages("byurl" + marker).Single());
 

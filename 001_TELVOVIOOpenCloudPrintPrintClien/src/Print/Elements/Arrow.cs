@@ -36,6 +36,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             Pen p = new Pen(Color.Black, plw);
             g.DrawLine(p, point1, point2);
             g.DrawLine(p, point2, point3);
+            p.Dispose();
 
             return null;
         }

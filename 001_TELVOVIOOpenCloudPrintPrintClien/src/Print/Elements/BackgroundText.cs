@@ -53,7 +53,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             sb1.Dispose();
             // Text is drawn 2 units lower than the band.
             RectangleF myRectangle = new RectangleF(_left, _top + 2, _width, _contentSizeF_height);
-            g.DrawString(_content, _font, new SolidBrush(Color.White), myRectangle, format);           
+            g.DrawString(_content, _font, Brushes.White, myRectangle, format);           
 
             format.Dispose();
             _font.Dispose();

@@ -45,7 +45,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             _contentSizeF_height = lineFilled > 1 ? _contentSizeF_height * 2 : _contentSizeF_height;
 
             RectangleF myRectangle = new RectangleF(_left, _top, _width, _contentSizeF_height);
-            g.DrawString(_content, _font, new SolidBrush(Color.Black), myRectangle, format);
+            g.DrawString(_content, _font, Brushes.Black, myRectangle, format);
             
             format.Dispose();
             _font.Dispose();

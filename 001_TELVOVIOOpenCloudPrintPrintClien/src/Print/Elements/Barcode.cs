@@ -66,6 +66,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                     // The image is stretched to the box after rotating, so a 90° or 270° turn
                     // swaps its aspect within the same box.
                     g.DrawImage(temp, _left, _top, _width, _height);
+                    temp.Dispose();
                     #endregion
       
 

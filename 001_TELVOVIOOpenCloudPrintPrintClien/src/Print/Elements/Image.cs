@@ -57,7 +57,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                 {
                     // In zoom mode a thumbnail sized to the box is made first; DrawImage still
                     // stretches the result to width and height.
-                    img = ImageChangeUtile.GetThumbnail2(img, (int)height, (int)width);
+                    using (var original = img) img = ImageChangeUtile.GetThumbnail2(original, (int)height, (int)width);
                 }
 
                 g.DrawImage(img,
@@ -65,6 +65,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                     top,
                     width,
                     height);
+                img.Dispose();
             }
             catch (Exception ex)
             {

@@ -29,7 +29,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                 return null;
             }
 
-            var lists = (JArray)ja["lists"];
+            var lists = (JArray)ja["lists"] ?? new JArray();
             var headers = new JArray();
             if (!string.IsNullOrEmpty(ja["headers"]?.ToString()))
             {
@@ -58,7 +58,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             // This is a separate copy of the body rows. Drawn rows are removed from it, so when
             // the page fills, what is left is written back into ja["lists"] and printed on the
             // next page.
-            var lists2 = JArray.Parse(ja["lists"].ToString());
+            var lists2 = JArray.Parse(lists.ToString());
 
             var width = string.IsNullOrEmpty(ja["width"]?.ToString()) ? 0f : UnitTransform.StrDataTransToPrintUnit(ja["width"].ToString());
             var height = string.IsNullOrEmpty(ja["height"]?.ToString()) ? 0f : UnitTransform.StrDataTransToPrintUnit(ja["height"].ToString());
@@ -131,7 +131,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                         var thChild = (JArray)th;
                         // The row height starts from the largest "height" among the cells and then
                         // grows to fit the content.
-                        var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                        var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                         thHeights = AutoCalcTrHeight(g, thHeights, thChild, true);
                         headerRenderHeight += thHeights;
                         currentHeight += printTh(g, left, top + currentHeight, thChild, thHeights);
@@ -150,7 +150,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                 {
                     //获取当前行 最大height;
                     var thChild = (JArray)th;
-                    var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                    var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                     thHeights = AutoCalcTrHeight(g, thHeights, thChild);
                     footerRenderHeight += thHeights;
                 }
@@ -166,7 +166,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                 {
                     //获取当前行 最大height;
                     var thChild = (JArray)th;
-                    var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                    var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                     thHeights = AutoCalcTrHeight(g, thHeights, thChild);
                     summaryInfoHeight += thHeights;
                 }
@@ -179,7 +179,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             {
                 //获取当前行 最大height;
                 var thChild = (JArray)th;
-                var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                 thHeights = AutoCalcTrHeight(g, thHeights, thChild);
                 currenTrHeight += thHeights;
 
@@ -209,7 +209,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                             {
                                 //获取当前行 最大height;
                                 var thChild1 = (JArray)th1;
-                                var thHeights1 = UnitTransform.StrDataTransToPrintUnit(thChild1.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                                var thHeights1 = UnitTransform.StrDataTransToPrintUnit(thChild1.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                                 thHeights1 = AutoCalcTrHeight(g, thHeights1, thChild1);
                                 currentHeight += printTr(g, left, top + currentHeight, thChild1, thHeights1);
                             }
@@ -245,7 +245,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                         foreach (var th in summaryRow)
                         {
                             var thChild = (JArray)th;
-                            var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                            var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                             thHeights = AutoCalcTrHeight(g, thHeights, thChild);
                             currentHeight += printTr(g, left, top + currentHeight, thChild, thHeights);
                         }
@@ -262,7 +262,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                             {
                                 //获取当前行 最大height;
                                 var thChild1 = (JArray)th1;
-                                var thHeights1 = UnitTransform.StrDataTransToPrintUnit(thChild1.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                                var thHeights1 = UnitTransform.StrDataTransToPrintUnit(thChild1.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                                 thHeights1 = AutoCalcTrHeight(g, thHeights1, thChild1);
                                 currentHeight += printTr(g, left, top + currentHeight, thChild1, thHeights1);
                             }
@@ -284,7 +284,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                 {
                     //获取当前行 最大height;
                     var thChild = (JArray)th;
-                    var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => a["height"]).FirstOrDefault()["height"]?.ToString());
+                    var thHeights = UnitTransform.StrDataTransToPrintUnit(thChild.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault()["height"]?.ToString());
                     thHeights = AutoCalcTrHeight(g, thHeights, thChild);
                     currentHeight += printTr(g, left, top + currentHeight, thChild, thHeights);
                 }
@@ -320,7 +320,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             // A black 1-unit pen is used when none is given.
             if (pen == null)
             {
-                pen = new Pen(Color.Black, (float)1);
+                pen = Pens.Black;
             }
 
             // The border field set in ExecuteRender turns off every line of the table, whatever
@@ -431,7 +431,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                         if (!string.IsNullOrEmpty(thc_type) && (thc_type == "text" || thc_type == "jtext"))
                         {
                             //表头单元格没有权限配置打印内容，默认为别名
-                            if (isTableHeader && string.IsNullOrEmpty(thc["value"]?.ToString()))
+                            if (isTableHeader)
                             {
                                 thc["value"] = thc["alias"];
                             }
@@ -516,6 +516,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
 
                 // 计算某段文字在特定字体下的尺寸
                 var renderTextSize = g.MeasureString(drawString, pfont, (int)tdWidth, format);
+                pfont.Dispose();
 
                 //计算因文本的高度需扩变的高度
                 if (renderTextSize.Height > ri_height)
@@ -604,7 +605,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
         private float printFooter(Graphics g, float x, float y, JArray tds)
         {
             //画左边框线
-            var max_height = tds.OrderByDescending(a => a["height"]).FirstOrDefault();
+            var max_height = tds.OrderByDescending(a => UnitTransform.StrDataTransToPrintUnit(a["height"]?.ToString())).FirstOrDefault();
             var height = UnitTransform.StrDataTransToPrintUnit(max_height["height"]?.ToString());
             DrawLine(g, x, y, x, y + height);
             var currentWidth = 0f; //当前x轴累加宽度

@@ -271,14 +271,18 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                     // undone after drawing to keep later elements unrotated.
                     saveMatrix.RotateAt(angle, new PointF(left + width / 2f, top + height / 2f));
                     g.Transform = saveMatrix;
-
-                    // White is treated as no background, so only a non-white colour is filled.
-                    if (backgroundColor.ToUpper() != "#FFFFFF")
-                        g.FillRectangle(new SolidBrush(ColorTranslator.FromHtml(backgroundColor)), rectStr);
-                    g.DrawString(content, f, bs, rectStr, fmtText); //在指定位置并且方式绘制文本  
-
-                    saveMatrix.RotateAt(-angle, new PointF(left + width / 2f, top + height / 2f));
-                    g.Transform = saveMatrix;
+                    try
+                    {
+                        // White is treated as no background, so only a non-white colour is filled.
+                        if (backgroundColor.ToUpper() != "#FFFFFF")
+                            g.FillRectangle(new SolidBrush(ColorTranslator.FromHtml(backgroundColor)), rectStr);
+                        g.DrawString(content, f, bs, rectStr, fmtText); //在指定位置并且方式绘制文本  
+                    }
+                    finally
+                    {
+                        saveMatrix.RotateAt(-angle, new PointF(left + width / 2f, top + height / 2f));
+                        g.Transform = saveMatrix;
+                    }
                 }
                 else
                 {
@@ -288,6 +292,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                 }
                 fmtText.Dispose();
                 f.Dispose();
+                bs.Dispose();
             }
             catch (Exception ex)
             {
@@ -297,21 +302,21 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
         }
 
         /// <summary>
-        /// Reduces the font by 0.25 per step until the wrapped text height fits rectHeight; a
-        /// non-positive size would make font creation throw.
+        /// Reduces the font by 0.25 per step until the wrapped text height fits rectHeight, down
+        /// to 0.25 at the least, as a non-positive size would make font creation throw.
         /// </summary>
         private void AutoSmallForMulti(ref Font f, string content, float rectWidth, float rectHeight, Graphics g,FontStyle style, StringFormat fmtText)
         {
             var Size = f.Size;
+            var familyName = f.FontFamily.Name;
             var sizeLabel = g.MeasureString(content, f, (int)rectWidth, fmtText);//测量出字体的高度  
-            while (sizeLabel.Height > rectHeight)
+            while (sizeLabel.Height > rectHeight && Size > 0.25f)
             {//当字体的高度大于Label控件的高度时  
                 // Each replaced font is disposed, and the caller receives the last one through the
                 // ref parameter.
                 f.Dispose();
                 Size -= 0.25f;//以0.25的大小递减  
-                // The family name is read from the old font after it has been disposed.
-                f = FontUtility.CreateFont(f.FontFamily.Name, Size,style);//根据递减的字体大小生成字体  
+                f = FontUtility.CreateFont(familyName, Size,style);//根据递减的字体大小生成字体  
                 sizeLabel = g.MeasureString(content, f, (int)rectWidth, fmtText);//再次测量文字的大小  
             }
         }
@@ -325,13 +330,14 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             var size = new SizeF(float.MaxValue, rectHeight);
             
             var Size = f.Size;
+            var familyName = f.FontFamily.Name;
             var sizeLabel = g.MeasureString(content, f, size, fmt,out _,out _);//测量出字体的宽度  
             
-            while (sizeLabel.Width > rectWidth)
+            while (sizeLabel.Width > rectWidth && Size > 0.25f)
             {
                 f.Dispose();
                 Size -= 0.25f;
-                f = FontUtility.CreateFont(f.FontFamily.Name, Size,style);
+                f = FontUtility.CreateFont(familyName, Size,style);
                 sizeLabel = g.MeasureString(content, f, size, fmt, out _,out _);
             }
         }

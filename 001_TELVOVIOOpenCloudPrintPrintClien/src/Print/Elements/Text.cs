@@ -285,37 +285,43 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                     // centre of drawRect when the box was resized above.
                     mxCurrent.RotateAt(angle, new PointF(left + width / 2, top + height / 2));
                     g.Transform = mxCurrent;
-
-                    // A white background is not painted, so whatever is underneath shows through;
-                    // the comparison ignores letter case.
-                    if (backColor.ToUpper() != "#FFFFFF")
+                    try
                     {
-                        g.FillRectangle(new SolidBrush(ColorTranslator.FromHtml(backColor)), drawRect);
+                        // A white background is not painted, so whatever is underneath shows
+                        // through; the comparison ignores letter case.
+                        if (backColor.ToUpper() != "#FFFFFF")
+                        {
+                            using (var backBrush = new SolidBrush(ColorTranslator.FromHtml(backColor))) g.FillRectangle(backBrush, drawRect);
+                        }
+                        g.DrawString(content, f, brush, drawRect, fmtText);
+                        if (showBorder)
+                        {
+                            using (var borderPen = new Pen(Color.Black, borderWidth)) g.DrawRectangle(borderPen, drawRect.X, drawRect.Y, drawRect.Width, drawRect.Height);
+                        }
                     }
-                    g.DrawString(content, f, brush, drawRect, fmtText);
-                    if (showBorder)
+                    finally
                     {
-                        g.DrawRectangle(new Pen(new SolidBrush(Color.Black), borderWidth), drawRect.X, drawRect.Y, drawRect.Width, drawRect.Height);
+                        // Rotating back by the same angle about the same point returns the
+                        // transform to its earlier state, so later elements are not rotated, also
+                        // when drawing this one failed.
+                        mxCurrent.RotateAt(-angle, new PointF(left + width / 2, top + height / 2));
+                        g.Transform = mxCurrent;
                     }
-                    // Rotating back by the same angle about the same point returns the transform
-                    // to its earlier state, so later elements are not rotated.
-                    mxCurrent.RotateAt(-angle, new PointF(left + width / 2, top + height / 2));
-                    g.Transform = mxCurrent;
                 }
                 else
                 {
                     if (backColor.ToUpper() != "#FFFFFF")
                     {
-                        g.FillRectangle(new SolidBrush(ColorTranslator.FromHtml(backColor)), drawRect);
+                        using (var backBrush = new SolidBrush(ColorTranslator.FromHtml(backColor))) g.FillRectangle(backBrush, drawRect);
                     }
                     g.DrawString(content, f, brush, drawRect, fmtText);
                     if (showBorder)
                     {
-                        g.DrawRectangle(new Pen(new SolidBrush(Color.Black), borderWidth), drawRect.X, drawRect.Y, drawRect.Width, drawRect.Height);
+                        using (var borderPen = new Pen(Color.Black, borderWidth)) g.DrawRectangle(borderPen, drawRect.X, drawRect.Y, drawRect.Width, drawRect.Height);
                     }
                 }
 
-                // The brush, fill brushes and pens are not disposed here.
+                brush.Dispose();
                 fmtText.Dispose();
                 f.Dispose();
                 #endregion
@@ -344,15 +350,16 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
         {
             // Shrinks the font in steps of 0.25 until the wrapped text height fits rectHeight. The
             // old font is disposed and f is replaced, so the caller must use the returned font. It
-            // has no lower bound, so text that never fits keeps lowering the size. For example,
+            // stops at 0.25, as a non-positive size would make font creation throw. For example,
             // 16.43 takes 4 steps to reach 15.43.
             float oldFontSize = f.Size;
+            string familyName = f.FontFamily.Name;
             float slectHeight = g.MeasureString(content, f, (int)rectWidth, fmtText).Height;
-            while (slectHeight > rectHeight)
+            while (slectHeight > rectHeight && oldFontSize > 0.25F)
             {
                 f.Dispose();
                 oldFontSize -= 0.25F;
-                f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(f.FontFamily.Name, oldFontSize, style);
+                f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(familyName, oldFontSize, style);
                 slectHeight = g.MeasureString(content, f, (int)rectWidth, fmtText).Height;
             }
 
@@ -364,12 +371,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             // of the columns fits rectWidth, with the height fixed.
             SizeF sizef = new SizeF(float.MaxValue, rectHeight); int charFit, charFitLine;
             float oldFontSize = f.Size;
+            string familyName = f.FontFamily.Name;
             var srcfHeight = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
-            while (srcfHeight > rectWidth)
+            while (srcfHeight > rectWidth && oldFontSize > 0.25F)
             {
                 f.Dispose();
                 oldFontSize -= 0.25F;
-                f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(f.FontFamily.Name, oldFontSize, style);
+                f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(familyName, oldFontSize, style);
                 srcfHeight = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
             }
         }

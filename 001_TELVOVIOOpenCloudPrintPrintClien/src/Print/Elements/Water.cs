@@ -96,6 +96,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             g.DrawString(content, f, brush, drawRect, fmtText);
             brush.Dispose();
             f.Dispose();
+            fmtText.Dispose();
             #endregion
             return null;
         }
@@ -113,12 +114,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
         private void AutoSmallForMulti(ref Font f, string content, float rectWidth, float rectHeight, Graphics g,FontStyle style, StringFormat fmtText)
         {
             float oldFontSize = f.Size;
+            string familyName = f.FontFamily.Name;
             float slectHeight = g.MeasureString(content, f, (int)rectWidth, fmtText).Height;
-            while (slectHeight > rectHeight)
+            while (slectHeight > rectHeight && oldFontSize > 0.25F)
             {
                 f.Dispose();
                 oldFontSize -= 0.25F;
-                f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(f.FontFamily.Name, oldFontSize, style);
+                f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(familyName, oldFontSize, style);
                 slectHeight = g.MeasureString(content, f, (int)rectWidth, fmtText).Height;
             }
 
@@ -128,12 +130,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
         {
             SizeF sizef = new SizeF(float.MaxValue, rectHeight); int charFit, charFitLine;
             float oldFontSize = f.Size;
+            string familyName = f.FontFamily.Name;
             var srcfHeight = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
-            while (srcfHeight > rectWidth)
+            while (srcfHeight > rectWidth && oldFontSize > 0.25F)
             {
                 f.Dispose();
                 oldFontSize -= 0.25F;
-                f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(f.FontFamily.Name, oldFontSize, style);
+                f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(familyName, oldFontSize, style);
                 srcfHeight = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
             }
         }

@@ -232,7 +232,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                 {
                     _fileType = fileType;
                     //临时处理pdf格式
-                    tempFileName = tempFileName + '.' + fileType;
+                    tempFileName = Path.ChangeExtension(tempFileName, fileType);
                 }
                 else
                 {

@@ -181,6 +181,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                         }
                         stopwatch.Stop();
                         logEntity.DurationRender = stopwatch.ElapsedMilliseconds;
+                        // The render time goes on over the next output configs.
+                        stopwatch.Start();
                         if (printType == "pre_view")
                             break;
                     }

@@ -311,6 +311,11 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
 
 
             }
+            finally
+            {
+                // Also released when printing failed.
+                docToPrint.Dispose();
+            }
         }
 
         /// <summary>
@@ -382,9 +387,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
             if (docItems == null || docItems.Count <= 0)
             {
                 logger.Info($"Document [{requestId}-{dce.documentId}] no print item.");
-                // Setting il to pageSize marks every document as finished, so a document with no
-                // items also ends the rest of the run.
-                this.il = pageSize;
+                // A document with no items leaves its page blank; the run goes on with the next.
                 return;
             }
 
@@ -407,6 +410,15 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                 foreach (JObject jdex in this.PageHeader.children)
                 {
                     String elementName = jdex["type"].ToString();
+                    try
+                    {
+                        // Header child tops are made relative to the header's top, once, when the
+                        // header is read; an unparsable top keeps its old value.
+                        jdex["top"] = Convert.ToSingle(jdex["top"]?.ToString()) + Convert.ToSingle(this.PageHeader.top);
+                    }
+                    catch (Exception)
+                    {
+                    }
                     GraphicsElementLocator.ExecuteRenderGraphicsElement(PrintItemDictMap.ElementDrawerDict[elementName.ToLower()], g, jdex, new PageEntity()
                     {
                         Key = requestId + "-" + this._documentId,
@@ -438,9 +450,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                     String elementName = jdex["type"].ToString();
                     try
                     {
-                        // Footer child tops are made relative to the footer's top. The offset is
-                        // added to the JObject in place, so each pass over the same children adds
-                        // it again; an unparsable top keeps its old value.
+                        // Footer child tops are made relative to the footer's top, once, when the
+                        // footer is read; an unparsable top keeps its old value.
                         jdex["top"] = Convert.ToSingle(jdex["top"]?.ToString()) + Convert.ToSingle(this.PageFooter.top);
                     }
                     catch (Exception)
@@ -625,15 +636,6 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                 foreach (JObject jdex in this.PageHeader.children)
                 {
                     String elementName = jdex["type"].ToString();
-                    try
-                    {
-                        // Header tops are also shifted in place, so repeated calls move them down
-                        // again each time.
-                        jdex["top"] = Convert.ToSingle(jdex["top"]?.ToString()) + Convert.ToSingle(this.PageHeader.top);
-                    }
-                    catch (Exception)
-                    {
-                    }
                     GraphicsElementLocator.ExecuteRenderGraphicsElement(PrintItemDictMap.ElementDrawerDict[elementName.ToLower()], g, jdex, new PageEntity()
                     {
                         Key = requestId + "-" + dce.documentId,
@@ -661,13 +663,6 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                 foreach (JObject jdex in this.PageFooter.children)
                 {
                     String elementName = jdex["type"].ToString();
-                    try
-                    {
-                        jdex["top"] = Convert.ToSingle(jdex["top"]?.ToString()) + Convert.ToSingle(this.PageFooter.top);
-                    }
-                    catch (Exception)
-                    {
-                    }
                     GraphicsElementLocator.ExecuteRenderGraphicsElement(PrintItemDictMap.ElementDrawerDict[elementName.ToLower()], g, jdex, new PageEntity()
                     {
                         Key = requestId + "-" + dce.documentId,

@@ -342,7 +342,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                             }
                             // The table is passed by ref. The call updates its remaining rows and
                             // IsNext, which decide whether another page is needed.
-                            rbps.printTablePlus.pintTableData(graphics1, ref table, tab.Left, tab.Top, tab.Width, rbps.documentHeight, 0);
+                            rbps.printTablePlus.pintTableData(graphics1, ref table, tab.Left, tab.Top, tab.Width, tabHeight, 0);
                             if (table.IsNext && tab.ShowHeader == "1" && ths != null && ths.Count > 0)
                             {
                                 // Puts the saved header rows back, so a table that continues
@@ -367,11 +367,11 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                                 foreach (JObject child in delTableBelow)
                                 {
                                     var type = child["type"].ToString();
-                                    // Unknown or empty element types are skipped. The lookup here
-                                    // uses the type as it stands, while the drawing lookup lowers
-                                    // it.
-                                    if(string.IsNullOrEmpty(type) || !PrintItemDictMap.ElementDrawerDict.ContainsKey(type))
+                                    // Unknown or empty element types are dropped, so the table
+                                    // can leave the list.
+                                    if(string.IsNullOrEmpty(type) || !PrintItemDictMap.ElementDrawerDict.ContainsKey(type.ToLower()))
                                     {
+                                        tab.ItemBelowTable.Remove(child);
                                         continue;
                                     }
                                     GraphicsElementLocator.ExecuteRenderGraphicsElement(

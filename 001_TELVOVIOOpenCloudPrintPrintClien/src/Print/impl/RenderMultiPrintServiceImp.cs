@@ -160,6 +160,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
 
                                             if (string.IsNullOrEmpty(flag) || !PrintItemDictMap.ElementDrawerDict.ContainsKey(flag.ToLower()))
                                             {
+                                                tb_pro.ItemBelowTable.Remove(jp);
                                                 continue;
                                             }
 
@@ -194,6 +195,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                             catch (Exception ex)
                             {
                                 logger.Error(string.Format("Document page[{0}] table print error:{1} {2} {3}{4}", printTaskCurrentPage,ex.GetType(), ex.Message, Environment.NewLine, listTablePlus[i].Table.Html));
+                                // A table that fails to draw is given up, so the pages end.
+                                listTablePlus[i].Table.IsNext = false;
+                                listTablePlus[i].ItemBelowTable.Clear();
                             }
                         }
 
