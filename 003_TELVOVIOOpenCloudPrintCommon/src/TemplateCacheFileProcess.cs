@@ -73,8 +73,8 @@ namespace TELVOVIO.OpenCloudPrint.Common
                     // Taken inside try, so a failure to acquire still reaches ExitWriteLock, which
                     // then throws a SynchronizationLockException.
                     readerWriterLockSlim.EnterWriteLock();
-                    var listTemplateCacheListCopy = JsonConvert.SerializeObject(templateCacheList);
-                    FileHelper.ReWriteFileContent(CacheFilePath, Base64Utile.base64enorde(listTemplateCacheListCopy, true));
+                    var templateCacheJson = JsonConvert.SerializeObject(templateCacheList);
+                    FileHelper.ReWriteFileContent(CacheFilePath, Base64Utile.base64enorde(templateCacheJson, true));
                 }
                 catch (Exception ex)
                 {

@@ -38,7 +38,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles {
         public static string Decrypt(string decryptStr, string key) {
 
             byte[] keyArray = Encoding.UTF8.GetBytes(key);
-            byte[] toEncryptArray = Convert.FromBase64String(decryptStr);
+            byte[] toDecryptArray = Convert.FromBase64String(decryptStr);
 
 
             RijndaelManaged rDel = new RijndaelManaged();
@@ -48,7 +48,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles {
 
 
             ICryptoTransform cTransform = rDel.CreateDecryptor();
-            byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+            byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
 
 
             return Encoding.UTF8.GetString(resultArray);
@@ -60,7 +60,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles {
         /// <param name="secret">密钥</param>  
         /// <returns></returns>  
         public static string Decrypt(string decryptStr, byte[] secret) {
-            byte[] toEncryptArray = Convert.FromBase64String(decryptStr);
+            byte[] toDecryptArray = Convert.FromBase64String(decryptStr);
 
             RijndaelManaged rDel = new RijndaelManaged();
             rDel.Key = secret;
@@ -69,7 +69,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles {
 
 
             ICryptoTransform cTransform = rDel.CreateDecryptor();
-            byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+            byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
 
 
             return Encoding.UTF8.GetString(resultArray);

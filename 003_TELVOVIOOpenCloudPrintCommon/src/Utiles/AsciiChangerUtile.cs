@@ -65,8 +65,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles {
                 lineCharArr[i] = Convert.ToByte(hexStr.Substring(index, 2), 16);
                 index += 2;
             }
-            string result = System.Text.Encoding.ASCII.GetString(lineCharArr); ;
-            return result;
+            return System.Text.Encoding.ASCII.GetString(lineCharArr);
         }
     }
 }

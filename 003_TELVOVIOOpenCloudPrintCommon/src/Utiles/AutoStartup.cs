@@ -50,17 +50,17 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles {
         public static void StartupByCurrentUser(bool autoRun = true) {
             try {
                 if (autoRun) {
-                    RegistryKey LocalMachine = Registry.CurrentUser;
-                    RegistryKey runKey = LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
+                    RegistryKey currentUser = Registry.CurrentUser;
+                    RegistryKey runKey = currentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
                     runKey.SetValue("OpenCloudPrintClient", Application.ExecutablePath);
                     runKey.Close();
-                    LocalMachine.Close();
+                    currentUser.Close();
                 } else {
-                    RegistryKey LocalMachine = Registry.CurrentUser;
-                    RegistryKey runKey = LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
+                    RegistryKey currentUser = Registry.CurrentUser;
+                    RegistryKey runKey = currentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
                     runKey.DeleteValue("OpenCloudPrintClient", false);
                     runKey.Close();
-                    LocalMachine.Close();
+                    currentUser.Close();
                 }
             } catch (Exception) {
 

@@ -3,9 +3,9 @@ using System.Text;
 
 namespace TELVOVIO.OpenCloudPrint.Common.Utiles {
     public class Base64Utile {
-        public static string base64enorde(string s, bool b) //true 编码
+        public static string base64enorde(string s, bool encode) //true 编码
         {
-            if (b) {
+            if (encode) {
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(s);
 
                 return Convert.ToBase64String(bytes);

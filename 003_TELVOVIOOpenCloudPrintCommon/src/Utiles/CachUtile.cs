@@ -22,11 +22,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles
 
         public static bool IsContainsKey(string key)
         {
-            bool result = false;
-
-            result = dic.ContainsKey(key);
-
-            return result;
+            return dic.ContainsKey(key);
         }
 
         /// <summary>
@@ -155,9 +151,7 @@ namespace TELVOVIO.OpenCloudPrint.Common.Utiles
 
         public static string GetValue(string key)
         {
-            string result = oCache[key] as string;
-
-            return result;
+            return oCache[key] as string;
         }
 
         #endregion
