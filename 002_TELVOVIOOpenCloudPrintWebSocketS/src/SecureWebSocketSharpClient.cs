@@ -67,7 +67,6 @@ namespace TELVOVIO.OpenCloudPrint.WebSocketSharp
                     this.WebSocketClient = null;
                 }
 
-                this.WebSocketClient = new WebSocket(HostAddress + "/print");
                 this.WebSocketClient = new WebSocket(HostAddress + "/Print");
 
                 this.WebSocketClient.SslConfiguration.ServerCertificateValidationCallback =
