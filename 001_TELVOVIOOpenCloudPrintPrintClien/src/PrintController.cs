@@ -60,8 +60,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
             try
             {
                 var rsu = new RSAUtile("");
-                string tt = rsu.Encrypt(context);
-                logger.Info("Received Telegram [http] => " + tt);
+                logger.Info("Received Telegram [http] => " + rsu.Encrypt(context));
             }
             catch (Exception ex)
             {
@@ -173,31 +172,31 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
             catch (Exception e)
             {
                 logger.Error(e.Message ?? "");
-                dynamic ret1 = "2";
+                dynamic errorCode = "2";
                 switch (orderType)
                 {
                     case "GET_Printers":
-                        ret1 = "6";
+                        errorCode = "6";
                         break;
 
                     case "PRE_View":
-                        ret1 = "8";
+                        errorCode = "8";
                         break;
 
                     case "PRE_View:multi":
-                        ret1 = "9";
+                        errorCode = "9";
                         break;
 
                     case "GET_Version":
-                        ret1 = "10005";
+                        errorCode = "10005";
                         break;
 
                     case "SET_DefaultPrinter":
-                        ret1 = "10004";
+                        errorCode = "10004";
                         break;
 
                     default:
-                        ret1 = "2";
+                        errorCode = "2";
                         break;
                 }
                 if (!bpsc.jDetails.ContainsKey("total"))
@@ -252,7 +251,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
 
                 return JObject.FromObject(new SendDomain()
                 {
-                    code = ret1,
+                    code = errorCode,
                     message = e.Message,
                     content = e.Message + bpsc.errorinfo,
                     key = key,
@@ -358,8 +357,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
         private string GetPrinters()
         {
             var aLstPrinterNames = PrintNames.GetLocalPrinter();
-            var sJson = String.Join(",", aLstPrinterNames.ToArray());
-            return sJson;
+            return String.Join(",", aLstPrinterNames.ToArray());
         }
 
 

@@ -196,9 +196,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
 
                                     var pin = jo["pin"]?.ToString();
 
-                                    var noreOperatorator = jo["operator"]?.ToString();
+                                    var ops = jo["operator"]?.ToString();
 
-                                    var noreAppKey = jo["appKey"]?.ToString();
+                                    var appKey = jo["appKey"]?.ToString();
 
                                     var templateCode = jo["templateCode"]?.ToString();
 
@@ -207,7 +207,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                                     var printData = jo["printData"];
 
                                     //以下是必现的。
-                                    if (!string.IsNullOrEmpty(noreOperatorator) && !string.IsNullOrEmpty(noreAppKey) && !string.IsNullOrEmpty(taskID) && outputConfig != null)
+                                    if (!string.IsNullOrEmpty(ops) && !string.IsNullOrEmpty(appKey) && !string.IsNullOrEmpty(taskID) && outputConfig != null)
                                     {
                                         var needField = "";
 
@@ -380,13 +380,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                                 // ErrorForPrintStatus maps the exception text to a message for the
                                 // user. If it returns null, rspMsg stays the raw exception
                                 // message.
-                                var emmg = ErrorMessageProcess.ErrorForPrintStatus(ex.Message);
+                                var returnErrorModel = ErrorMessageProcess.ErrorForPrintStatus(ex.Message);
 
                                 var rspMsg = ex.Message ?? "";
 
-                                if (emmg != null)
+                                if (returnErrorModel != null)
                                 {
-                                    rspMsg = emmg.RspToUserMsg;                                
+                                    rspMsg = returnErrorModel.RspToUserMsg;                                
                                 }
                                 
                                 logger.Error($"{ex.Message}");
@@ -395,27 +395,27 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                                 // preview, 9 multi preview, 10005 version, 10004 set default, 2
                                 // anything else). The image-trimming check below depends on 8 and
                                 // 9.
-                                var mugCode = "2";
+                                var errorCode = "2";
 
                                 switch (orderType)
                                 {
                                     case PrintTypes.PrinterList:
-                                        mugCode = "6";
+                                        errorCode = "6";
                                         break;
                                     case PrintTypes.PreView:
-                                        mugCode = "8";
+                                        errorCode = "8";
                                         break;
                                     case PrintTypes.PreViewMulti:
-                                        mugCode = "9";
+                                        errorCode = "9";
                                         break;
                                     case PrintTypes.VersionCheck:
-                                        mugCode = "10005";
+                                        errorCode = "10005";
                                         break;
                                     case PrintTypes.SetDefaultPrinter:
-                                        mugCode = "10004";
+                                        errorCode = "10004";
                                         break;
                                     default:
-                                        mugCode = "2";
+                                        errorCode = "2";
                                         break;
                                 }
 
@@ -447,7 +447,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
 
                                 logEntity.ErrorMessage = ex.ToString();
 
-                                msg = bpsc.GetReponseMsg(mugCode, rspMsg, PrintTypes.ResponseMessageByCode(emmg.ReturnErrorCode), key, emmg.ReturnErrorCode, "false", detail: bpsc.jDetails);
+                                msg = bpsc.GetReponseMsg(errorCode, rspMsg, PrintTypes.ResponseMessageByCode(returnErrorModel.ReturnErrorCode), key, returnErrorModel.ReturnErrorCode, "false", detail: bpsc.jDetails);
 
                                 fleckWebSocketService?.SendReponse(client_id,msg);
 
@@ -455,17 +455,17 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
 
                                 // The failure is published with Failed status and the request key
                                 // as JobID, so listeners see the job as ended.
-                                var mediator = Autofac.ResolutionExtensions.Resolve<MediatR.IMediator>(MediatorContainer.MediatRContainer.Container);
+                                var mediator = MediatorContainer.MediatRContainer.Container.Resolve<MediatR.IMediator>();
 
                                 bpsc.PJN.JobID = key;
 
-                                bpsc.PJN.Note = PrintTypes.ResponseMessageByCode(emmg.ReturnErrorCode);
+                                bpsc.PJN.Note = PrintTypes.ResponseMessageByCode(returnErrorModel.ReturnErrorCode);
 
                                 bpsc.PJN.Status = (int)JDCloudPrintJobStatus.Failed;
 
                                 bpsc.PJN.CreateTime = DateTime.Now;
 
-                                bpsc.response_status = emmg.ReturnErrorCode;
+                                bpsc.response_status = returnErrorModel.ReturnErrorCode;
 
                                 mediator?.Publish(bpsc.PJN);
 
@@ -829,9 +829,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                                                detail,
                                                "");
 
-            var obj = JsonConvert.SerializeObject(sendDomain);
-
-            return obj;
+            return JsonConvert.SerializeObject(sendDomain);
 
 
         }

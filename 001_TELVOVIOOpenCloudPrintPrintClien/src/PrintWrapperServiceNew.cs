@@ -399,7 +399,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                             // status 3, keyed by the same key the client received.
                             bpsc.PJN.JobID = key;
                             bpsc.PJN.Note = PrintTypes.ResponseMessageByCode(returnErrorModel.ReturnErrorCode);
-                            bpsc.PJN.Status = 3;
+                            bpsc.PJN.Status = (int)JDCloudPrintJobStatus.Failed;
                             bpsc.PJN.CreateTime = DateTime.Now;
                             bpsc.response_status = returnErrorModel.ReturnErrorCode;
                             mediator?.Publish(bpsc.PJN);
@@ -818,7 +818,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
                                     // received.
                                     bpsc.PJN.JobID = key;
                                     bpsc.PJN.Note = PrintTypes.ResponseMessageByCode(returnErrorModel.ReturnErrorCode);
-                                    bpsc.PJN.Status = 3;
+                                    bpsc.PJN.Status = (int)JDCloudPrintJobStatus.Failed;
                                     bpsc.PJN.CreateTime = DateTime.Now; ;
                                     bpsc.response_status = returnErrorModel.ReturnErrorCode;
                                     mediator?.Publish(bpsc.PJN);
@@ -1152,8 +1152,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient
             // Fields are passed in the constructor's order (code, success flag, message, key,
             // status, content, detail), which differs from this method's own parameter order.
             SendDomain sr = new SendDomain(code, isSucess, message, key, status, content, detail, "");
-            string json = JsonConvert.SerializeObject(sr);
-            return json;
+            return JsonConvert.SerializeObject(sr);
         }
 
         /// <summary>

@@ -116,7 +116,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                 // same id.
                 this.jobId = DateTime.Now.ToString("yyyyMMddHHmmss") ?? "";
                 this.arrays = printData;
-                this.pageSize = ((JContainer)arrays).Count;
+                this.pageSize = arrays.Count;
                 // The first page supplies the settings for the whole job: size, page filter,
                 // printer, offsets. An empty array throws here, and the catch below turns that
                 // into a PrintException.
@@ -130,22 +130,22 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                 // runs every page synchronously.
                 StandardPrintController controller = new StandardPrintController();
                 docToPrint.PrintController = controller;
-                string wv = ob["printerName"]?.ToString();
-                if (!string.IsNullOrEmpty(wv))
+                string printerName = ob["printerName"]?.ToString();
+                if (!string.IsNullOrEmpty(printerName))
                 {
-                    printer = wv;
-                    docToPrint.PrinterSettings.PrinterName = wv;
+                    printer = printerName;
+                    docToPrint.PrinterSettings.PrinterName = printerName;
                 }
                 else
                 {
                     // With no printerName in the job, the default printer is used. The settings
-                    // cache keys below still use wv, so they start with "-".
+                    // cache keys below still use printerName, so they start with "-".
                     printer = docToPrint.PrinterSettings.PrinterName;
                 }
                 y_width = UnitTransform.StrDataTransToPrintUnit(wst);
                 y_height = UnitTransform.StrDataTransToPrintUnit(het);
                 // Per-printer settings are cached under "{printerName}-{Setting}" keys.
-                DisableAutoPaperSize = MemoryCacheUtil<int>.Get($"{wv}-DisableAutoPaperSize");
+                DisableAutoPaperSize = MemoryCacheUtil<int>.Get($"{printerName}-DisableAutoPaperSize");
                 if (DisableAutoPaperSize != 1)
                 {
                     if (!ob.ContainsKey("jwms"))
@@ -168,8 +168,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                 {
                     string tempOffsetTop = string.IsNullOrEmpty(ob["offsetTop"]?.ToString()) ? "0" : ob["offsetTop"]?.ToString();
                     string tempOffsetLeft = string.IsNullOrEmpty(ob["offsetLeft"]?.ToString()) ? "0" : ob["offsetLeft"]?.ToString();
-                    float offsetTop = UnitTransform.StrDataTransToInch(tempOffsetTop, "") + UnitTransform.StrDataTransToInch(MemoryCacheUtil<int>.Get($"{wv}-OffsetTop").ToString(), "mm");
-                    float offsetLeft = UnitTransform.StrDataTransToInch(tempOffsetLeft, "") + UnitTransform.StrDataTransToInch(MemoryCacheUtil<int>.Get($"{wv}-OffsetLeft").ToString(), "mm");
+                    float offsetTop = UnitTransform.StrDataTransToInch(tempOffsetTop, "") + UnitTransform.StrDataTransToInch(MemoryCacheUtil<int>.Get($"{printerName}-OffsetTop").ToString(), "mm");
+                    float offsetLeft = UnitTransform.StrDataTransToInch(tempOffsetLeft, "") + UnitTransform.StrDataTransToInch(MemoryCacheUtil<int>.Get($"{printerName}-OffsetLeft").ToString(), "mm");
                     // With OriginAtMargins the page origin moves to the margin, which shifts
                     // positive offsets. Margins cannot be negative, so a negative offset gives a
                     // zero margin and is kept in x_offset/y_offset for the element drawers.
@@ -197,8 +197,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                 {
                     // With no job offsets, only the cached printer offsets apply. They are
                     // converted with an empty unit here, unlike the "mm" used above.
-                    float offsetTop = UnitTransform.StrDataTransToInch(MemoryCacheUtil<int>.Get($"{wv}-OffsetTop").ToString(), "");
-                    float offsetLeft = UnitTransform.StrDataTransToInch(MemoryCacheUtil<int>.Get($"{wv}-OffsetLeft").ToString(), "");
+                    float offsetTop = UnitTransform.StrDataTransToInch(MemoryCacheUtil<int>.Get($"{printerName}-OffsetTop").ToString(), "");
+                    float offsetLeft = UnitTransform.StrDataTransToInch(MemoryCacheUtil<int>.Get($"{printerName}-OffsetLeft").ToString(), "");
                     docToPrint.OriginAtMargins = true;
                     if (offsetTop >= 0)
                     {
@@ -219,13 +219,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                         x_offset = UnitTransform.TransInchToDOCPrintInch(offsetLeft);
                     }
                 }
-                logoTop = MemoryCacheUtil<int>.Get($"{wv}-LogoTop");
-                logoBottom = MemoryCacheUtil<int>.Get($"{wv}-LogoBottom");
-                logoGray = MemoryCacheUtil<int>.Get($"{wv}-LogoGray");
-                IsScale = MemoryCacheUtil<int>.Get($"{wv}-IsScale");
+                logoTop = MemoryCacheUtil<int>.Get($"{printerName}-LogoTop");
+                logoBottom = MemoryCacheUtil<int>.Get($"{printerName}-LogoBottom");
+                logoGray = MemoryCacheUtil<int>.Get($"{printerName}-LogoGray");
+                IsScale = MemoryCacheUtil<int>.Get($"{printerName}-IsScale");
                 // The scale is applied per page in PrintData, and only when IsScale is non-zero.
-                ScalePercent = MemoryCacheUtil<int>.Get($"{wv}-ScalePercent");//用户设置的输出比例
-                WaterOpacity = MemoryCacheUtil<int>.Get($"{wv}-WaterOpacity");
+                ScalePercent = MemoryCacheUtil<int>.Get($"{printerName}-ScalePercent");//用户设置的输出比例
+                WaterOpacity = MemoryCacheUtil<int>.Get($"{printerName}-WaterOpacity");
                 // An unset opacity reads as 0; anything below 1 becomes full opacity, 100.
                 if (WaterOpacity < 1)
                 {
@@ -435,7 +435,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
             }
             g.Clear(Color.White);
             // A page with no items is left blank; the job goes on with the next page.
-            if (items == null || !(((JContainer)items).Count > 0))
+            if (items == null || !(items.Count > 0))
             {
                 logger.Info($"Key [{key}] no print item.");
             }

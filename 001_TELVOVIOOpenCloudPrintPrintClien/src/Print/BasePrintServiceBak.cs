@@ -405,10 +405,10 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                 {
                     string type = item["type"].ToString();
                     string debug_ct = item["content"] == null ? "" : item["content"].ToString();
-                    string debug_wt = String.IsNullOrEmpty(item["left"]?.ToString()) ? "0" : item["left"].ToString();
-                    string debug_h = String.IsNullOrEmpty(item["top"]?.ToString()) ? "0" : item["top"].ToString();
-                    float x = this.x_offset < 0 ? UnitTransform.StrDataTransToPrintUnit(debug_wt) + x_offset : UnitTransform.StrDataTransToPrintUnit(debug_wt);
-                    float y = this.y_offset < 0 ? UnitTransform.StrDataTransToPrintUnit(debug_h) + this.y_offset : UnitTransform.StrDataTransToPrintUnit(debug_h);
+                    string debug_left = String.IsNullOrEmpty(item["left"]?.ToString()) ? "0" : item["left"].ToString();
+                    string debug_top = String.IsNullOrEmpty(item["top"]?.ToString()) ? "0" : item["top"].ToString();
+                    float x = this.x_offset < 0 ? UnitTransform.StrDataTransToPrintUnit(debug_left) + x_offset : UnitTransform.StrDataTransToPrintUnit(debug_left);
+                    float y = this.y_offset < 0 ? UnitTransform.StrDataTransToPrintUnit(debug_top) + this.y_offset : UnitTransform.StrDataTransToPrintUnit(debug_top);
                     float width = String.IsNullOrEmpty(item["width"]?.ToString()) ? 0 : UnitTransform.StrDataTransToPrintUnit(item["width"].ToString());
                     float height = String.IsNullOrEmpty(item["height"]?.ToString()) ? 0 : UnitTransform.StrDataTransToPrintUnit(item["height"].ToString());
                     var font_family = "黑体";
@@ -417,7 +417,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                     {
                         case "backgroundtext":
                             font_family = item["fontName"] != null ? item["fontName"].ToString() : "黑体";
-                            font_size = item["fontSize"] == null ? 0 : (float)(float)item["fontSize"];
+                            font_size = item["fontSize"] == null ? 0 : (float)item["fontSize"];
                             var background_color = (string)item["backgroundColor"];
                             var fore_color = (string)item["foreColor"];
                             Font fc = new Font(font_family, font_size, FontStyle.Bold);
@@ -445,7 +445,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                             break;
                         case "backgroundwhite":
                             font_family = item["fontName"] != null ? item["fontName"].ToString() : "黑体";
-                            font_size = item["fontSize"] == null ? 0 : (float)(float)item["fontSize"];
+                            font_size = item["fontSize"] == null ? 0 : (float)item["fontSize"];
                             var wbackground_color = (string)item["backgroundColor"];
                             var wfore_color = (string)item["foreColor"];
                             StringFormat sf_mrs = new StringFormat();
@@ -470,7 +470,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                         case "water":
                             var waterAlpha=WaterOpacity;//水印的透明度
                             font_family = item["fontName"] != null ? item["fontName"].ToString() : "黑体";
-                            font_size = item["fontSize"] == null ? 0 : (float)(float)item["fontSize"];
+                            font_size = item["fontSize"] == null ? 0 : (float)item["fontSize"];
                             StringFormat drawFormat = new StringFormat();
                             drawFormat.Alignment = StringAlignment.Center;
 
@@ -562,9 +562,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                                 sx = SfIcons.XbFlagDict[sx];
                             }
 
-                            if (((string)sx).Length > 10)
+                            if (sx.Length > 10)
                             {
-                                g.DrawImage(GetImage((string)sx), x, y, width, height);
+                                g.DrawImage(GetImage(sx), x, y, width, height);
                             }
                             break;
                         case "ellipse":
@@ -644,7 +644,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                                 continue;
                             }
                             font_family = item["fontName"] != null ? item["fontName"].ToString() : "黑体";
-                            font_size = item["fontSize"] == null ? 18 : (float)(float)item["fontSize"];
+                            font_size = item["fontSize"] == null ? 18 : (float)item["fontSize"];
                             var color = item["color"] != null ? item["color"].ToString() : "#000000";
                             if (!string.IsNullOrEmpty(item["foreColor"]?.ToString().Trim()))
                             {

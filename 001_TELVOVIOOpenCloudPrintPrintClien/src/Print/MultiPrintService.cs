@@ -271,14 +271,14 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                             {
                                 // A continued jtable always starts just below the page header, or
                                 // at 20 without one, whatever top it had before.
-                                listJtable[k]["top"] = (JToken)PageHeader.height;
+                                listJtable[k]["top"] = PageHeader.height;
 
                             }
                             else
                             {
-                                listJtable[k]["top"] = (JToken)20;
+                                listJtable[k]["top"] = 20;
                             }
-                            float jtable = Convert.ToSingle(listJtable[k]["height"]);
+                            float jtableHeight = Convert.ToSingle(listJtable[k]["height"]);
 
                             float currentHeight = 0;
                             if (PageFooter != null)
@@ -295,9 +295,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
                             }
                             // The height only grows to fill the available space and is never
                             // reduced.
-                            if (currentHeight > jtable)
+                            if (currentHeight > jtableHeight)
                             {
-                                listJtable[k]["height"] = (JToken)currentHeight;
+                                listJtable[k]["height"] = currentHeight;
 
                             }
 

@@ -173,16 +173,16 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print
             JArray array = (JArray)oj[CommonFileds.PRINT_DATA];
             String key = oj.ContainsKey("key") ? oj["key"].ToString() : "";
             //批次推送打印
-            MultiPrintServiceNew MultiPrintService = new MultiPrintServiceNew();
-            MultiPrintService.StartPrint(key, array);
+            MultiPrintServiceNew multiPrintService = new MultiPrintServiceNew();
+            multiPrintService.StartPrint(key, array);
         }
 
         public void SinglePush(JObject oj)
         {
             JArray array = (JArray)oj[CommonFileds.PRINT_DATA];
             String key = oj.ContainsKey("key") ? oj["key"].ToString() : "";
-            SinglePrintTableImageNew MultiPrintService = new SinglePrintTableImageNew();
-            MultiPrintService.StartPrint(key, array);
+            SinglePrintTableImageNew singlePrintTableImage = new SinglePrintTableImageNew();
+            singlePrintTableImage.StartPrint(key, array);
         }
 
 

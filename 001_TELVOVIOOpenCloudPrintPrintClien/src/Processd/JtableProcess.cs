@@ -293,10 +293,10 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                             sf.Alignment = StringAlignment.Far;
                             break;
                     }
-                    string aaa = jo["value"]?.ToString();
+                    string drawString = jo["value"]?.ToString();
                     // The width is cut to a whole number before wrapping, so a 50.9 wide cell
                     // wraps at 50.
-                    var nowHeight = g.MeasureString(aaa, font, (int)tdWidth, sf).Height;
+                    var nowHeight = g.MeasureString(drawString, font, (int)tdWidth, sf).Height;
                     if (nowHeight > ojHeight)
                     {
                         autoHeight = nowHeight;

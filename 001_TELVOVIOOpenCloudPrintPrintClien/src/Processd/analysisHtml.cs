@@ -109,8 +109,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Processd
                 HtmlAgilityPack.HtmlAttribute tableStyle = div.Attributes["style"];
                 if (tableStyle != null)
                 {
-                    Dictionary<string, string> dctableSty = GetStyles(tableStyle.Value);
-                    table.TableStyes = dctableSty;
+                    table.TableStyes = GetStyles(tableStyle.Value);
                 }
             }
             HtmlAgilityPack.HtmlNode mTable = doc.DocumentNode.SelectSingleNode("//table[1]");

@@ -74,7 +74,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.UI {
                 so = new FileStream(filename, FileMode.Create);
                 long totalDownloadedByte = 0;
                 byte[] by = new byte[1024];
-                int osize = st.Read(by, 0, (int)by.Length);
+                int osize = st.Read(by, 0, by.Length);
                 while (osize > 0) {
                     totalDownloadedByte = osize + totalDownloadedByte;
                     Application.DoEvents();
@@ -82,7 +82,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.UI {
                     if (downloadProgress != null) {
                         downloadProgress.Value = (int)totalDownloadedByte;
                     }
-                    osize = st.Read(by, 0, (int)by.Length);
+                    osize = st.Read(by, 0, by.Length);
                     // Worked example: 512 bytes of 2048 gives 25, shown as "<name>下载25%".
                     percent = (float)totalDownloadedByte / (float)totalBytes * 100;
                     label1.Text = string.Format("{0}下载{1}%", fontName, (int)percent);
@@ -288,7 +288,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.UI {
             pb.Location = new Point(lbl.Width + 45, 15 + locationY);
             pb.Size = new Size(20, 20);
             pb.SizeMode = PictureBoxSizeMode.Zoom;
-            pb.Image = (Image)TELVOVIO.OpenCloudPrint.PrintClient.Properties.Resources.done;//右对齐显示
+            pb.Image = TELVOVIO.OpenCloudPrint.PrintClient.Properties.Resources.done;//右对齐显示
             this.Controls.Add(pb);
             // Each row adds 25 px to the form height, which the bottom-anchored label and button
             // positions depend on.

@@ -72,7 +72,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
                 var height = string.IsNullOrEmpty(ja["height"]?.ToString()) ? 0 : UnitTransform.StrDataTransToPrintUnit(ja["height"].ToString());
                 // The cell height replaces the element height when the cell is more than 3.1 units
                 // taller; e.g. trHeight 20 and height 15 gives 20.
-                if (trHeight - 3.1f > height) height = (float)trHeight;
+                if (trHeight - 3.1f > height) height = trHeight;
                 
                 ExecuteText(g, ja, content, pX, pY, tdWidth, height);
             }

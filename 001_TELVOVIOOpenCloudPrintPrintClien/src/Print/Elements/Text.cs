@@ -24,10 +24,10 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
 
                 #region 处理局部数据
                 //过滤div table局部数据的问题
-                bool config = content.Contains("<div") || content.Contains("</table>") || content.Contains("</div>");
+                bool hasMarkup = content.Contains("<div") || content.Contains("</table>") || content.Contains("</div>");
                 // Content carrying div or table markup is left to other renderers and is not drawn
                 // as plain text.
-                if (config)
+                if (hasMarkup)
                 {
                     return null;
                 }
@@ -372,13 +372,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             SizeF sizef = new SizeF(float.MaxValue, rectHeight); int charFit, charFitLine;
             float oldFontSize = f.Size;
             string familyName = f.FontFamily.Name;
-            var srcfHeight = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
-            while (srcfHeight > rectWidth && oldFontSize > 0.25F)
+            var srcfWidth = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
+            while (srcfWidth > rectWidth && oldFontSize > 0.25F)
             {
                 f.Dispose();
                 oldFontSize -= 0.25F;
                 f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(familyName, oldFontSize, style);
-                srcfHeight = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
+                srcfWidth = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
             }
         }
         #endregion

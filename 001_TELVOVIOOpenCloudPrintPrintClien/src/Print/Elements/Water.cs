@@ -131,13 +131,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements
             SizeF sizef = new SizeF(float.MaxValue, rectHeight); int charFit, charFitLine;
             float oldFontSize = f.Size;
             string familyName = f.FontFamily.Name;
-            var srcfHeight = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
-            while (srcfHeight > rectWidth && oldFontSize > 0.25F)
+            var srcfWidth = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
+            while (srcfWidth > rectWidth && oldFontSize > 0.25F)
             {
                 f.Dispose();
                 oldFontSize -= 0.25F;
                 f = TELVOVIO.OpenCloudPrint.Common.Utiles.FontUtility.CreateFont(familyName, oldFontSize, style);
-                srcfHeight = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
+                srcfWidth = g.MeasureString(content, f, sizef, fmt, out charFit, out charFitLine).Width;
             }
         }
         #endregion

@@ -323,28 +323,28 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
             {
                 foreach (JObject jObject in jArray)
                 {
-                    JArray jArray1 = (JArray)jObject["children"];
-                    if (jArray1.Count > 0)
+                    JArray children = (JArray)jObject["children"];
+                    if (children.Count > 0)
                     {
-                        for (int i = 0; i < jArray1.Count; i++)
+                        for (int i = 0; i < children.Count; i++)
                         {
-                            JObject jobject = (JObject)jArray1[i];
-                            string strScriptContent = jobject[(object)"script"] == null ? "" : ((object)jobject[(object)"script"]).ToString();
+                            JObject child = (JObject)children[i];
+                            string strScriptContent = child["script"] == null ? "" : child["script"].ToString();
                             if (!string.IsNullOrEmpty(strScriptContent))
                             {
                                 try
                                 {
-                                    string scriptDataVal = GetScriptData(strScriptContent, datas, (JToken)jobject);
+                                    string scriptDataVal = GetScriptData(strScriptContent, datas, child);
                                     // The whole cell is replaced, so properties the script does
                                     // not return are lost.
-                                    jArray1[i] = (JToken)JObject.Parse(scriptDataVal);
+                                    children[i] = JObject.Parse(scriptDataVal);
                                 }
                                 catch (Exception)
                                 {
                                     // If the script fails or does not return a JSON object, the
                                     // cell keeps its other properties and only its value is
                                     // cleared.
-                                    jArray1[i][(object)"value"] = (JToken)"";
+                                    children[i]["value"] = "";
                                 }
                             }
                         }
@@ -372,7 +372,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                 if (filedName.Contains(".") && !filedName.Contains(","))
                 {
                     string dataFiled = filedName.Substring(0, filedName.IndexOf('.'));
-                    JToken subData = datas[(object)dataFiled];
+                    JToken subData = datas[dataFiled];
                     string subFiledName = filedName.Substring(filedName.IndexOf('.') + 1);
                     GetValue(subFiledName, subData, out filedVal);
                 }
@@ -385,13 +385,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                     if (filedName.Contains("."))
                     {
                         string dataFiled = filedName.Substring(0, filedName.IndexOf('.'));
-                        JToken subData = datas[(object)dataFiled];
+                        JToken subData = datas[dataFiled];
                         string subFiledName = filedName.Substring(filedName.IndexOf('.') + 1);
                         GetValue(subFiledName, subData, out filedVal);
                     }
                     else
                     {
-                        filedVal = datas[(object)filedName];
+                        filedVal = datas[filedName];
                     }
                     if (filedNameAndConvertStr.Length == 2 && !string.IsNullOrEmpty(filedVal?.ToString()))
                     {
@@ -420,13 +420,13 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                                     // Numeric values are read as epoch milliseconds and reduced to
                                     // seconds, e.g. 1000 becomes 1; text that is not an integer
                                     // falls back to a normal date parse.
-                                    dataNewDt = TextDataProcessUtil.GetDateTime(Convert.ToInt32((double)Convert.ToInt64(filedVal.ToString()) / 1000.0));
+                                    dataNewDt = TextDataProcessUtil.GetDateTime(Convert.ToInt32(Convert.ToInt64(filedVal.ToString()) / 1000.0));
                                 }
                                 catch (Exception)
                                 {
                                     dataNewDt = Convert.ToDateTime(filedVal);
                                 }
-                                filedVal = (JToken)dataNewDt.ToString(filedConvertExp);
+                                filedVal = dataNewDt.ToString(filedConvertExp);
                                 break;
                             case "jcloudEnums":
 
@@ -436,7 +436,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                                     // The enum path resolves to an object whose keys are the raw
                                     // values; a value with no entry becomes null.
                                     if (enumValue != null)
-                                        filedVal = enumValue[(object)filedVal.ToString()];
+                                        filedVal = enumValue[filedVal.ToString()];
                                 }
 
                                 break;
@@ -450,7 +450,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
             catch (Exception ex)
             {
                 logger.Error(ex);
-                filedVal = (JToken)"--";
+                filedVal = "--";
                 return filedVal;
             }
         }

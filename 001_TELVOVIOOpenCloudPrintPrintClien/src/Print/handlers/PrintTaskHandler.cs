@@ -126,7 +126,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                             // Preparation errors are listed ahead of the printer results, and the
                             // error count is set to the size of that combined list, replacing any
                             // earlier count.
-                            JArray jArray = JArray.Parse(JsonConvert.SerializeObject((object)renderDetailResultList));
+                            JArray jArray = JArray.Parse(JsonConvert.SerializeObject(renderDetailResultList));
                             jArray.Merge(JArray.Parse(str));
                             if (jArray.Count > 0)
                             {
@@ -170,7 +170,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                                 previewAnalysis.message = "预览失败[" + ex.Message + "]";
                                 errorPrintCount++;
                             }
-                            value = JObject.Parse(JsonConvert.SerializeObject((object)previewAnalysis));
+                            value = JObject.Parse(JsonConvert.SerializeObject(previewAnalysis));
                         }
                         else
                         {
@@ -190,7 +190,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                     {
                         if (outputDetailList.Count > 0)
                         {
-                            value.Add("output", JArray.Parse(JsonConvert.SerializeObject((object)outputDetailList)));
+                            value.Add("output", JArray.Parse(JsonConvert.SerializeObject(outputDetailList)));
                         }
                     }
                 }
@@ -210,7 +210,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                             previewAnalysis.message = "预览失败[" + ex.Message + "]";
                             errorPrintCount++;
                         }
-                        value = JObject.Parse(JsonConvert.SerializeObject((object)previewAnalysis));
+                        value = JObject.Parse(JsonConvert.SerializeObject(previewAnalysis));
                     }
                 }
             }
@@ -218,7 +218,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
             {
                 if (renderDetailResultList.Count > 0)
                 {
-                    value.Add("errors", JArray.Parse(JsonConvert.SerializeObject((object)renderDetailResultList)));
+                    value.Add("errors", JArray.Parse(JsonConvert.SerializeObject(renderDetailResultList)));
                 }
 
                 if (_pte.outputConfig != null && _pte.outputConfig.Count > 0)
@@ -241,7 +241,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
 
             logEntity.PrinterName = string.Join(",", outputList);
             logEntity.PrintTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-            return JsonConvert.SerializeObject((object)value);
+            return JsonConvert.SerializeObject(value);
         }
         /// <summary>
         /// Decrypts, merges and fills each document's template and collects the results. A failing

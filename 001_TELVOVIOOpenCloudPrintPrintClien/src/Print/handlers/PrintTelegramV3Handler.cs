@@ -219,7 +219,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                             var notification = new PrintJobNotification
                             {
                                 JobID = pre.requestId,
-                                Status = (int?)printStatus,
+                                Status = printStatus,
                                 PrintName = logEntity.PrinterName,
                                 Num = fpTask.PdfPrintCount,
                                 Version = (int)TelegramVersion.V3,

@@ -30,7 +30,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
         {
             // Rendering runs on a pool task, but Result blocks the caller until it finishes, and
             // any exception from the render surfaces wrapped in an AggregateException.
-            Task<string> task = Task.Factory.StartNew<string>((Func<string>)(() =>
+            Task<string> task = Task.Factory.StartNew<string>(() =>
             {
                 Stopwatch stopwatch = new Stopwatch();
                 stopwatch.Start();
@@ -42,8 +42,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.handlers
                 multiPrintServiceImp.pageFilter = dse.pageFilter;
                 multiPrintServiceImp.StartRender(dse.printDocuments);
                 stopwatch.Stop();
-                return JsonConvert.SerializeObject((object)multiPrintServiceImp.rdrList);
-            }));
+                return JsonConvert.SerializeObject(multiPrintServiceImp.rdrList);
+            });
             return task.Result;
         }
     }

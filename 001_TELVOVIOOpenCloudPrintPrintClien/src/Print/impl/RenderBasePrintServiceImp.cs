@@ -482,9 +482,9 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
             var listjtable = docItems.Where(x => x["type"]?.ToString() == "jtable").ToList();
 
             //兼容 没top 
-            JToken _itam = docItems.Max(x => UnitTransform.StrDataTransToPrintUnit(x["top"]?.ToString() ?? "0.0") + UnitTransform.StrDataTransToPrintUnit(x["height"]?.ToString() ?? "0.0"));
+            JToken maxBottom = docItems.Max(x => UnitTransform.StrDataTransToPrintUnit(x["top"]?.ToString() ?? "0.0") + UnitTransform.StrDataTransToPrintUnit(x["height"]?.ToString() ?? "0.0"));
 
-            float height = Convert.ToSingle(_itam?.ToString() ?? "0.0");
+            float height = Convert.ToSingle(maxBottom?.ToString() ?? "0.0");
 
             var pagingItems = docItems.Where(x => x["type"]?.ToString() == "paging").ToList();
 
@@ -529,7 +529,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                         }
 
 
-                        float height_1 = UnitTransform.StrDataTransToPrintUnit(jt["height"]?.ToString() ?? "0.0");
+                        float tableHeight = UnitTransform.StrDataTransToPrintUnit(jt["height"]?.ToString() ?? "0.0");
 
                         //表头显示/不显示
                         String showHeader = (string)jt["showHeader"] == null ? string.Empty : jt["showHeader"].ToString();
@@ -562,7 +562,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
 
                         // This fills in tab.PageCount from the table height and the page height,
                         // so documentHeight must be known by this point.
-                        tab.PageCount = this.printTablePlus.CalTablePage(g, tab, width, height_1, this.documentHeight);
+                        tab.PageCount = this.printTablePlus.CalTablePage(g, tab, width, tableHeight, this.documentHeight);
 
                         //单任务下，单页内表格打印的最大页数
                         printTaskPageSize = tab.PageCount > printTaskPageSize ? tab.PageCount : this.printTaskPageSize;
@@ -577,7 +577,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
 
                         if (jwmsFlag == 1)
                         {
-                            tablePlus.Height = height_1;
+                            tablePlus.Height = tableHeight;
                         }
                         else
                         {
@@ -828,8 +828,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                         // be tried again.
                         if (!plustab.IsNext && tabppt.ItemBelowTable.Count > 0)
                         {
-                            var __listTable = tabppt.ItemBelowTable.ToList();
-                            foreach (JObject jdex in __listTable)
+                            var itemsBelowTable = tabppt.ItemBelowTable.ToList();
+                            foreach (JObject jdex in itemsBelowTable)
                             {
                                 try
                                 {

@@ -105,28 +105,28 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                                 
                                 tb_pro.Top = 20;
                                 // 求得最大上边界
-                                float thix = 0;
+                                float tabHeight = 0;
                                 if (pageFilter != "1")
                                 {
                                     if (tb_pro.ItemBelowTable.Count > 0)
                                     {
                                         JToken jt = tb_pro.ItemBelowTable.OrderBy(x => Convert.ToSingle(x["top"])).FirstOrDefault();
                                         float jh = (float)jt["top"];
-                                        thix = jh - tb_pro.Top;
+                                        tabHeight = jh - tb_pro.Top;
                                     }
                                     else
                                     {
-                                        thix = documentHeight - tb_pro.Top - 5;
+                                        tabHeight = documentHeight - tb_pro.Top - 5;
                                     }
                                     
                                 }
                                 else
                                 {
-                                    thix = documentHeight - tb_pro.Top - 5;
+                                    tabHeight = documentHeight - tb_pro.Top - 5;
                                 }
 
 
-                                printTablePlus.pintTableData(e.Graphics, ref tpp, tb_pro.Left, tb_pro.Top, tb_pro.Width, thix, 0);
+                                printTablePlus.pintTableData(e.Graphics, ref tpp, tb_pro.Left, tb_pro.Top, tb_pro.Width, tabHeight, 0);
 
                                 
                                 //去除当前页的表格渲染不了，下一页信息不会替换；减多少行
@@ -245,33 +245,33 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
                     if (listJtable.Count > 0)
                     {
                         float fix_y = 0;
-                        for (int jama = 0; jama < listJtable.Count; jama++)
+                        for (int i = 0; i < listJtable.Count; i++)
                         {
-                            if (listJtable[jama] == null)
+                            if (listJtable[i] == null)
                             {
                                 break;
                             }
 
                             if (PageHeader != null)
                             {
-                                listJtable[jama]["top"] = PageHeader.height;
+                                listJtable[i]["top"] = PageHeader.height;
                                 fix_y = Convert.ToSingle(PageHeader.height);
                             }
                             else
                             {
-                                listJtable[jama]["top"] = 20;
+                                listJtable[i]["top"] = 20;
                             }
 
                             if (PageFooter != null)
                             {
-                                listJtable[jama]["height"] = Convert.ToSingle(PageFooter.top) - Convert.ToSingle(listJtable[jama]["top"]);
+                                listJtable[i]["height"] = Convert.ToSingle(PageFooter.top) - Convert.ToSingle(listJtable[i]["top"]);
                             }
                             else
                             {
-                                listJtable[jama]["height"] = documentHeight - 20 - fix_y;
+                                listJtable[i]["height"] = documentHeight - 20 - fix_y;
                             }
 
-                            JObject jot = GraphicsElementLocator.ExecuteRenderGraphicsElement(PrintItemDictMap.ElementDrawerDict["jtable"], e.Graphics, listJtable[jama], new PageEntity()
+                            JObject jot = GraphicsElementLocator.ExecuteRenderGraphicsElement(PrintItemDictMap.ElementDrawerDict["jtable"], e.Graphics, listJtable[i], new PageEntity()
                             {
                                 Key = requestId + "-" + _documentId,
                                 IsPrintLight = 1,
@@ -293,11 +293,11 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
 
                             if (jot != null)
                             {
-                                listJtable[jama] = jot;
+                                listJtable[i] = jot;
                             }
                             else
                             {
-                                listJtable[jama] = null;
+                                listJtable[i] = null;
                             }
                             
                         }

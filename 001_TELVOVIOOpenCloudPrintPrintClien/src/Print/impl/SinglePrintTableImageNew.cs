@@ -87,7 +87,7 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.impl
             string top = ja["top"].ToString();
             string left = ja["left"].ToString();
             string width = ja["width"].ToString();
-            g.DrawImage((Image)bs[il], Convert.ToInt32(left), Convert.ToInt32(top));
+            g.DrawImage(bs[il], Convert.ToInt32(left), Convert.ToInt32(top));
         }
     }
 }

@@ -40,8 +40,8 @@ namespace TELVOVIO.OpenCloudPrint.PrintClient.Print.Elements.Bases
               return Task.Factory.StartNew(() =>
               {
                   //解析当前程序集
-                  Assembly dal = Assembly.GetExecutingAssembly();
-                  Type[] alltype = dal.GetTypes();
+                  Assembly assembly = Assembly.GetExecutingAssembly();
+                  Type[] alltype = assembly.GetTypes();
 
                   foreach (Type t in alltype)
                   {
